@@ -9,7 +9,7 @@ using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using BelriFen.Model.EarthwormTrace;
+using static BelriFen.Model.EarthwormTrace;
 
 namespace BelriFen
 {

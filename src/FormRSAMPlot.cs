@@ -1,6 +1,6 @@
 using MathNet.Numerics;
 using BelriFen.Model;
-using BelriFen.Model.RSAM;
+using static BelriFen.Model.RSAM;
 using ScottPlot;
 using ScottPlot.Plottable;
 using System.Linq;

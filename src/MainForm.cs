@@ -1711,12 +1711,14 @@ namespace BelriFen
             ctxMenu.Font = new Font("Segoe UI", 9F);
             Theme.ApplyStrip(ctxMenu);
 
+            // SelectionChanged clears every selection at once, so the right-clicked row is kept here.
+            int rightClickedRow = -1;
             var miHelicorder = new ToolStripMenuItem("📜 Open in Helicorder");
             miHelicorder.Click += (s, e) =>
             {
-                if (StationList.SelectedRows.Count > 0)
+                if (rightClickedRow >= 0 && rightClickedRow < StationList.Rows.Count)
                 {
-                    string? scnl = StationList.SelectedRows[0].Cells[1].Value?.ToString();
+                    string? scnl = StationList.Rows[rightClickedRow].Cells[1].Value?.ToString();
                     if (!string.IsNullOrEmpty(scnl))
                     {
                         ShowHelicorder(scnl);
@@ -1747,6 +1749,7 @@ namespace BelriFen
 
             StationList.CellMouseDown += (s, e) =>
             {
+                if (e.Button == MouseButtons.Right) rightClickedRow = e.RowIndex;
                 if (e.Button == MouseButtons.Right && e.RowIndex >= 0 && e.RowIndex < StationList.Rows.Count)
                 {
                     StationList.ClearSelection();

@@ -97,7 +97,7 @@ namespace BelriFen.Model
             // Trim array jika tidak semua data berhasil di-dequeue
             if (successfulDequeues != length)
             {
-                return result[..successfulDequeues];
+                return result.Take(successfulDequeues).ToArray();
             }
             
             return result;

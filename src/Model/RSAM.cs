@@ -1,7 +1,5 @@
-using EarthwormTrace;
 using MathNet.Numerics;
 using MathNet.Numerics.LinearAlgebra.Double;
-using MessageParser;
 using ScottPlot;
 using ScottPlot.Control;
 using System;
@@ -19,7 +17,6 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using static WErrorCodes;
 
 
 namespace BelriFen.Model
@@ -170,7 +167,7 @@ namespace BelriFen.Model
 
                         while (RSAMPlotForm.RSAMLayout.Controls.Count > 0)
                         {
-                            Control c = RSAMPlotForm.RSAMLayout.Controls[0];
+                            System.Windows.Forms.Control c = RSAMPlotForm.RSAMLayout.Controls[0];
                             RSAMPlotForm.RSAMLayout.Controls.RemoveAt(0);
                             c.Dispose();
                         }
@@ -193,7 +190,7 @@ namespace BelriFen.Model
 
                     while (RSAMPlotForm.RSAMLayout.Controls.Count > 0)
                     {
-                        Control c = RSAMPlotForm.RSAMLayout.Controls[0];
+                        System.Windows.Forms.Control c = RSAMPlotForm.RSAMLayout.Controls[0];
                         RSAMPlotForm.RSAMLayout.Controls.RemoveAt(0);
                         c.Dispose();
                     }
@@ -809,7 +806,7 @@ namespace BelriFen.Model
                             DateTime batchStartUtc = DateTimeOffset.FromUnixTimeSeconds(startTs).UtcDateTime;
                             DateTime batchEndUtc = DateTimeOffset.FromUnixTimeSeconds(endTs).UtcDateTime;
 
-                            List<EarthwormTrace.MiniSeedRecord> records;
+                            List<MiniSeedRecord> records;
                             try
                             {
                                 records = await SeedLinkClient.FetchTimeWindowAsync(
@@ -818,7 +815,7 @@ namespace BelriFen.Model
                             catch (Exception ex)
                             {
                                 mainForm.Logit("RSAM: Fetch error for " + scnl.StationName + ": " + ex.Message);
-                                records = new List<EarthwormTrace.MiniSeedRecord>();
+                                records = new List<MiniSeedRecord>();
                             }
 
                             if (records == null || records.Count == 0)
@@ -839,7 +836,7 @@ namespace BelriFen.Model
 
                                 // Carries only the window bounds, so CalculateRSAM slices exactly
                                 // this minute.
-                                var fakeRequest = new EarthwormTrace.WaveServerRequest
+                                var fakeRequest = new WaveServerRequest
                                 {
                                     StartTime = winStart,
                                     EndTime = winEnd

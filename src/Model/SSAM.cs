@@ -62,7 +62,7 @@ namespace BelriFen.Model
                             // Controls are removed from index 0 one at a time because changing the
                             // collection while enumerating it with foreach would throw. Dispose
                             // releases each old viewer's window handle.
-                            Control old = SSAMPlotForm.PlotLayout.Controls[0];
+                            System.Windows.Forms.Control old = SSAMPlotForm.PlotLayout.Controls[0];
                             SSAMPlotForm.PlotLayout.Controls.RemoveAt(0);
                             old.Dispose();
                         }
@@ -89,7 +89,7 @@ namespace BelriFen.Model
                     SSAMPlotForm.PlotLayout.SuspendLayout();
                     while (SSAMPlotForm.PlotLayout.Controls.Count > 0)
                     {
-                        Control old = SSAMPlotForm.PlotLayout.Controls[0];
+                        System.Windows.Forms.Control old = SSAMPlotForm.PlotLayout.Controls[0];
                         SSAMPlotForm.PlotLayout.Controls.RemoveAt(0);
                         old.Dispose();
                     }

@@ -57,9 +57,9 @@ public static class SeismicFilter
     /// <param name="filterType">None, 0.1 Hz HP, 0.5â€“5 Hz BP, atau 1â€“10 Hz BP</param>
     public static double[] ApplyFilter(double[] signal, double sampleRate, SeismicFilterType filterType)
     {
-        // With None, the caller's own array comes back with no demean and no copy. Changing the
+        // With Raw, the caller's own array comes back with no demean and no copy. Changing the
         // result changes the input.
-        if (signal == null || signal.Length == 0 || filterType == SeismicFilterType.None)
+        if (signal == null || signal.Length == 0 || filterType == SeismicFilterType.Raw)
             return signal ?? Array.Empty<double>();
 
         // Selalu demean dulu (konsep: F = S/N)
