@@ -1068,7 +1068,7 @@ namespace BelriFen
             int nfft = _specNfft > 0 ? _specNfft : 256;
             if (N < nfft)
             {
-                nfft = Math.Max(64, (int)Math.Pow(2, Math.Floor(Math.Log2(N))));
+                nfft = Math.Max(64, (int)Math.Pow(2, Math.Floor(Math.Log(N, 2))));
             }
 
             int overlap = Math.Max(1, nfft / 4);

@@ -327,7 +327,7 @@ namespace BelriFen.Model
             }
         }
         
-        public (int rowIndex, double normalizedX)? GetRowAndNormalizedX(DateTime timeUtc)
+        public (int Row, double NormalizedX)? GetRowAndNormalizedX(DateTime timeUtc)
         {
             lock (_lock)
             {
