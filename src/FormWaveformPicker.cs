@@ -924,7 +924,7 @@ namespace BelriFen
             var now = DateTime.UtcNow;
             txtStart = new ToolStripTextBox
             {
-                Name = "txtStart", Size = new Size(170, 25), ToolTipText = "Window start, yyyy-MM-dd HH:mm:ss (UTC)",
+                Name = "txtStart", AutoSize = false, Size = new Size(165, 23), ToolTipText = "Window start, yyyy-MM-dd HH:mm:ss (UTC)",
                 Text = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, 0).AddMinutes(-10).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)
             };
             cmbWindow = new ToolStripComboBox { Name = "cmbWindow", DropDownStyle = ComboBoxStyle.DropDownList, Size = new Size(70, 25) };
@@ -932,7 +932,7 @@ namespace BelriFen
             cmbWindow.SelectedIndex = 2;
             btnFetch = new ToolStripButton { Name = "btnFetch", Text = "⬇ Fetch", ToolTipText = "Load the window for every checked station" };
             btnFetch.Click += btnFetch_Click;
-            cmbFilter = new ToolStripComboBox { Name = "cmbFilter", DropDownStyle = ComboBoxStyle.DropDownList, Size = new Size(120, 25) };
+            cmbFilter = new ToolStripComboBox { Name = "cmbFilter", DropDownStyle = ComboBoxStyle.DropDownList, Size = new Size(100, 25) };
             // Same order as SeismicFilterType.
             cmbFilter.Items.AddRange(new object[] { "Raw", "HP 0.1 Hz", "BP 0.5-5 Hz", "BP 1-10 Hz" });
             cmbFilter.SelectedIndex = 0;
@@ -967,16 +967,16 @@ namespace BelriFen
                 Name = "lvStations", Dock = DockStyle.Fill, View = View.Details, CheckBoxes = true,
                 FullRowSelect = true, HideSelection = false, BorderStyle = BorderStyle.None
             };
-            lvStations.Columns.Add("Station", 150);
-            lvStations.Columns.Add("SOH (last sample UTC)", 130);
-            lvStations.Columns.Add("Factor", 70);
+            lvStations.Columns.Add("Station", 115);
+            lvStations.Columns.Add("SOH (last sample UTC)", 125);
+            lvStations.Columns.Add("Factor", 55);
             lvStations.ItemChecked += lvStations_ItemChecked;
 
             plotLayout = new TableLayoutPanel { Name = "plotLayout", Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 1, Margin = new Padding(0) };
             plotLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
 
             // The size comes before SplitterDistance, which must fit inside it.
-            splitMain = new SplitContainer { Size = new Size(1000, 660), Dock = DockStyle.Fill, FixedPanel = FixedPanel.Panel1, SplitterDistance = 260 };
+            splitMain = new SplitContainer { Size = new Size(1000, 660), Dock = DockStyle.Fill, FixedPanel = FixedPanel.Panel1, SplitterDistance = 300 };
             splitMain.Panel1.Controls.Add(lvStations);
             splitMain.Panel2.Controls.Add(plotLayout);
 
@@ -999,6 +999,7 @@ namespace BelriFen
             Controls.Add(topToolbar);
             Controls.Add(statusStrip1);
             FormClosing += FormWaveformPicker_FormClosing;
+            Activated += (_, _) => UpdateUnitStatus();
         }
 
         private sealed class WaveSegment
