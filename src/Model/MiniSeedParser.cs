@@ -69,7 +69,7 @@ public static class MiniSeedParser
             baseTime = baseTime.AddMinutes(minute);
             baseTime = baseTime.AddSeconds(second);
             // BTIME fractions are in units of 0.0001 s. For example, 12345 becomes 1234.5 ms.
-            startTime = baseTime.AddMilliseconds(triTenthMillisecs / 10.0);
+            startTime = baseTime.AddTicks(triTenthMillisecs * 1000L);
         }
         catch (Exception ex)
         {
@@ -108,7 +108,7 @@ public static class MiniSeedParser
         // Apply time correction (units of 0.0001 s) unless activity flag bit 1 marks it as already applied
         if (timeCorrection != 0 && ((activityFlags & 0x02) == 0))
         {
-            startTime = startTime.AddMilliseconds(timeCorrection / 10.0);
+            startTime = startTime.AddTicks(timeCorrection * 1000L);
         }
 
         ushort firstDataOffset = ReadUInt16(recordBytes.Slice(44, 2), littleEndian);

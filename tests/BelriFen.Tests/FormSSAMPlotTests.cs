@@ -28,7 +28,9 @@ public class FormSSAMPlotTests
             var band = form.SSAMBandFrequencyList[0];
             double[] values = band.Frequency.Select(f => f * 1000).ToArray();
             band.PlotBuffer = values;
-            Task.Run(() => form.PutDataToSSAMPlot(0)).Wait();
+            var loop = new Thread(() => form.PutDataToSSAMPlot(0));
+            loop.Start();
+            loop.Join();
 
             var deadline = DateTime.UtcNow.AddSeconds(5);
             while (form.SSAMPlotter![0].GetAxisLimits().YMax < values.Max() && DateTime.UtcNow < deadline)

@@ -16,7 +16,7 @@ public class FormWaveformPickerTests
         new EarthwormSCNL { StationName = sta, ChannelCode = "SHZ", NetworkCode = "VG", LocationCode = "--" };
 
     [Fact]
-    public void Fetch_PlotsTheWindowOfEachCheckedStationFromTheEarthwormServer()
+    public void Fetch_PlotsEachCheckedStationFromTheMonitorBufferOrElseTheEarthwormServer()
     {
         var oldContext = SynchronizationContext.Current;
         // As on the program's UI thread: awaited fetches come back through the message loop.
@@ -37,6 +37,11 @@ public class FormWaveformPickerTests
             ui.CheckedStations = "AAA:SHZ:VG:--;CCC:SHZ:VG:--";
             ui.RemoveBias = true;
 
+            // The Waveform Monitor holds AAA for the whole window (and 10 s more at each end).
+            double start = new DateTimeOffset(2024, 1, 15, 10, 30, 0, TimeSpan.Zero).ToUnixTimeSeconds();
+            mainForm.WaveformPlotForm.InitializeWaveformPlots(new List<EarthwormSCNL> { Scnl("AAA") });
+            mainForm.WaveformPlotForm.GetStationBuffer(Scnl("AAA"))!.AddSamples(start - 10, 100, Sine(32000));
+
             var picker = new FormWaveformPicker(mainForm);
             picker.Show();
             try
@@ -52,9 +57,8 @@ public class FormWaveformPickerTests
                     Application.DoEvents();
                 }
 
-                // One request per checked station, for the 5-minute default window.
-                double start = new DateTimeOffset(2024, 1, 15, 10, 30, 0, TimeSpan.Zero).ToUnixTimeSeconds();
-                Assert.Equal(new[] { "AAA", "CCC" }, requests.Select(r => r.Split(' ')[2]).OrderBy(s => s));
+                // Only CCC goes to the server, for the 5-minute default window.
+                Assert.Equal(new[] { "CCC" }, requests.Select(r => r.Split(' ')[2]));
                 string window = string.Format(CultureInfo.InvariantCulture, " {0:F3} {1:F3}", start, start + 300);
                 Assert.All(requests, r => Assert.EndsWith(window, r));
                 foreach (var p in plots)
@@ -66,6 +70,9 @@ public class FormWaveformPickerTests
                     Assert.Equal(new DateTime(2024, 1, 15, 10, 30, 0).ToOADate(), limits.XMin, 9);
                     Assert.Equal(new DateTime(2024, 1, 15, 10, 35, 0).ToOADate(), limits.XMax, 9);
                 }
+                // SOH: the monitor's newest sample, or "--" for a station it does not hold.
+                var list = (ListView)picker.Controls.Find("lvStations", true)[0];
+                Assert.Equal(new[] { "2024-01-15 10:35:09", "--", "--" }, list.Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text));
             }
             finally
             {
@@ -103,8 +110,13 @@ public class FormWaveformPickerTests
     }
 
     /// <summary>
-    /// A wave_serverV that answers each GETSCNLRAW with whole 1-second TRACE2 messages at 100 Hz
-    /// of a 2 Hz, 1000-count sine on a 5000-count bias.
+    /// 100 Hz samples of a 2 Hz, 1000-count sine on a 5000-count bias.
+    /// </summary>
+    private static int[] Sine(int count) =>
+        Enumerable.Range(0, count).Select(i => 5000 + (int)Math.Round(1000 * Math.Sin(2 * Math.PI * i / 50))).ToArray();
+
+    /// <summary>
+    /// A wave_serverV that answers each GETSCNLRAW with whole 1-second TRACE2 messages of Sine.
     /// </summary>
     private static async Task ServeGetScnlRawAsync(TcpListener listener, ConcurrentQueue<string> requests)
     {
@@ -128,8 +140,7 @@ public class FormWaveformPickerTests
                         var messages = new List<byte[]>();
                         for (double t = Math.Floor(start); t < end; t++)
                         {
-                            int[] samples = Enumerable.Range(0, 100).Select(i => 5000 + (int)Math.Round(1000 * Math.Sin(2 * Math.PI * i / 50))).ToArray();
-                            messages.Add(Trace2ParserTests.Message("i4", t, 100, samples, sta: tok[2]));
+                            messages.Add(Trace2ParserTests.Message("i4", t, 100, Sine(100), sta: tok[2]));
                         }
                         byte[] payload = Trace2ParserTests.Concat(messages.ToArray());
                         byte[] head = Encoding.ASCII.GetBytes(

@@ -146,7 +146,7 @@ public class MiniSeedTests
         Assert.Equal(rate, r!.SampleRate, 9);
     }
 
-    [Fact(Skip = "Fault in MiniSeedParser.cs:72 (and :111): DateTime.AddMilliseconds rounds to whole milliseconds on .NET Framework/Mono, so the BTIME 0.0001 s digit is lost (fraction 1234 gives .123 s, not .1234 s)")]
+    [Fact]
     public void StartTimeKeepsTheTenthOfAMillisecond()
     {
         Assert.True(MiniSeedParser.TryParse(Record(3, Ints(4, false, 1), 1, frac: 1234), out var r, out _));

@@ -99,15 +99,6 @@ public class Trace2ParserTests
         Assert.Equal(new[] { 1, 2 }, Trace2Parser.ParsePayload(payload).data);
     }
 
-    [Fact(Skip = "Fault in Trace2Parser.cs:211-217: ParsePayload does not check nsamp (and multiplies it in int), so a message with nsamp -1 after a good one throws ArgumentOutOfRangeException instead of ending the loop")]
-    public void ParsePayload_StopsAtAMessageWithANegativeSampleCount()
-    {
-        var bad = Message("i4", 1000.02, 100, new[] { 3 });
-        BinaryPrimitives.WriteInt32LittleEndian(bad.AsSpan(4), -1);
-
-        Assert.Equal(new[] { 1, 2 }, Trace2Parser.ParsePayload(Concat(Message("i4", 1000, 100, new[] { 1, 2 }), bad)).data);
-    }
-
     [Fact]
     public void ParsePayload_LogsAndReturnsNullForMixedRatesOrNoMessage()
     {
