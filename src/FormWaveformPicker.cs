@@ -156,7 +156,7 @@ namespace BelriFen
                 item.SubItems[1].Text = last > 0
                     ? DateTimeOffset.FromUnixTimeMilliseconds((long)(last * 1000)).UtcDateTime.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)
                     : "--";
-                item.SubItems[2].Text = _factors.TryGetValue(item.Text, out double f) && f > 0 ? f.ToString("G6", CultureInfo.InvariantCulture) : "--";
+                item.SubItems[2].Text = TryGetFactor(item.Text, out double f) ? f.ToString("G6", CultureInfo.InvariantCulture) : "--";
             }
         }
 
@@ -453,9 +453,20 @@ namespace BelriFen
         {
             unitLabel = null;
             if (!IsPhysical && !IsVoltage && !IsMm) return 1.0;
-            if (!_factors.TryGetValue(StationKey(scnl), out double f) || f <= 0) return 1.0;
+            if (!TryGetFactor(StationKey(scnl), out double f)) return 1.0;
             unitLabel = IsPhysical ? _physicalUnitLabel : (IsVoltage ? "V" : "mm");
             return f;
+        }
+
+        /// <summary>
+        /// A positive factor for the key, where locations "--" and "00" stand in for each other as
+        /// in the unit dialog.
+        /// </summary>
+        private bool TryGetFactor(string key, out double factor)
+        {
+            string alt = key.EndsWith(":--") ? key.Substring(0, key.Length - 2) + "00" :
+                         key.EndsWith(":00") ? key.Substring(0, key.Length - 2) + "--" : key;
+            return (_factors.TryGetValue(key, out factor) && factor > 0) || (_factors.TryGetValue(alt, out factor) && factor > 0);
         }
 
         private void RenderAll()
@@ -584,7 +595,11 @@ namespace BelriFen
             var plot = t.Plot.Plot;
             plot.YAxis.Label("Frequency (Hz)");
             int n = t.Ys.Length;
-            if (n < 64) return;
+            if (n < 64)
+            {
+                if (n > 0) plot.AddAnnotation("Insufficient data for Spectrogram", ScottPlot.Alignment.MiddleCenter);
+                return;
+            }
 
             var cfg = GetSpectrogramSettings(t.Scnl);
             double fs = t.SampleRate > 0 ? t.SampleRate : 100.0;
