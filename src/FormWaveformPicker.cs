@@ -7,7 +7,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using MathNet.Numerics.IntegralTransforms;
 using BelriFen.Model;
 using ScottPlot;
 using ScottPlot.Plottable;
@@ -585,91 +584,11 @@ namespace BelriFen
                 : sp.WaveformPickerSpectrogram ?? new SpectrogramSettings();
         }
 
-        /// <summary>
-        /// Short-time power spectrum of the displayed trace (Hann window, a quarter-window hop,
-        /// at most 400 columns), in dB, with the station's colormap, NFFT, frequency range and
-        /// power range.
-        /// </summary>
         private void RenderSpectrogram(StationTrace t)
         {
-            var plot = t.Plot.Plot;
-            plot.YAxis.Label("Frequency (Hz)");
-            int n = t.Ys.Length;
-            if (n < 64)
-            {
-                if (n > 0) plot.AddAnnotation("Insufficient data for Spectrogram", ScottPlot.Alignment.MiddleCenter);
-                return;
-            }
-
-            var cfg = GetSpectrogramSettings(t.Scnl);
-            double fs = t.SampleRate > 0 ? t.SampleRate : 100.0;
-            int nfft = cfg.Nfft > 0 ? cfg.Nfft : 256;
-            if (n < nfft) nfft = Math.Max(64, (int)Math.Pow(2, Math.Floor(Math.Log(n, 2))));
-            int hop = Math.Max(1, nfft / 4);
-            if ((n - nfft) / hop + 1 > 400) hop = Math.Max(1, (n - nfft) / 400);
-            int cols = Math.Max(1, (n - nfft) / hop + 1);
-
-            double df = fs / nfft;
-            double nyquist = fs / 2.0;
-            double fMin = cfg.AutoFreqRange ? 0.0 : Math.Max(0.0, cfg.MinFreq);
-            double fMax = cfg.AutoFreqRange || cfg.MaxFreq <= 0 ? nyquist : Math.Min(cfg.MaxFreq, nyquist);
-            int kMin = (int)Math.Floor(fMin / df);
-            int kMax = Math.Min(nfft / 2, (int)Math.Ceiling(fMax / df));
-            if (kMax <= kMin)
-            {
-                kMin = 0;
-                kMax = nfft / 2;
-            }
-
-            var db = new double[kMax - kMin + 1, cols];
-            var buffer = new MathNet.Numerics.Complex32[nfft];
-            double minDb = double.MaxValue, maxDb = double.MinValue;
-            for (int c = 0; c < cols; c++)
-            {
-                int start = c * hop;
-                double mean = 0;
-                int valid = 0;
-                for (int i = 0; i < nfft; i++)
-                {
-                    double v = start + i < n ? t.Ys[start + i] : double.NaN;
-                    if (!double.IsNaN(v)) { mean += v; valid++; }
-                }
-                mean = valid > 0 ? mean / valid : 0;
-                for (int i = 0; i < nfft; i++)
-                {
-                    double v = start + i < n ? t.Ys[start + i] : double.NaN;
-                    double hann = 0.5 * (1.0 - Math.Cos(2.0 * Math.PI * i / (nfft - 1)));
-                    buffer[i] = new MathNet.Numerics.Complex32((float)((double.IsNaN(v) ? 0.0 : v - mean) * hann), 0f);
-                }
-                Fourier.Forward(buffer, FourierOptions.NoScaling);
-                for (int k = kMin; k <= kMax; k++)
-                {
-                    double p = buffer[k].Real * buffer[k].Real + buffer[k].Imaginary * buffer[k].Imaginary;
-                    double d = 10.0 * Math.Log10(Math.Max(1e-12, p));
-                    db[k - kMin, c] = d;
-                    if (d < minDb) minDb = d;
-                    if (d > maxDb) maxDb = d;
-                }
-            }
-            if (!cfg.AutoScalePower)
-            {
-                minDb = cfg.MinDb;
-                maxDb = cfg.MaxDb > cfg.MinDb ? cfg.MaxDb : cfg.MinDb + 50.0;
-            }
-            else if (maxDb - minDb < 10.0)
-            {
-                maxDb = minDb + 10.0;
-            }
-
-            var colormap = ScottPlot.Drawing.Colormap.GetColormapByName(cfg.ColormapName, false) ?? ScottPlot.Drawing.Colormap.Turbo;
-            var heatmap = plot.AddHeatmap(db, colormap);
-            heatmap.Update(db, colormap, minDb, maxDb);
-            heatmap.FlipVertically = true;
-            heatmap.XMin = t.Xs[0];
-            heatmap.XMax = t.Xs[n - 1];
-            heatmap.YMin = kMin * df;
-            heatmap.YMax = kMax * df;
-            plot.SetAxisLimitsY(kMin * df, kMax * df);
+            if (t.Ys.Length == 0) return;
+            var heatmap = FormWaveformPlot.AddSpectrogram(t.Plot.Plot, GetSpectrogramSettings(t.Scnl), t.Xs, t.Ys, t.SampleRate > 0 ? t.SampleRate : 100.0);
+            if (heatmap != null) t.Plot.Plot.SetAxisLimitsY(heatmap.YMin ?? 0, heatmap.YMax ?? 0);
         }
 
         private void OpenSpectrogramSettings(StationTrace t)

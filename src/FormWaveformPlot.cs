@@ -478,11 +478,23 @@ namespace BelriFen
         /// </summary>
         private void RenderSpectrogram(FormsPlot fp, EarthwormSCNL scnl, double[] xs, double[] ys, double sampleRate, double xMin, double xMax)
         {
-            var cfg = GetSpectrogramSettings(scnl);
             var plot = fp.Plot;
             plot.Clear();
             plot.XAxis.DateTimeFormat(true);
             plot.XAxis.TickLabelFormat("HH:mm:ss", true);
+            var heatmap = AddSpectrogram(plot, GetSpectrogramSettings(scnl), xs, ys, sampleRate);
+            if (heatmap == null) plot.SetAxisLimitsX(xMin, xMax);
+            else plot.SetAxisLimits(xMin, xMax, heatmap.YMin, heatmap.YMax);
+            fp.Refresh();
+        }
+
+        /// <summary>
+        /// Adds the trace's spectrogram with the given settings to the plot, placed on the trace's
+        /// X values; the Waveform Picker draws its spectrograms through this too. Returns null,
+        /// with a note on the plot, when the trace is too short.
+        /// </summary>
+        internal static Heatmap? AddSpectrogram(Plot plot, SpectrogramSettings cfg, double[] xs, double[] ys, double sampleRate)
+        {
             plot.YAxis.Label("Frequency (Hz)");
 
             int nfft = cfg.Nfft > 0 ? cfg.Nfft : 256;
@@ -490,9 +502,7 @@ namespace BelriFen
             if (nfft < 32 || xs.Length < 2)
             {
                 plot.AddAnnotation("Insufficient data for Spectrogram", ScottPlot.Alignment.MiddleCenter);
-                plot.SetAxisLimitsX(xMin, xMax);
-                fp.Refresh();
-                return;
+                return null;
             }
 
             var data = new double[ys.Length];
@@ -536,8 +546,7 @@ namespace BelriFen
             heatmap.XMax = xs[xs.Length - 1];
             heatmap.YMin = freqs[rows[0]];
             heatmap.YMax = freqs[rows[rows.Length - 1]];
-            plot.SetAxisLimits(xMin, xMax, heatmap.YMin, heatmap.YMax);
-            fp.Refresh();
+            return heatmap;
         }
 
         private void OpenSpectrogramConfig(EarthwormSCNL? scnl)
