@@ -12,6 +12,9 @@ public class ProgramTests
     [Fact]
     public void MainWindowOpensThroughProgramStart()
     {
+        // A first start: no settings files beside the exe.
+        foreach (var name in new[] { "ApplicationSettings.json", "UILayout.json", "DataSources.json" })
+            File.Delete(Path.Combine(AppContext.BaseDirectory, name));
         MainForm? shown = null;
         Exception? error = null;
         EventHandler idle = (s, e) =>
