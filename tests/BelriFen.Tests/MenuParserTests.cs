@@ -7,7 +7,7 @@ public class MenuParserTests
     [Fact]
     public void ParseMenuText_ReadsEightTokenRecordsAfterTheRequestId()
     {
-        var items = Menu.ParseMenuText("QUAVEVIO 412 MKL SHZ VG -- 1653723271.245 1653726450.830 i4  413 LEKR EHZ VG 00 1.5 2.5 s4\n", "QUAVEVIO");
+        var items = Menu.ParseMenuText("REQ1 412 MKL SHZ VG -- 1653723271.245 1653726450.830 i4  413 LEKR EHZ VG 00 1.5 2.5 s4\n", "REQ1");
 
         Assert.Equal(2, items.Count);
         var a = items[0];
@@ -36,9 +36,9 @@ public class MenuParserTests
     [Theory]
     [InlineData(null)]
     [InlineData("  \r\n")]
-    [InlineData("QUAVEVIO 0 MKL SHZ VG --")]
+    [InlineData("REQ1 0 MKL SHZ VG --")]
     public void ParseMenuText_GivesAnEmptyListForNoRecord(string? reply)
     {
-        Assert.Empty(Menu.ParseMenuText(reply!, "QUAVEVIO"));
+        Assert.Empty(Menu.ParseMenuText(reply!, "REQ1"));
     }
 }

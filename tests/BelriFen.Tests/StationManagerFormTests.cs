@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -13,6 +14,21 @@ public class StationManagerFormTests
         new EarthwormSCNL { StationName = station, ChannelCode = "EHZ", NetworkCode = "XX", LocationCode = "--" };
 
     private static DataGridView Grid(Form form) => form.Controls.OfType<DataGridView>().Single();
+
+    /// <summary>
+    /// Runs the dialog's await continuations on the test thread. Mono's WinForms context posts
+    /// through one control made on the first thread that used WinForms, which may be another
+    /// test's thread.
+    /// </summary>
+    private sealed class TestThreadContext : SynchronizationContext
+    {
+        private readonly ConcurrentQueue<(SendOrPostCallback, object?)> posted = new();
+        public override void Post(SendOrPostCallback d, object? state) => posted.Enqueue((d, state));
+        public void RunPosted()
+        {
+            while (posted.TryDequeue(out var work)) work.Item1(work.Item2);
+        }
+    }
 
     [Fact]
     public void AutoScanMergesTheTankAndOkSavesTheCheckedStations()
@@ -30,7 +46,7 @@ public class StationManagerFormTests
             if (request != null && request.StartsWith("MENU: "))
             {
                 byte[] reply = Encoding.ASCII.GetBytes(
-                    "QUAVEVIO 1 STA1 EHZ XX -- 1700000000.0 1700086400.0 i4 2 STA2 EHZ XX -- 1700000000.0 1700086400.0 i4\n");
+                    "REQ1 1 STA1 EHZ XX -- 1700000000.0 1700086400.0 i4 2 STA2 EHZ XX -- 1700000000.0 1700086400.0 i4\n");
                 stream.Write(reply, 0, reply.Length);
             }
             // Keep the connection open until the client closes it.
@@ -42,15 +58,19 @@ public class StationManagerFormTests
         mainForm.ApplicationSettings.settingParameters.DataSource.IPAddress = "127.0.0.1";
         mainForm.ApplicationSettings.settingParameters.DataSource.Port = port;
         mainForm.StationSCNLList = new List<EarthwormSCNL> { Scnl("STA1") };
+        SynchronizationContext? previous = SynchronizationContext.Current;
+        var context = new TestThreadContext();
         try
         {
             using var dlg = new StationManagerForm(mainForm, autoScan: true);
+            SynchronizationContext.SetSynchronizationContext(context);
             dlg.Show();
             DataGridView grid = Grid(dlg);
             var deadline = DateTime.UtcNow.AddSeconds(10);
             while (grid.Rows.Count < 2 && DateTime.UtcNow < deadline)
             {
                 Application.DoEvents();
+                context.RunPosted();
             }
 
             Assert.Equal(2, grid.Rows.Count);
@@ -67,6 +87,7 @@ public class StationManagerFormTests
         }
         finally
         {
+            SynchronizationContext.SetSynchronizationContext(previous);
             // Leave the settings file beside the tests as it was.
             mainForm.ApplicationSettings.settingParameters.Stations.ActiveStations = savedBefore;
             mainForm.ApplicationSettings.SaveSettings();
