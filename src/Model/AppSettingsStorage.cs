@@ -87,11 +87,11 @@ namespace BelriFen.Model
                 }
             }
 
-            // A malformed or null-valued JSON file with no INI beside it ends here, and the save
-            // below overwrites that file with defaults. Any hand edits in it are lost.
+            // A malformed or null-valued JSON file with no INI beside it ends here. The defaults
+            // are written only when no file exists, so an unreadable file keeps its hand edits.
             var defaultSettings = new SettingParameters();
             EnsureNonNullSections(defaultSettings);
-            SaveSettings(defaultSettings, path);
+            if (!File.Exists(path)) SaveSettings(defaultSettings, path);
             return defaultSettings;
         }
 
@@ -328,10 +328,10 @@ namespace BelriFen.Model
                 }
             }
 
-            // Like the settings path, this overwrites an unreadable layout file with defaults.
+            // Like the settings path, an unreadable layout file is left as it is.
             var defaultLayout = new UIFormPosition();
             EnsureNonNullLayout(defaultLayout);
-            SaveUILayout(defaultLayout, path);
+            if (!File.Exists(path)) SaveUILayout(defaultLayout, path);
             return defaultLayout;
         }
 

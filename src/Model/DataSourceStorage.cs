@@ -86,8 +86,8 @@ namespace BelriFen.Model
         /// one profile built from fallbackSettings. Null setting sections fall back to the same
         /// defaults as the property initializers. The band file also replaces an empty string with
         /// defaultBandFile, while the other fields replace only null. The fallback is saved at
-        /// once, so a file that failed to parse is overwritten. Here only the "none active" case is
-        /// repaired; several active profiles stay until the next SaveProfiles.
+        /// once only when no file exists, so a file that failed to load is kept. Here only the
+        /// "none active" case is repaired; several active profiles stay until the next SaveProfiles.
         /// </summary>
         public static List<DataSourceProfile> LoadProfiles(SettingParameters fallbackSettings, string defaultBandFile)
         {
@@ -129,7 +129,7 @@ namespace BelriFen.Model
             };
 
             var list = new List<DataSourceProfile> { defaultProfile };
-            SaveProfiles(list); // Save migration
+            if (!File.Exists(JsonFilePath)) SaveProfiles(list); // Save migration
             return list;
         }
 

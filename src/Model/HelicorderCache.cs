@@ -116,16 +116,31 @@ namespace BelriFen.Model
                     string path = GetFilePath(model.SCNL, group.Key, model.MinutesPerLine);
                     try
                     {
-                        // Create truncates, so the file ends up holding only the rows of that day
-                        // that are in this snapshot.
+                        // Create truncates, so the rows of that day already in the file and not in
+                        // this snapshot (those that left the window) are read first and written back.
+                        var rowsOfDay = group.ToList();
+                        try
+                        {
+                            if (File.Exists(path))
+                                using (var br = new BinaryReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read)))
+                                    if (br.ReadInt32() == CacheVersion)
+                                        for (int i = br.ReadInt32(); i > 0; i--)
+                                        {
+                                            var storedRow = HelicorderRow.ReadFromStream(br);
+                                            if (storedRow == null) break;
+                                            if (!rowsOfDay.Any(r => r.StartEpochMs == storedRow.StartEpochMs)) rowsOfDay.Add(storedRow);
+                                        }
+                        }
+                        catch { }
+
                         using (var fs = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None))
                         using (var bw = new BinaryWriter(fs))
                         {
                             bw.Write(CacheVersion);
                             // Load reads exactly this many records, so it must match the rows
                             // written below.
-                            bw.Write(group.Count());
-                            foreach (var row in group)
+                            bw.Write(rowsOfDay.Count);
+                            foreach (var row in rowsOfDay)
                             {
                                 row.WriteToStream(bw);
                             }

@@ -82,8 +82,8 @@ namespace BelriFen.Model
                         .OrderBy(x => x.Timestamp)
                         .ToList();
 
-                    var lines = records.Select(r =>
-                        $"{r.Timestamp:yyyy-MM-dd HH:mm:ss}, {r.RSAMValue:000000;-000000}, {r.RSAM_Max:000000;-000000}, {r.RSAM_Min:000000;-000000}, {r.SampleCount}, {r.DCOffset}").ToList();
+                    var lines = records.Select(r => FormattableString.Invariant(
+                        $"{r.Timestamp:yyyy-MM-dd HH:mm:ss}, {r.RSAMValue:000000;-000000}, {r.RSAM_Max:000000;-000000}, {r.RSAM_Min:000000;-000000}, {r.SampleCount}, {r.DCOffset}")).ToList();
 
                     // The rewrite uses the platform line ending while appends use "\n". Both
                     // readers split on either, so mixed endings still parse.
@@ -420,10 +420,9 @@ namespace BelriFen.Model
 
                 // Read all existing RSAM .DAT files for this station, filter entries within window
                 string[] files = System.IO.Directory.GetFiles(rsamDir60, "*RSAM1Min.DAT");
-                // Prefers files for this channel. When none match, every RSAM file in the station
-                // folder is read, whatever its channel.
+                // Only this channel's files are read; the station folder also holds the files of
+                // its other channels.
                 var dailyFiles = files.Where(f => f.Contains("_" + scnl.ChannelCode + "RSAM1Min.DAT", StringComparison.OrdinalIgnoreCase)).ToList();
-                if (dailyFiles.Count == 0) dailyFiles = files.ToList(); // Fallback to all RSAM files
 
                 var records = new List<RSAMRecord>();
                 lock (_fileLock)
@@ -622,7 +621,6 @@ namespace BelriFen.Model
             bool useLocalTime = ApplicationSettings.settingParameters.General.UseLocalTime;
             var files = Directory.GetFiles(rsamDir, "*RSAM1Min.DAT");
             var dailyFiles = files.Where(f => f.Contains("_" + scnl.ChannelCode + "RSAM1Min.DAT", StringComparison.OrdinalIgnoreCase)).ToList();
-            if (dailyFiles.Count == 0) dailyFiles = files.ToList();
 
             // Reading under the shared lock blocks appends and sorts until the scan ends.
             lock (_fileLock)
@@ -866,7 +864,7 @@ namespace BelriFen.Model
                                 string rsamFilePath = Path.Combine(rsamDir, rsamFileName);
                                 lastWrittenFile = rsamFilePath;
 
-                                string timestampStr = localRsamDateTime.ToString("yyyy-MM-dd HH:mm:ss");
+                                string timestampStr = localRsamDateTime.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
                                 string rsamValStr = rsamData.RSAMValue.ToString("000000;-000000");
                                 string maxStr = rsamData.RSAM_Max.ToString("000000;-000000");
                                 string minStr = rsamData.RSAM_Min.ToString("000000;-000000");
@@ -924,7 +922,7 @@ namespace BelriFen.Model
                             string rsamFilePath = Path.Combine(rsamDir, rsamFileName);
                             lastWrittenFile = rsamFilePath;
 
-                            string timestampStr = localRsamDateTime.ToString("yyyy-MM-dd HH:mm:ss");
+                            string timestampStr = localRsamDateTime.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
                             string rsamValStr = rsamData.RSAMValue.ToString("000000;-000000");
                             string maxStr = rsamData.RSAM_Max.ToString("000000;-000000");
                             string minStr = rsamData.RSAM_Min.ToString("000000;-000000");
@@ -991,8 +989,8 @@ namespace BelriFen.Model
                 }
 
                 RSAMData rsamData = new RSAMData();
-                // The record time is the trace header start time rounded to whole seconds, not the
-                // start of the requested window.
+                // The record time is the start time of the samples used, rounded to whole seconds:
+                // the trace header start time, moved below to the slice start when a window is cut.
                 rsamData.DateTimeMillisecond = (long)(Math.Round(trace2Pack.header.starttime) * 1000);
 
                 int[] trace = trace2Pack.data;
@@ -1027,6 +1025,7 @@ namespace BelriFen.Model
                         lastIdx = Math.Min(traceCount - 1, Math.Max(0, lastIdx));
                         startIdx = Math.Max(0, lastIdx - requestSamples + 1);
                         endIdx = Math.Max(0, lastIdx - startIdx + 1);
+                        rsamData.DateTimeMillisecond = (long)(Math.Round(tStart + startIdx / sampleRate) * 1000);
                     }
                 }
 

@@ -46,6 +46,10 @@ namespace BelriFen.Model
                     return true;
 
                 }
+                // The viewers below are forms added to the layout, so the whole build runs on the
+                // UI thread.
+                if (SSAMPlotForm.PlotLayout.InvokeRequired)
+                    return (bool)SSAMPlotForm.PlotLayout.Invoke(new Func<bool>(() => GenerateSSAMChart(waveServer_V, SSAMPlotForm)));
 
                 // Rebuild layout with UI-thread-safe Add/Remove, then resize rows before adding controls.
                 if (SSAMPlotForm.PlotLayout.InvokeRequired)
@@ -389,7 +393,9 @@ namespace BelriFen.Model
             // ArrayPool<T> reusable buffers — avoids per-frame allocations
             var segment = ArrayPool<double>.Shared.Rent(nfft);
             var windowedSegment = ArrayPool<double>.Shared.Rent(nfft);
-            var complexBuffer = ArrayPool<Complex32>.Shared.Rent(nfft);
+            // Fourier.Forward transforms the whole array, so this one is exactly nfft long, not
+            // rented.
+            var complexBuffer = new Complex32[nfft];
 
             try
             {
@@ -440,7 +446,6 @@ namespace BelriFen.Model
                 // ALWAYS return buffers to the pool — prevents memory leak
                 ArrayPool<double>.Shared.Return(segment);
                 ArrayPool<double>.Shared.Return(windowedSegment);
-                ArrayPool<Complex32>.Shared.Return(complexBuffer);
             }
 
             // Bin i is at i * sampRate / nfft Hz.
@@ -487,7 +492,9 @@ namespace BelriFen.Model
             var segment = ArrayPool<double>.Shared.Rent(nfft);
             var detrendSegment = ArrayPool<double>.Shared.Rent(nfft);
             var windowedSegment = ArrayPool<double>.Shared.Rent(nfft);
-            var complexBuffer = ArrayPool<Complex32>.Shared.Rent(nfft);
+            // Fourier.Forward transforms the whole array, so this one is exactly nfft long, not
+            // rented.
+            var complexBuffer = new Complex32[nfft];
 
             try
             {
@@ -540,7 +547,6 @@ namespace BelriFen.Model
                 ArrayPool<double>.Shared.Return(segment);
                 ArrayPool<double>.Shared.Return(detrendSegment);
                 ArrayPool<double>.Shared.Return(windowedSegment);
-                ArrayPool<Complex32>.Shared.Return(complexBuffer);
             }
 
             for (int i = 0; i <= nfft / 2; i++) freqs[i] = i * freqRes;    // frequency bins
@@ -579,7 +585,9 @@ namespace BelriFen.Model
 
             var segment = ArrayPool<double>.Shared.Rent(nfft);
             var windowedSegment = ArrayPool<double>.Shared.Rent(nfft);
-            var complexBuffer = ArrayPool<Complex32>.Shared.Rent(nfft);
+            // Fourier.Forward transforms the whole array, so this one is exactly nfft long, not
+            // rented.
+            var complexBuffer = new Complex32[nfft];
 
             try
             {
@@ -613,7 +621,6 @@ namespace BelriFen.Model
             {
                 ArrayPool<double>.Shared.Return(segment);
                 ArrayPool<double>.Shared.Return(windowedSegment);
-                ArrayPool<Complex32>.Shared.Return(complexBuffer);
             }
 
             for (int i = 0; i < nfft / 2; i++) freqs[i] = i * freqRes;

@@ -143,6 +143,7 @@ namespace BelriFen.Model
             // of 1000 covers tiny, zero or negative arguments.
             capacity = Math.Max(1000, maxSeconds * maxSampleRate);
 
+            FileStream fs = null;
             try
             {
                 if (!Directory.Exists(MmfCacheDir)) Directory.CreateDirectory(MmfCacheDir);
@@ -156,7 +157,7 @@ namespace BelriFen.Model
                 // The long literal keeps the product in long arithmetic.
                 long fileSize = capacity * 8L * 2;
                 // DeleteOnClose removes the file once the last handle to it closes.
-                var fs = new FileStream(mmfFilePath, FileMode.Create, FileAccess.ReadWrite, FileShare.Read | FileShare.Write | FileShare.Delete,
+                fs = new FileStream(mmfFilePath, FileMode.Create, FileAccess.ReadWrite, FileShare.Read | FileShare.Write | FileShare.Delete,
                     4096, FileOptions.DeleteOnClose);
                 fs.SetLength(fileSize);
                 // With leaveOpen false, disposing the map also closes fs, which is what triggers
@@ -178,7 +179,9 @@ namespace BelriFen.Model
             catch
             {
                 // Undoes whatever part of the mapping was built before the failure. The buffer
-                // then runs on managed arrays with the same capacity.
+                // then runs on managed arrays with the same capacity. The file stream is closed
+                // here when no map was made to own it.
+                if (mmf == null) fs?.Dispose();
                 CleanupMmf();
                 isMmf = false;
                 fallbackTimeBuffer = new double[capacity];
@@ -472,22 +475,28 @@ namespace BelriFen.Model
                 if (pointsCount <= 0)
                     return null;
 
-                var data = new int[pointsCount];
+                // Each sample goes to its slot on the sample grid from the first stored time, so
+                // the packet keeps uniform spacing across a gap.
+                double dtDays = 1.0 / (SampleRate > 0 ? SampleRate : 100.0) / SecondsPerDay;
+                double firstOA = GetTime((head + startIdx) % capacity);
+                var data = new int[(int)Math.Round((GetTime((head + endIdx) % capacity) - firstOA) / dtDays) + 1];
                 int foundValid = 0;
 
                 for (int i = 0; i < pointsCount; i++)
                 {
                     int idx = (head + startIdx + i) % capacity;
                     double val = GetData(idx);
+                    int slot = Math.Min(data.Length - 1, (int)Math.Round((GetTime(idx) - firstOA) / dtDays));
                     if (!double.IsNaN(val))
                     {
-                        data[i] = (int)Math.Round(val);
+                        data[slot] = (int)Math.Round(val);
                         foundValid++;
                     }
                     else
                     {
-                        // Gap markers become 0 in the packet and still count toward nsamp.
-                        data[i] = 0;
+                        // Gap markers, like the missing samples after them, become 0 in the packet
+                        // and still count toward nsamp.
+                        data[slot] = 0;
                     }
                 }
 
@@ -506,7 +515,7 @@ namespace BelriFen.Model
                 var header = new EarthwormTrace.TRACE2_HEADER
                 {
                     pinno = 0,
-                    nsamp = pointsCount,
+                    nsamp = data.Length,
                     starttime = firstEpoch,
                     endtime = lastEpoch,
                     samprate = SampleRate > 0 ? SampleRate : 100.0,

@@ -53,15 +53,17 @@ public class AppSettingsStorageTests : IDisposable
     }
 
     [Fact]
-    public void LoadSettings_ReplacesUnreadableJsonWithDefaults()
+    public void LoadSettings_GivesDefaultsForUnreadableJsonButKeepsTheFile()
     {
-        File.WriteAllText(Json, "{ not json");
+        const string edited = "{ \"DataSource\": { \"Port\": 16099, } ";
+        File.WriteAllText(Json, edited);
 
         var s = AppSettingsStorage.LoadSettings(Json);
+        var first = AppSettingsStorage.LoadSettings(Path.Combine(dir, "new.json"));
 
-        Assert.Equal(16022, s.DataSource.Port);
-        Assert.Equal(16022, AppSettingsStorage.LoadSettings(Json).DataSource.Port);
-        Assert.StartsWith("{", File.ReadAllText(Json));
+        Assert.Equal((16022, 16022), (s.DataSource.Port, first.DataSource.Port));
+        Assert.Equal(edited, File.ReadAllText(Json));
+        Assert.True(File.Exists(Path.Combine(dir, "new.json"))); // a first start still writes the defaults
     }
 
     [Fact]

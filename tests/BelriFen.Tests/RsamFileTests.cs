@@ -1,7 +1,12 @@
+using System.Globalization;
+using BelriFen;
 using BelriFen.Model;
 
 namespace BelriFen.Tests;
 
+// The channel test builds a MainForm, which reads and writes the settings files beside the test
+// assembly, so it shares the MainForm collection.
+[Collection("MainForm")]
 public class RsamFileTests
 {
     [Fact]
@@ -28,6 +33,11 @@ public class RsamFileTests
     [Fact]
     public void SortRSAMFile_OrdersByTimeKeepsTheLastDuplicateAndDropsJunk()
     {
+        // A system culture whose time separator is not a colon must not change the file.
+        var culture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        culture.DateTimeFormat.TimeSeparator = ".";
+        var before = Thread.CurrentThread.CurrentCulture;
+        Thread.CurrentThread.CurrentCulture = culture;
         string path = Path.Combine(Path.GetTempPath(), "belrifen-rsam-" + Guid.NewGuid().ToString("N") + ".DAT");
         File.WriteAllText(path,
             "2024-01-15 10:02:00, 000300, 000900, -000100, 6001, 5\n" +
@@ -46,7 +56,39 @@ public class RsamFileTests
         }
         finally
         {
+            Thread.CurrentThread.CurrentCulture = before;
             File.Delete(path);
+        }
+    }
+
+    [Fact]
+    public void LoadHistoricalRSAMData_ReadsOnlyTheChannelsOwnFiles()
+    {
+        // Two channels of one station; only EHZ has a file yet.
+        var mainForm = new MainForm();
+        string dir = Path.Combine(Path.GetTempPath(), "belrifen-rsam-" + Guid.NewGuid().ToString("N"));
+        mainForm.ApplicationSettings.settingParameters.RSAM.RSAMDirectory = dir;
+        mainForm.ApplicationSettings.settingParameters.General.UseLocalTime = false;
+        var scnls = new[] { "EHZ", "SHZ" }.Select(c => new EarthwormSCNL { StationName = "ABC", ChannelCode = c, NetworkCode = "VG", LocationCode = "00" }).ToList();
+        FormRSAMPlot form = mainForm.RSAMPlotForm;
+        form.waveServer_V = new BelriFen.WaveServer_V.WaveServer_V(mainForm.EarthwormDataSource, scnls, mainForm, mainForm.ApplicationSettings);
+        var rsam = new RSAM(mainForm, mainForm.ApplicationSettings);
+        Assert.True(rsam.GenerateRSAMChart(form.waveServer_V, form));
+        DateTime minute = DateTime.UtcNow.AddMinutes(-5);
+        Directory.CreateDirectory(Path.Combine(dir, "60", "ABC"));
+        File.WriteAllText(Path.Combine(dir, "60", "ABC", form.GenerateRSAMFileName_1Minute(minute, scnls[0])),
+            minute.ToString("yyyy-MM-dd HH:mm:00", CultureInfo.InvariantCulture) + ", 000123, 000456, -000078, 3001, 0\n");
+        try
+        {
+            rsam.LoadHistoricalRSAMDataForStation(form, 0, scnls[0]);
+            rsam.LoadHistoricalRSAMDataForStation(form, 1, scnls[1]);
+
+            Assert.Equal(new[] { 123.0 }, form.PlotBufferList_1Minute[0].PlotYData!);
+            Assert.Empty(form.PlotBufferList_1Minute[1].PlotYData!);
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
         }
     }
 }

@@ -33,6 +33,7 @@ public class RsamTests
 
         Assert.Equal((6001u, 10, -10, 0), (r.SampleCount, r.RSAM_Max, r.RSAM_Min, r.DCOffset));
         Assert.Equal(3000u, shortTrace.SampleCount); // shorter than the window: used whole
+        Assert.Equal((long)(t0 + 10) * 1000, r.DateTimeMillisecond); // the trace starts 10 s before the minute
     }
 
     [Fact]

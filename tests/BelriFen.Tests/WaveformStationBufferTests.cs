@@ -34,7 +34,11 @@ public class WaveformStationBufferTests
         buffer.AddSamples(T0 + 0.01, 100, new[] { 9, 9, 4 }); // first two already stored
         buffer.AddSamples(T0 + 0.10, 100, new[] { 5 });       // gap after T0 + 0.03
 
-        Assert.Equal(new[] { 1, 2, 3, 4, 0, 5 }, buffer.ExtractTRace2Pack(T0 - 1, T0 + 1)!.data);
+        var pack = buffer.ExtractTRace2Pack(T0 - 1, T0 + 1)!;
+
+        // The six missing samples are zeros, so the spacing stays 0.01 s up to the end time.
+        Assert.Equal(new[] { 1, 2, 3, 4, 0, 0, 0, 0, 0, 0, 5 }, pack.data);
+        Assert.Equal(pack.header.endtime, pack.header.starttime + (pack.header.nsamp - 1) / pack.header.samprate, 3);
     }
 
     [Fact]
