@@ -156,6 +156,10 @@ namespace BelriFen.Model
                 {
                     return true;
                 }
+                // The viewers below are forms added to the layout, so the whole build runs on the
+                // UI thread.
+                if (RSAMPlotForm.RSAMLayout.InvokeRequired)
+                    return (bool)RSAMPlotForm.RSAMLayout.Invoke(new Func<bool>(() => GenerateRSAMChart(waveServer_V, RSAMPlotForm)));
 
                 // The layout must be rebuilt on the UI thread. Old plot controls are disposed, and
                 // each row gets an equal share: four stations give 25% each.
