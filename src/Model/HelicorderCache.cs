@@ -122,14 +122,18 @@ namespace BelriFen.Model
                         try
                         {
                             if (File.Exists(path))
+                            {
                                 using (var br = new BinaryReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read)))
-                                    if (br.ReadInt32() == CacheVersion)
-                                        for (int i = br.ReadInt32(); i > 0; i--)
-                                        {
-                                            var storedRow = HelicorderRow.ReadFromStream(br);
-                                            if (storedRow == null) break;
-                                            if (!rowsOfDay.Any(r => r.StartEpochMs == storedRow.StartEpochMs)) rowsOfDay.Add(storedRow);
-                                        }
+                                {
+                                    int storedCount = br.ReadInt32() == CacheVersion ? br.ReadInt32() : 0;
+                                    for (int i = 0; i < storedCount; i++)
+                                    {
+                                        var storedRow = HelicorderRow.ReadFromStream(br);
+                                        if (storedRow == null) break;
+                                        if (!rowsOfDay.Any(r => r.StartEpochMs == storedRow.StartEpochMs)) rowsOfDay.Add(storedRow);
+                                    }
+                                }
+                            }
                         }
                         catch { }
 
