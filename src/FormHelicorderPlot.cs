@@ -52,6 +52,7 @@ namespace BelriFen
         /// </summary>
         private int _lastClickRow = -1;
         private volatile bool _historyDone; // set true once the startup history backfill finishes
+        private bool _loadingSettings; // true while LoadHelicorderSettings sets the combos
         private int _rtBusy; // Interlocked guard: in-flight realtime fetch
         /// <summary>
         /// MinValue lets the first rate check pass at once.
@@ -159,6 +160,8 @@ namespace BelriFen
 
         public void LoadHelicorderSettings()
         {
+            // The combo change handlers save the settings; that waits until every combo is restored.
+            _loadingSettings = true;
             try
             {
                 var hc = _mainForm.ApplicationSettings.FormPosition.Helicorder;
@@ -217,10 +220,15 @@ namespace BelriFen
             {
                 _mainForm.Logit($"Error loading Helicorder settings: {ex.Message}");
             }
+            finally
+            {
+                _loadingSettings = false;
+            }
         }
 
         public void SaveHelicorderSettings()
         {
+            if (_loadingSettings) return;
             try
             {
                 var ff = _mainForm.ApplicationSettings.FormPosition;
@@ -660,7 +668,8 @@ namespace BelriFen
         /// Runs on a pool thread and fills history for the given model. SEEDLink profiles first
         /// copy from the local station buffer and then stream what is still missing. Other profiles
         /// fetch rows from the wave server, newest first, in 10-minute slices. Either path sets
-        /// _historyDone and saves the cache only if it was not cancelled.
+        /// _historyDone and saves the cache only if it was not cancelled; a failed wave server
+        /// fetch sets _historyDone too, so realtime fetches still start.
         /// </summary>
         private async Task FetchHistoricalGapsWorkerAsync(HelicorderModel model, CancellationToken token)
         {
@@ -795,6 +804,8 @@ namespace BelriFen
                 if (!ok)
                 {
                     SafeUpdateStatus("● Wave server unreachable", "Connection failed");
+                    // Realtime fetches connect on their own, so they start even without history.
+                    if (!token.IsCancellationRequested) _historyDone = true;
                     return;
                 }
                 SafeUpdateStatus("● Connected to wave server", "Checking history...");
@@ -880,6 +891,7 @@ namespace BelriFen
             catch (Exception ex)
             {
                 SafeUpdateStatus("● Error", "Error: " + ex.Message);
+                if (!token.IsCancellationRequested) _historyDone = true;
             }
         }
 
@@ -1748,13 +1760,15 @@ namespace BelriFen
                 catch { }
             }
 
-            // The worker is cancelled and the timer stopped before the final save, so no new
+            // The worker is cancelled and the timers stopped before the final save, so no new
             // fetches are started.
             _workerCts?.Cancel();
             _workerCts?.Dispose();
             _workerCts = null;
             _realtimeTimer.Stop();
             _realtimeTimer.Dispose();
+            _scrollDebounceTimer.Stop();
+            _scrollDebounceTimer.Dispose();
 
             // Flush any open segments to the disk cache so the next session reloads instantly.
             if (_model != null) HelicorderCache.Save(_model);
