@@ -64,7 +64,7 @@ public partial class SpectrogramConfigForm : Form
         cmbColormap.Items.AddRange(colormapList);
         if (colormapList.Contains(currentSettings.ColormapName, StringComparer.OrdinalIgnoreCase))
         {
-            cmbColormap.SelectedItem = currentSettings.ColormapName;
+            cmbColormap.SelectedItem = colormapList.First(c => string.Equals(c, currentSettings.ColormapName, StringComparison.OrdinalIgnoreCase));
         }
         else
         {
@@ -105,8 +105,9 @@ public partial class SpectrogramConfigForm : Form
         // The clamp limits match numMaxDb's designer range of -50 to 180.
         numMaxDb.Value = (decimal)Math.Clamp(maxDbVal, -50.0, 180.0);
 
-        rbApplyAll.Checked = currentSettings.ApplyToAll;
-        rbApplySelected.Checked = !currentSettings.ApplyToAll;
+        // Without a station only apply-to-all is possible, whatever was stored.
+        rbApplyAll.Checked = currentSettings.ApplyToAll || string.IsNullOrEmpty(stationName);
+        rbApplySelected.Checked = !rbApplyAll.Checked;
 
         // The checkbox handlers fire only when Checked actually changes, so the enabled state is
         // set explicitly here.
