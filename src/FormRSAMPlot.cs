@@ -115,6 +115,7 @@ namespace BelriFen
             var fp = mainForm?.ApplicationSettings?.FormPosition;
             if (fp == null)
             {
+                this.Hide();
                 return;
             }
 
@@ -308,7 +309,8 @@ namespace BelriFen
                     PlotBufferList_1Minute[BufferIndex].PlotEndTime = currentDateTimeLocal.AddMinutes(PlotBufferList_1Minute[BufferIndex].PlotWindowSizeInMinute);
                     PlotBufferList_1Minute[BufferIndex].StartDateTimeOA = PlotBufferList_1Minute[BufferIndex].PlotStartTime.ToOADate();
                     PlotBufferList_1Minute[BufferIndex].EndDateTimeOA = PlotBufferList_1Minute[BufferIndex].PlotEndTime.ToOADate();
-                    RSAMPlotter[BufferIndex].SetAxisLimitsX(PlotBufferList_1Minute[BufferIndex].StartDateTimeOA, PlotBufferList_1Minute[BufferIndex].EndDateTimeOA);
+                    // From a worker thread the render below sets the X limits on the UI thread.
+                    if (!InvokeRequired) RSAMPlotter[BufferIndex].SetAxisLimitsX(PlotBufferList_1Minute[BufferIndex].StartDateTimeOA, PlotBufferList_1Minute[BufferIndex].EndDateTimeOA);
                     mainForm.Logit($"RSAM plot time range: {PlotBufferList_1Minute[BufferIndex].PlotStartTime:yyyy-MM-dd HH:mm:ss.fff} - {PlotBufferList_1Minute[BufferIndex].PlotEndTime:yyyy-MM-dd HH:mm:ss.fff}");
                 }
                 else
@@ -347,7 +349,7 @@ namespace BelriFen
                         break;
                     }
 
-                    RSAMPlotter[BufferIndex].SetAxisLimitsX(PlotBufferList_1Minute[BufferIndex].StartDateTimeOA, PlotBufferList_1Minute[BufferIndex].EndDateTimeOA);
+                    if (!InvokeRequired) RSAMPlotter[BufferIndex].SetAxisLimitsX(PlotBufferList_1Minute[BufferIndex].StartDateTimeOA, PlotBufferList_1Minute[BufferIndex].EndDateTimeOA);
                 }
 
                 // Compute minute delta using OADate and enqueue NaN if > 1.5 minutes

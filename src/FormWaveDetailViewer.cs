@@ -581,6 +581,9 @@ namespace BelriFen
             };
             menu.Items.Add(copyImageItem);
 
+            // Each right-click builds a new menu, so it and its title font are released once it
+            // has closed and its item's click has run.
+            menu.Closed += (_, _) => BeginInvoke(new Action(() => { menu.Dispose(); titleItem.Font.Dispose(); }));
             menu.Show(screenPt);
         }
 
@@ -1042,7 +1045,8 @@ namespace BelriFen
                 _lineS = plot.AddVerticalLine(_sPickTime.Value.ToOADate() + offsetDays, Color.FromArgb(220, 38, 38), lineWidth: 2, lineStyle: ScottPlot.LineStyle.Solid);
             }
 
-            FitAxes(render);
+            // The X range (the user's zoom) is kept; callers that load a new window fit it after.
+            FitYToVisibleX(render);
         }
 
         private void RenderSpectrogramPlot(bool render = true)

@@ -263,7 +263,7 @@ namespace BelriFen
 
         /// <summary>
         /// CheckedChanged fires on both the button being cleared and the one being set, so one
-        /// switch runs this twice.
+        /// switch runs this twice. Sensor unit edits run it too, so the captions show the new unit.
         /// </summary>
         private void UnitMode_CheckedChanged(object sender, EventArgs e)
         {
@@ -472,7 +472,8 @@ namespace BelriFen
         {
             if (lblCalcResult.Tag is double calculatedVal)
             {
-                if (calculatedVal <= 0) return;
+                // Raw counts take no calculated factor.
+                if (calculatedVal <= 0 || rbUnitCounts.Checked) return;
 
                 string calculatedEq = GetEquivalentText(calculatedVal);
                 // "G" keeps full precision for the large physical and voltage factors. "F1" rounds
@@ -510,7 +511,7 @@ namespace BelriFen
         {
             if (lblCalcResult.Tag is double calculatedVal)
             {
-                if (calculatedVal <= 0) return;
+                if (calculatedVal <= 0 || rbUnitCounts.Checked) return;
 
                 string calculatedEq = GetEquivalentText(calculatedVal);
                 string fmt = (rbUnitPhysical.Checked || rbUnitVoltage.Checked) ? "G" : "F1";
@@ -623,6 +624,8 @@ namespace BelriFen
             catch (Exception ex)
             {
                 MessageBox.Show("Failed to save calibration: " + ex.Message, "Save Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                // btnSave's DialogResult would close a modal dialog after the error; it stays open.
+                DialogResult = DialogResult.None;
             }
         }
 
@@ -1075,7 +1078,7 @@ namespace BelriFen
             this.txtSensorUnit.Size = new System.Drawing.Size(70, 23);
             this.txtSensorUnit.TabIndex = 6;
             this.txtSensorUnit.Text = "V/(m/s)";
-            this.txtSensorUnit.TextChanged += new System.EventHandler(this.RecalculateFromParams);
+            this.txtSensorUnit.TextChanged += new System.EventHandler(this.UnitMode_CheckedChanged);
             // 
             // lblSensor
             // 
