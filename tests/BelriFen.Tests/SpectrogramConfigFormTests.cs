@@ -1,6 +1,8 @@
 using BelriFen;
 using BelriFen.Model;
 
+// Forms are made and driven on the thread of the MainForm collection, as in the other form tests.
+[Collection("MainForm")]
 public class SpectrogramConfigFormTests
 {
     [Fact]
