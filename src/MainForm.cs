@@ -1711,7 +1711,8 @@ namespace BelriFen
             ctxMenu.Font = new Font("Segoe UI", 9F);
             Theme.ApplyStrip(ctxMenu);
 
-            // SelectionChanged clears every selection at once, so the right-clicked row is kept here.
+            // The grid keeps no selection (StationList_SelectionChanged clears it), so the menu
+            // opens the row last right-clicked.
             int rightClickedRow = -1;
             var miHelicorder = new ToolStripMenuItem("📜 Open in Helicorder");
             miHelicorder.Click += (s, e) =>
