@@ -583,7 +583,7 @@ namespace BelriFen
 
             // Each right-click builds a new menu, so it and its title font are released once it
             // has closed and its item's click has run.
-            menu.Closed += (_, _) => BeginInvoke(new Action(() => { menu.Dispose(); titleItem.Font.Dispose(); }));
+            menu.Closed += (_, _) => menu.BeginInvoke(new Action(() => { menu.Dispose(); titleItem.Font.Dispose(); }));
             menu.Show(screenPt);
         }
 
