@@ -415,7 +415,7 @@ partial class SpectrogramConfigForm
         // btnOk
         // 
         this.btnOk.BackColor = System.Drawing.Color.FromArgb(0, 120, 215);
-        this.btnOk.DialogResult = System.Windows.Forms.DialogResult.OK;
+        this.btnOk.DialogResult = System.Windows.Forms.DialogResult.None;
         this.btnOk.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
         this.btnOk.Font = new System.Drawing.Font("Segoe UI", 9F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point);
         this.btnOk.ForeColor = System.Drawing.Color.White;

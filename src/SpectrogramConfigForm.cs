@@ -225,10 +225,5 @@ public partial class SpectrogramConfigForm : Form
             this.DialogResult = DialogResult.OK;
             this.Close();
         }
-        else
-        {
-            // btnOk's DialogResult would close the dialog after the warning; it stays open.
-            this.DialogResult = DialogResult.None;
-        }
     }
 }

@@ -624,8 +624,6 @@ namespace BelriFen
             catch (Exception ex)
             {
                 MessageBox.Show("Failed to save calibration: " + ex.Message, "Save Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                // btnSave's DialogResult would close a modal dialog after the error; it stays open.
-                DialogResult = DialogResult.None;
             }
         }
 
@@ -1203,7 +1201,7 @@ namespace BelriFen
             // btnSave
             // 
             this.btnSave.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
-            this.btnSave.DialogResult = System.Windows.Forms.DialogResult.OK;
+            this.btnSave.DialogResult = System.Windows.Forms.DialogResult.None;
             this.btnSave.Font = new System.Drawing.Font("Segoe UI", 9F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point);
             this.btnSave.Location = new System.Drawing.Point(634, 492);
             this.btnSave.Name = "btnSave";
