@@ -263,7 +263,7 @@ namespace BelriFen
 
         /// <summary>
         /// CheckedChanged fires on both the button being cleared and the one being set, so one
-        /// switch runs this twice.
+        /// switch runs this twice. Sensor unit edits run it too, so the captions show the new unit.
         /// </summary>
         private void UnitMode_CheckedChanged(object sender, EventArgs e)
         {
@@ -472,7 +472,8 @@ namespace BelriFen
         {
             if (lblCalcResult.Tag is double calculatedVal)
             {
-                if (calculatedVal <= 0) return;
+                // Raw counts take no calculated factor.
+                if (calculatedVal <= 0 || rbUnitCounts.Checked) return;
 
                 string calculatedEq = GetEquivalentText(calculatedVal);
                 // "G" keeps full precision for the large physical and voltage factors. "F1" rounds
@@ -510,7 +511,7 @@ namespace BelriFen
         {
             if (lblCalcResult.Tag is double calculatedVal)
             {
-                if (calculatedVal <= 0) return;
+                if (calculatedVal <= 0 || rbUnitCounts.Checked) return;
 
                 string calculatedEq = GetEquivalentText(calculatedVal);
                 string fmt = (rbUnitPhysical.Checked || rbUnitVoltage.Checked) ? "G" : "F1";
@@ -1075,7 +1076,7 @@ namespace BelriFen
             this.txtSensorUnit.Size = new System.Drawing.Size(70, 23);
             this.txtSensorUnit.TabIndex = 6;
             this.txtSensorUnit.Text = "V/(m/s)";
-            this.txtSensorUnit.TextChanged += new System.EventHandler(this.RecalculateFromParams);
+            this.txtSensorUnit.TextChanged += new System.EventHandler(this.UnitMode_CheckedChanged);
             // 
             // lblSensor
             // 
@@ -1200,7 +1201,7 @@ namespace BelriFen
             // btnSave
             // 
             this.btnSave.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
-            this.btnSave.DialogResult = System.Windows.Forms.DialogResult.OK;
+            this.btnSave.DialogResult = System.Windows.Forms.DialogResult.None;
             this.btnSave.Font = new System.Drawing.Font("Segoe UI", 9F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point);
             this.btnSave.Location = new System.Drawing.Point(634, 492);
             this.btnSave.Name = "btnSave";
