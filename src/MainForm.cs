@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -660,7 +661,7 @@ namespace BelriFen
                                                 // six digits and keeps the sign, e.g. 1234 ->
                                                 // "001234" and -56 -> "-000056". Longer values print
                                                 // in full, e.g. 1234567. Lines end in "\n" only.
-                                                string fileLine = saveTime.ToString("yyyy-MM-dd HH:mm:ss") + ", " +
+                                                string fileLine = saveTime.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + ", " +
                                                                   (RSAMPlotForm.LatestRSAMData_10Minute[i].RSAMValue).ToString("000000;-000000") + ", " +
                                                                   (RSAMPlotForm.LatestRSAMData_10Minute[i].RSAM_Max).ToString("000000;-000000") + ", " +
                                                                   (RSAMPlotForm.LatestRSAMData_10Minute[i].RSAM_Min).ToString("000000;-000000") + ", " +
@@ -762,7 +763,7 @@ namespace BelriFen
                                             string filePath = Path.Combine(RSAMPlotForm.LatestRSAMData_1Minute[i].RSAMFileDirectory,
                                                 RSAMPlotForm.GenerateRSAMFileName_1Minute(saveTime,scnlReference));
                                             
-                                            string fileLine = saveTime.ToString("yyyy-MM-dd HH:mm:ss") + ", " +
+                                            string fileLine = saveTime.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + ", " +
                                                               (RSAMPlotForm.LatestRSAMData_1Minute[i].RSAMValue).ToString("000000;-000000") + ", " +
                                                               (RSAMPlotForm.LatestRSAMData_1Minute[i].RSAM_Max).ToString("000000;-000000") + ", " +
                                                               (RSAMPlotForm.LatestRSAMData_1Minute[i].RSAM_Min).ToString("000000;-000000") + ", " +
@@ -809,7 +810,7 @@ namespace BelriFen
                                                 // Values are joined with commas and left-padded with
                                                 // zeros to seven characters, e.g. 42 -> "0000042".
                                                 // Longer values are not cut. Lines end in "\n" only.
-                                                string fileLine = saveTime.ToString("yyyy-MM-dd HH:mm:ss") + "," +
+                                                string fileLine = saveTime.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + "," +
                                                     string.Join(",", ssamProcesssedData.Select(val => val.ToString().PadLeft(7, '0'))) + "\n";
 
                                                 // The band directory is created on first write.

@@ -439,7 +439,7 @@ public partial class SettingForm : Form
     }
 
     // Serializes settingParameters to ApplicationSettings.json, after refreshing it from the active profile
-    private void WriteSettingsToFile()
+    private bool WriteSettingsToFile()
     {
         try
         {
@@ -450,12 +450,14 @@ public partial class SettingForm : Form
                 SyncProfileToSettingsParameters(active);
             }
 
-            AppSettingsStorage.SaveSettings(settingParameters, SettingFilePath);
+            if (!AppSettingsStorage.SaveSettings(settingParameters, SettingFilePath)) throw new IOException("the file could not be written");
             mainForm?.Logit(SettingFilePath + " has been updated successfully.");
+            return true;
         }
         catch (Exception ex)
         {
             mainForm?.Logit($"Error updating {SettingFilePath}: {ex.Message}");
+            return false;
         }
     }
 
@@ -1074,7 +1076,7 @@ public partial class SettingForm : Form
 
         // Keep ApplicationSettings.json in sync: the active profile is copied into settingParameters,
         // then the file is written
-        WriteSettingsToFile();
+        bool written = WriteSettingsToFile();
 
         var newActive = ActiveProfile;
         string newActiveEp = newActive != null ? $"{newActive.Host}:{newActive.Port}" : "";
@@ -1091,6 +1093,11 @@ public partial class SettingForm : Form
             }
         }
 
+        if (!written)
+        {
+            MessageBox.Show(this, $"Error updating {SettingFilePath}.", "Save Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            return;
+        }
         MessageBox.Show(this, "Settings and data source profiles have been saved successfully.", "Settings Saved", MessageBoxButtons.OK, MessageBoxIcon.Information);
         this.Close();
     }

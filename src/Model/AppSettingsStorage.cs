@@ -99,9 +99,9 @@ namespace BelriFen.Model
         /// A null settings object is a no-op. Missing parent folders are created. All I/O errors
         /// are swallowed, so the caller gets no signal that the write failed.
         /// </summary>
-        public static void SaveSettings(SettingParameters settings, string jsonPath = null)
+        public static bool SaveSettings(SettingParameters settings, string jsonPath = null)
         {
-            if (settings == null) return;
+            if (settings == null) return false;
             string path = !string.IsNullOrWhiteSpace(jsonPath) ? jsonPath : DefaultSettingsJsonPath;
 
             try
@@ -118,10 +118,12 @@ namespace BelriFen.Model
                 EnsureNonNullSections(settings);
                 string json = JsonSerializer.Serialize(settings, JsonOptions);
                 File.WriteAllText(path, json);
+                return true;
             }
             catch (Exception)
             {
-                // Silently fail
+                // The caller learns of the failure through the result.
+                return false;
             }
         }
 

@@ -19,8 +19,9 @@ public class FormWaveformPickerTests
     public void Fetch_PlotsEachCheckedStationFromTheMonitorBufferOrElseTheEarthwormServer()
     {
         var oldContext = SynchronizationContext.Current;
-        // As on the program's UI thread: awaited fetches come back through the message loop.
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        // As on the program's UI thread: awaited fetches come back to the test thread.
+        var context = new StationManagerFormTests.TestThreadContext();
+        SynchronizationContext.SetSynchronizationContext(context);
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var requests = new ConcurrentQueue<string>();
@@ -55,6 +56,7 @@ public class FormWaveformPickerTests
                 while (plots.Any(p => p.Plot.GetAxisLimits().YMax < 500) && DateTime.UtcNow < deadline)
                 {
                     Application.DoEvents();
+                    context.RunPosted();
                 }
 
                 // Only CCC goes to the server, for the 5-minute default window.

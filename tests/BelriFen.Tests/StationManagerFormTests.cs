@@ -20,7 +20,7 @@ public class StationManagerFormTests
     /// through one control made on the first thread that used WinForms, which may be another
     /// test's thread.
     /// </summary>
-    private sealed class TestThreadContext : SynchronizationContext
+    internal sealed class TestThreadContext : SynchronizationContext
     {
         private readonly ConcurrentQueue<(SendOrPostCallback, object?)> posted = new();
         public override void Post(SendOrPostCallback d, object? state) => posted.Enqueue((d, state));
