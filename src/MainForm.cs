@@ -633,8 +633,10 @@ namespace BelriFen
                                             // The next 10-minute window is armed from
                                             // nowUnixGlobal as soon as data has arrived, whether
                                             // or not the RSAM update below succeeds.
+                                            // The window just fetched is kept for the RSAM slice.
+                                            var fetchedWindow10 = RSAMPlotForm.WaveServerRequestList_10Minute[i];
                                             RSAMPlotForm.InitializeWaveServerRequest_10Minute(nowUnixGlobal, i);
-                                            if (!RSAMPlotForm.UpdateRSAMData_10Minute(i, RSAMProcessor.CalculateRSAM(waveData10, RSAMPlotForm.WaveServerRequestList_10Minute[i])))
+                                            if (!RSAMPlotForm.UpdateRSAMData_10Minute(i, RSAMProcessor.CalculateRSAM(waveData10, fetchedWindow10)))
                                             {
                                                 Logit("Failed to update RSAM data for 10 minutes RSAM window, station " + RSAMPlotForm.waveServer_V.scnlList[i].StationName);
                                             }
@@ -738,6 +740,9 @@ namespace BelriFen
 
                                     if (waveData is not null)
                                     {
+                                        // The window just fetched is kept for the RSAM and SSAM
+                                        // slices and the SSAM record time.
+                                        var fetchedWindow = SSAMPlotForm.WaveServerRequestList_1Minute[i];
                                         //Initialize Next Request
                                         SSAMPlotForm.InitializeWaveServerRequest_1Minute(nowUnixGlobal, i);
                                         // The RSAM 1-minute window is re-armed together with the
@@ -750,7 +755,7 @@ namespace BelriFen
                                         var scnlReference = SSAMPlotForm.waveServer_V.scnlList[i];
 
                                         //Calculate RSAM
-                                        if (!RSAMPlotForm.UpdateRSAMData_1Minute(i, RSAMProcessor.CalculateRSAM(waveData, RSAMPlotForm.WaveServerRequestList_1Minute[i])))
+                                        if (!RSAMPlotForm.UpdateRSAMData_1Minute(i, RSAMProcessor.CalculateRSAM(waveData, fetchedWindow)))
                                         {
                                             Logit("Failed to update RSAM data for station " + scnlReference.StationName);
                                         }
@@ -786,7 +791,7 @@ namespace BelriFen
                                             
                                             double[]? ssamProcesssedData = SSAMProcessor.CalculateSSAM
                                                 (waveData, SSAMPlotForm.SSAMBandFrequencyList[k].Frequency,
-                                                 128.0, SSAMPlotForm.WaveServerRequestList_1Minute[i], 1024);
+                                                 128.0, fetchedWindow, 1024);
 
                                             if (ssamProcesssedData is not null)
                                             {
@@ -796,13 +801,11 @@ namespace BelriFen
                                                 // station's bands have been filled.
                                                 SSAMPlotForm.SSAMBandFrequencyList[k].PlotBuffer = ssamProcesssedData;
 
-                                                // The start time is rounded to whole seconds before
-                                                // conversion, e.g. 3599.6 s -> 3600 s, so a record
-                                                // can carry the next second's stamp. Unlike the RSAM
-                                                // lines, this timestamp comes from the trace header
-                                                // rather than from the RSAM result.
+                                                // The record time is the start of the minute
+                                                // fetched, not the trace header, whose first packet
+                                                // may start before it.
                                                 DateTime resultTime = DateTimeOffset.
-                                                    FromUnixTimeMilliseconds((long)(Math.Round(waveData.header.starttime) * 1000)).DateTime;
+                                                    FromUnixTimeMilliseconds((long)fetchedWindow.StartTime * 1000).DateTime;
                                                 DateTime saveTime = ApplicationSettings.settingParameters.General.UseLocalTime ?
                                                     resultTime.ToLocalTime() : resultTime;
                                                 string filePath = Path.Combine(SSAMPlotForm.SSAMBandFrequencyList[k].SSAMSCNLSavePath[i],

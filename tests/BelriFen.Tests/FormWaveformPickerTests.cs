@@ -49,6 +49,8 @@ public class FormWaveformPickerTests
             {
                 var bar = (ToolStrip)picker.Controls.Find("topToolbar", true)[0];
                 bar.Items["txtStart"].Text = "2024-01-15 10:30:00";
+                // Set again here: building the windows may install Mono's WinForms context.
+                SynchronizationContext.SetSynchronizationContext(context);
                 ((ToolStripButton)bar.Items["btnFetch"]).PerformClick();
 
                 var plots = new[] { "AAA", "CCC" }.Select(s => (ScottPlot.FormsPlot)picker.Controls.Find($"plot_{s}:SHZ:VG:--", true)[0]).ToArray();
