@@ -123,8 +123,9 @@ namespace BelriFen.Model
             if (disposed)
                 throw new ObjectDisposedException(nameof(ConcurrentQueueByte));
                 
-            FIFODataQueue = new ConcurrentQueue<byte>();
-            Interlocked.Exchange(ref FIFOByteCount, 0);
+            // Each byte taken lowers the count, so bytes an enqueuer adds meanwhile stay counted.
+            while (FIFODataQueue.TryDequeue(out _))
+                Interlocked.Decrement(ref FIFOByteCount);
         }
 
         /// <summary>
@@ -134,8 +135,8 @@ namespace BelriFen.Model
         {
             if (!disposed)
             {
-                disposed = true;
                 ClearFIFO();
+                disposed = true;
             }
         }
     }
@@ -300,31 +301,33 @@ namespace BelriFen.Model
             }
             
             var result = new T[length];
+            int dequeued = 0;
             for (int i = 0; i < length; i++)
             {
-                if (queue.TryDequeue(out T item) && item != null)
-                {
-                    result[i] = item;
-                    Interlocked.Decrement(ref count);
-                }
+                // Another consumer may have drained the queue since the count check; the array is
+                // then trimmed to the items actually taken.
+                if (!queue.TryDequeue(out T item))
+                    break;
+                result[dequeued++] = item;
+                Interlocked.Decrement(ref count);
             }
-            return result;
+            return dequeued == length ? result : result.Take(dequeued).ToArray();
         }
 
         public void Clear()
         {
             if (disposed)
                 throw new ObjectDisposedException(nameof(GenericConcurrentFIFO<T>));
-            while (queue.TryDequeue(out _)) { }
-            Interlocked.Exchange(ref count, 0);
+            while (queue.TryDequeue(out _))
+                Interlocked.Decrement(ref count);
         }
 
         public void Dispose()
         {
             if (!disposed)
             {
-                disposed = true;
                 Clear();
+                disposed = true;
             }
         }
     }

@@ -97,7 +97,7 @@ namespace BelriFen.Model
                     return false;
                 }
 
-                if (SocketClient != null && SocketClient.Connected)
+                if (SocketClient != null)
                 {
                     // Properly close and dispose existing connection before reconnecting
                     SocketClient.Close();
@@ -119,7 +119,7 @@ namespace BelriFen.Model
 
                 // Bounds the connect to TCPTimeout ms. Cancellation throws
                 // OperationCanceledException, which the catch below turns into false.
-                CancellationTokenSource connectCts = new CancellationTokenSource(ApplicationSetting.settingParameters.DataSource.TCPTimeout);
+                using CancellationTokenSource connectCts = new CancellationTokenSource(ApplicationSetting.settingParameters.DataSource.TCPTimeout);
                 await SocketClient.ConnectAsync(Host, Port, connectCts.Token);
 
                 if (SocketClient.Connected)
@@ -392,13 +392,14 @@ namespace BelriFen.Model
 
                     // ── Bulk read loop ──
                     // Collect the response in 64 KB reads until the socket has been idle
-                    // for 150 ms, the connection closes, or the timeout expires.
+                    // for 150 ms after the reply began, the connection closes, or the timeout
+                    // expires.
                     var sw2 = Stopwatch.StartNew();
                     while (!timeoutCts.IsCancellationRequested)
                     {
                         if (!SocektStream.DataAvailable && SocketClient.Available <= 0)
                         {
-                            if (sw2.ElapsedMilliseconds >= 150)
+                            if (ms.Length > 0 && sw2.ElapsedMilliseconds >= 150)
                                 break; // nothing more available right now
 
                             // On timeout this delay throws OperationCanceledException. That
@@ -720,9 +721,9 @@ namespace BelriFen.Model
                         var tok = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                         if (tok.Length == 1 && tok[0].Equals(commId, StringComparison.OrdinalIgnoreCase)) continue; // bare id line, keep reading
                         // After each line except a bare commId line, reading stops unless more
-                        // bytes are already buffered. Lines that arrive later stay in the stream,
-                        // and the next request drains them.
-                        if (!SocektStream.DataAvailable || SocketClient == null || SocketClient.Available == 0) break;
+                        // bytes are already buffered, in lineBuf or the socket. Lines that arrive
+                        // later stay in the stream, and the next request drains them.
+                        if (lineBufLen == 0 && (!SocektStream.DataAvailable || SocketClient == null || SocketClient.Available == 0)) break;
                     }
 
                     return lines;

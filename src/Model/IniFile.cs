@@ -73,7 +73,9 @@ namespace BelriFen.Model
         {
             StringBuilder sb = new StringBuilder();
 
-            foreach (var section in _iniData)
+            // The "" section has no header, so it goes first; after a named section its keys
+            // would load back into that section.
+            foreach (var section in _iniData.OrderBy(s => !string.IsNullOrEmpty(s.Key)))
             {
                 if (!string.IsNullOrEmpty(section.Key))
                     sb.AppendLine($"[{section.Key}]");

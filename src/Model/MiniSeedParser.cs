@@ -253,7 +253,7 @@ public static class Steim1Decoder
         if (numSamples <= 0 || frameData.Length < 64)
             return Array.Empty<int>();
 
-        // Entries stay 0 when the frames hold fewer differences than numSamples.
+        // When the frames hold fewer differences than numSamples, only the decoded part is returned.
         int[] samples = new int[numSamples];
         int sampleIndex = 0;
         // A frame is 16 words of 64 bytes. Any trailing partial frame is ignored.
@@ -322,7 +322,7 @@ public static class Steim1Decoder
             }
         }
 
-        return samples;
+        return sampleIndex == numSamples ? samples : samples.Take(sampleIndex).ToArray();
     }
 
     private static short ReadInt16(ReadOnlySpan<byte> span, bool littleEndian)
@@ -461,7 +461,7 @@ public static class Steim2Decoder
             }
         }
 
-        return samples;
+        return sampleIndex == numSamples ? samples : samples.Take(sampleIndex).ToArray();
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]

@@ -583,7 +583,7 @@ namespace BelriFen.Model
                     if (respSel.StartsWith("ERROR", StringComparison.OrdinalIgnoreCase)) return results;
 
                     // Send TIME start timestamp (YYYY,MM,DD,HH,MM,SS) in UTC to fetch PAST historical data
-                    string timeCmd = $"TIME {startUtc:yyyy,MM,dd,HH,mm,ss}";
+                    string timeCmd = FormattableString.Invariant($"TIME {startUtc:yyyy,MM,dd,HH,mm,ss}");
                     await client.SendAsciiLineAsync(timeCmd, token).ConfigureAwait(false);
                     string respTimeCmd = await client.ReadAsciiLineAsync(timeoutMs, token).ConfigureAwait(false);
                     if (respTimeCmd.StartsWith("ERROR", StringComparison.OrdinalIgnoreCase)) return results;
@@ -704,14 +704,14 @@ namespace BelriFen.Model
                     if (respSel.StartsWith("ERROR", StringComparison.OrdinalIgnoreCase)) return;
 
                     // Try 2-argument TIME query
-                    string timeCmd = $"TIME {startUtc:yyyy,MM,dd,HH,mm,ss} {endUtc:yyyy,MM,dd,HH,mm,ss}";
+                    string timeCmd = FormattableString.Invariant($"TIME {startUtc:yyyy,MM,dd,HH,mm,ss} {endUtc:yyyy,MM,dd,HH,mm,ss}");
                     await client.SendAsciiLineAsync(timeCmd, token).ConfigureAwait(false);
                     string respTime = await client.ReadAsciiLineAsync(timeoutMs, token).ConfigureAwait(false);
 
                     // Fallback to 1-argument TIME query
                     if (respTime.StartsWith("ERROR", StringComparison.OrdinalIgnoreCase))
                     {
-                        timeCmd = $"TIME {startUtc:yyyy,MM,dd,HH,mm,ss}";
+                        timeCmd = FormattableString.Invariant($"TIME {startUtc:yyyy,MM,dd,HH,mm,ss}");
                         await client.SendAsciiLineAsync(timeCmd, token).ConfigureAwait(false);
                         string respTime1 = await client.ReadAsciiLineAsync(timeoutMs, token).ConfigureAwait(false);
                         if (respTime1.StartsWith("ERROR", StringComparison.OrdinalIgnoreCase)) return;

@@ -211,13 +211,15 @@ namespace BelriFen.Model
                 if (sampSize == 0) break;
 
                 // hb sudah berisi panjang header sebenarnya (64 byte, termasuk quality[2] dan pad[2])
-                int dataBytes = h.nsamp * sampSize;
+                // Computed in long, as in ParsePackets, so a negative or very large nsamp ends the
+                // loop here.
+                long dataBytes = (long)h.nsamp * sampSize;
                 int dataOffset = offset + hb;
-                int next = dataOffset + dataBytes;
-                if (next > payload.Length) break;
+                long next = dataOffset + dataBytes;
+                if (h.nsamp < 0 || next > payload.Length) break;
 
                 // Parse data samples menggunakan ReadOnlySpan yang aman dan cepat
-                var dataSpan = payload.AsSpan(dataOffset, dataBytes);
+                var dataSpan = payload.AsSpan(dataOffset, (int)dataBytes);
 
                 if (sampSize == 4)
                 {
@@ -269,7 +271,7 @@ namespace BelriFen.Model
                 parsedMessages++;
 
                 // Advance ke message berikutnya
-                offset = next;
+                offset = (int)next;
             }
 
             // Cek apakah ada message yang berhasil di-parse

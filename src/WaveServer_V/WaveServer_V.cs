@@ -110,10 +110,10 @@ public class WaveServer_V
         return parsedItems;
     }
 
-    public static MenuListItem? ParseMenuLine(string line)
+    public static MenuListItem? ParseMenuLine(string line, string? commId = null)
     {
-        // No ID is passed here, so a prefix is skipped only by the non-integer rule.
-        return ParseMenuText(line).FirstOrDefault();
+        // Without an ID, a prefix is skipped only by the non-integer rule.
+        return ParseMenuText(line, commId).FirstOrDefault();
     }
 
     /// <summary>
@@ -396,7 +396,7 @@ public class WaveServer_V
                         continue;
                     }
 
-                    var menuItem = ParseMenuLine(reply);
+                    var menuItem = ParseMenuLine(reply, commId);
                     if (menuItem != null)
                     {
                         successfulScnls.Add(scnlList[i]);
@@ -417,6 +417,7 @@ public class WaveServer_V
 
             // Stations that were not found are dropped from the shared list. The remaining ones
             // keep their configured order.
+            bool allFound = SuccessCount == scnlList.Count;
             scnlList.Clear();
             scnlList.AddRange(successfulScnls);
 
@@ -441,7 +442,7 @@ public class WaveServer_V
                 }
             }
             mainForm.Logit($"Successfully get menu for {SuccessCount} stations.");
-            return SuccessCount == scnlList.Count;
+            return allFound;
         }
         catch (Exception ex)
         {
@@ -525,7 +526,7 @@ public class WaveServer_V
             if (string.IsNullOrEmpty(reply))
                 return null;
 
-            return ParseMenuLine(reply);
+            return ParseMenuLine(reply, commId);
         }
         catch (Exception ex)
         {

@@ -109,4 +109,15 @@ public class Trace2ParserTests
         Assert.Null(Trace2Parser.ParsePayload(new byte[63], log.Add));
         Assert.Equal(2, log.Count);
     }
+
+    [Theory]
+    [InlineData(-1)]
+    [InlineData(0x40000001)] // times 4 bytes wraps to 4
+    public void ParsePayload_EndsAtAMessageWithAnImpossibleSampleCount(int nsamp)
+    {
+        var bad = Message("i4", 1000.02, 100, new[] { 3 });
+        BinaryPrimitives.WriteInt32LittleEndian(bad.AsSpan(4), nsamp);
+
+        Assert.Equal(new[] { 1, 2 }, Trace2Parser.ParsePayload(Concat(Message("i4", 1000, 100, new[] { 1, 2 }), bad)).data);
+    }
 }

@@ -1,0 +1,38 @@
+using System.Collections.Concurrent;
+using System.Globalization;
+using BelriFen.Model;
+
+namespace BelriFen.Tests;
+
+public class SeedLinkClientTests
+{
+    [Fact]
+    public async Task HistoryRequestsSendGregorianTimesUnderAThaiCulture()
+    {
+        // The server refuses each TIME command, so each fetch ends right after sending it.
+        var timeLines = new ConcurrentQueue<string>();
+        int port = DataConnectorTests.Serve(line =>
+        {
+            if (line.StartsWith("TIME")) timeLines.Enqueue(line);
+            return (0, line == "HELLO" ? "SeedLink v3.1\r\nstand-in\r\n" : line.StartsWith("TIME") ? "ERROR\r\n" : "OK\r\n");
+        }, out var listener);
+        var scnl = new EarthwormSCNL { StationName = "MKL", ChannelCode = "SHZ", NetworkCode = "VG", LocationCode = "--" };
+        var start = new DateTime(2024, 1, 15, 10, 0, 0, DateTimeKind.Utc);
+        CultureInfo culture = CultureInfo.CurrentCulture, threadDefault = CultureInfo.DefaultThreadCurrentCulture;
+        try
+        {
+            CultureInfo.CurrentCulture = CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("th-TH");
+
+            await SeedLinkClient.FetchTimeWindowAsync("127.0.0.1", port, scnl, start, start.AddMinutes(5), 5000, CancellationToken.None);
+            await SeedLinkClient.FetchHistoryStreamAsync("127.0.0.1", port, scnl, start, start.AddMinutes(5), _ => { }, null, CancellationToken.None);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+            CultureInfo.DefaultThreadCurrentCulture = threadDefault;
+            listener.Stop();
+        }
+
+        Assert.Equal(new[] { "TIME 2024,01,15,10,00,00", "TIME 2024,01,15,10,00,00 2024,01,15,10,05,00", "TIME 2024,01,15,10,00,00" }, timeLines);
+    }
+}

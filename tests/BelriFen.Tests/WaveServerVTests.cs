@@ -1,0 +1,44 @@
+using BelriFen;
+using BelriFen.Model;
+
+namespace BelriFen.Tests;
+
+[Collection("MainForm")]
+public class WaveServerVTests
+{
+    [Fact]
+    public async Task GetMenuAsync_StationByStationReadsTheEchoedIdAndReportsAMissingStation()
+    {
+        // An empty MENU reply makes GetMenuAsync ask MENUSCNL per station; STA2 is not in the tank.
+        int port = DataConnectorTests.Serve(line =>
+            line.StartsWith("MENU: ") ? (0, "\n")
+            : line.Contains(" STA1 ") ? (0, "1 7 STA1 EHZ XX 00 1700000000.0 1700086400.0 i4\n")
+            : (0, "1 0 STA2 EHZ XX 00 FN\n"), out var listener);
+        var mainForm = new MainForm();
+        // Making the form installs a WinForms context that nothing pumps here; the awaits below
+        // go on on the thread pool instead.
+        SynchronizationContext.SetSynchronizationContext(null);
+        mainForm.ApplicationSettings.settingParameters.DataSource.ID = "1";
+        var stations = new List<EarthwormSCNL>
+        {
+            new EarthwormSCNL { StationName = "STA1", ChannelCode = "EHZ", NetworkCode = "XX", LocationCode = "00" },
+            new EarthwormSCNL { StationName = "STA2", ChannelCode = "EHZ", NetworkCode = "XX", LocationCode = "00" }
+        };
+        var waveServer = new WaveServer_V.WaveServer_V(mainForm.EarthwormDataSource, stations, mainForm, mainForm.ApplicationSettings);
+        try
+        {
+            Assert.True(await mainForm.EarthwormDataSource.ConnectToDataSource("127.0.0.1", port));
+
+            Assert.False(await waveServer.GetMenuAsync());
+
+            var item = Assert.Single(waveServer.MenuListItems);
+            Assert.Equal((7, "STA1", "EHZ", "XX", "00", 1700000000.0, 1700086400.0),
+                         (item.Pin, item.StationName, item.ChannelCode, item.NetworkCode, item.LocationCode, item.StartTime, item.EndTime));
+        }
+        finally
+        {
+            mainForm.EarthwormDataSource.DisconnectDataSource();
+            listener.Stop();
+        }
+    }
+}
