@@ -38,26 +38,27 @@ public class DataConnectorTests
     }
 
     [Fact]
-    public async Task RepliesAreReadWholeWhetherLateOrInOneRead()
+    public void RepliesAreReadWholeWhetherLateOrInOneRead()
     {
         int port = Serve(line => line.StartsWith("MENU: ")
             ? (0, "REQ1 1 STA1 EHZ XX -- 1.0 2.0 i4\nREQ1 2 STA2 EHZ XX -- 3.0 4.0 i4\n")
             : (400, "PONG " + line + "\n"), out var listener);
         var mainForm = new MainForm();
-        // Making the form installs a WinForms context that nothing pumps here; the awaits below
-        // go on on the thread pool instead.
-        SynchronizationContext.SetSynchronizationContext(null);
         DataConnector connector = mainForm.EarthwormDataSource;
         try
         {
-            Assert.True(await connector.ConnectToDataSource("127.0.0.1", port));
+            // On the pool: the form put a WinForms context on this thread that nothing pumps here.
+            Task.Run(async () =>
+            {
+                Assert.True(await connector.ConnectToDataSource("127.0.0.1", port));
 
-            // A reply that starts after 400 ms belongs to its own request, not to the next one.
-            Assert.Equal("PONG 1\n", Encoding.ASCII.GetString(await connector.WriteGetResponse(Encoding.ASCII.GetBytes("1\n"), 2)));
-            Assert.Equal("PONG 2\n", Encoding.ASCII.GetString(await connector.WriteGetResponse(Encoding.ASCII.GetBytes("2\n"), 2)));
-            // Both menu lines arrive in one socket read.
-            Assert.Equal(new[] { "REQ1 1 STA1 EHZ XX -- 1.0 2.0 i4", "REQ1 2 STA2 EHZ XX -- 3.0 4.0 i4" },
-                         await connector.RequestAllMenuScnlLinesAsync("REQ1", 5000));
+                // A reply that starts after 400 ms belongs to its own request, not to the next one.
+                Assert.Equal("PONG 1\n", Encoding.ASCII.GetString(await connector.WriteGetResponse(Encoding.ASCII.GetBytes("1\n"), 2)));
+                Assert.Equal("PONG 2\n", Encoding.ASCII.GetString(await connector.WriteGetResponse(Encoding.ASCII.GetBytes("2\n"), 2)));
+                // Both menu lines arrive in one socket read.
+                Assert.Equal(new[] { "REQ1 1 STA1 EHZ XX -- 1.0 2.0 i4", "REQ1 2 STA2 EHZ XX -- 3.0 4.0 i4" },
+                             await connector.RequestAllMenuScnlLinesAsync("REQ1", 5000));
+            }).GetAwaiter().GetResult();
         }
         finally
         {

@@ -7,7 +7,7 @@ namespace BelriFen.Tests;
 public class SeedLinkClientTests
 {
     [Fact]
-    public async Task HistoryRequestsSendGregorianTimesUnderAThaiCulture()
+    public void HistoryRequestsSendGregorianTimesUnderAThaiCulture()
     {
         // The server refuses each TIME command, so each fetch ends right after sending it.
         var timeLines = new ConcurrentQueue<string>();
@@ -23,8 +23,8 @@ public class SeedLinkClientTests
         {
             CultureInfo.CurrentCulture = CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("th-TH");
 
-            await SeedLinkClient.FetchTimeWindowAsync("127.0.0.1", port, scnl, start, start.AddMinutes(5), 5000, CancellationToken.None);
-            await SeedLinkClient.FetchHistoryStreamAsync("127.0.0.1", port, scnl, start, start.AddMinutes(5), _ => { }, null, CancellationToken.None);
+            SeedLinkClient.FetchTimeWindowAsync("127.0.0.1", port, scnl, start, start.AddMinutes(5), 5000, CancellationToken.None).GetAwaiter().GetResult();
+            SeedLinkClient.FetchHistoryStreamAsync("127.0.0.1", port, scnl, start, start.AddMinutes(5), _ => { }, null, CancellationToken.None).GetAwaiter().GetResult();
         }
         finally
         {

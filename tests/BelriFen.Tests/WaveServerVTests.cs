@@ -7,7 +7,7 @@ namespace BelriFen.Tests;
 public class WaveServerVTests
 {
     [Fact]
-    public async Task GetMenuAsync_StationByStationReadsTheEchoedIdAndReportsAMissingStation()
+    public void GetMenuAsync_StationByStationReadsTheEchoedIdAndReportsAMissingStation()
     {
         // An empty MENU reply makes GetMenuAsync ask MENUSCNL per station; STA2 is not in the tank.
         int port = DataConnectorTests.Serve(line =>
@@ -15,9 +15,6 @@ public class WaveServerVTests
             : line.Contains(" STA1 ") ? (0, "1 7 STA1 EHZ XX 00 1700000000.0 1700086400.0 i4\n")
             : (0, "1 0 STA2 EHZ XX 00 FN\n"), out var listener);
         var mainForm = new MainForm();
-        // Making the form installs a WinForms context that nothing pumps here; the awaits below
-        // go on on the thread pool instead.
-        SynchronizationContext.SetSynchronizationContext(null);
         mainForm.ApplicationSettings.settingParameters.DataSource.ID = "1";
         var stations = new List<EarthwormSCNL>
         {
@@ -27,9 +24,10 @@ public class WaveServerVTests
         var waveServer = new WaveServer_V.WaveServer_V(mainForm.EarthwormDataSource, stations, mainForm, mainForm.ApplicationSettings);
         try
         {
-            Assert.True(await mainForm.EarthwormDataSource.ConnectToDataSource("127.0.0.1", port));
+            // On the pool: the form put a WinForms context on this thread that nothing pumps here.
+            Assert.True(Task.Run(() => mainForm.EarthwormDataSource.ConnectToDataSource("127.0.0.1", port)).GetAwaiter().GetResult());
 
-            Assert.False(await waveServer.GetMenuAsync());
+            Assert.False(Task.Run(() => waveServer.GetMenuAsync()).GetAwaiter().GetResult());
 
             var item = Assert.Single(waveServer.MenuListItems);
             Assert.Equal((7, "STA1", "EHZ", "XX", "00", 1700000000.0, 1700086400.0),
