@@ -18,17 +18,17 @@ public class SeedLinkClientTests
         }, out var listener);
         var scnl = new EarthwormSCNL { StationName = "MKL", ChannelCode = "SHZ", NetworkCode = "VG", LocationCode = "--" };
         var start = new DateTime(2024, 1, 15, 10, 0, 0, DateTimeKind.Utc);
-        CultureInfo culture = CultureInfo.CurrentCulture, threadDefault = CultureInfo.DefaultThreadCurrentCulture;
+        CultureInfo? threadDefault = CultureInfo.DefaultThreadCurrentCulture;
         try
         {
-            CultureInfo.CurrentCulture = CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("th-TH");
+            // Set as the default of every thread, since the fetches go on on pool threads.
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("th-TH");
 
             SeedLinkClient.FetchTimeWindowAsync("127.0.0.1", port, scnl, start, start.AddMinutes(5), 5000, CancellationToken.None).GetAwaiter().GetResult();
             SeedLinkClient.FetchHistoryStreamAsync("127.0.0.1", port, scnl, start, start.AddMinutes(5), _ => { }, null, CancellationToken.None).GetAwaiter().GetResult();
         }
         finally
         {
-            CultureInfo.CurrentCulture = culture;
             CultureInfo.DefaultThreadCurrentCulture = threadDefault;
             listener.Stop();
         }
