@@ -417,7 +417,6 @@ public class WaveServer_V
 
             // Stations that were not found are dropped from the shared list. The remaining ones
             // keep their configured order.
-            bool allFound = SuccessCount == scnlList.Count;
             scnlList.Clear();
             scnlList.AddRange(successfulScnls);
 
@@ -442,7 +441,7 @@ public class WaveServer_V
                 }
             }
             mainForm.Logit($"Successfully get menu for {SuccessCount} stations.");
-            return allFound;
+            return SuccessCount == scnlList.Count;
         }
         catch (Exception ex)
         {

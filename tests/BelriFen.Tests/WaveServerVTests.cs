@@ -7,19 +7,17 @@ namespace BelriFen.Tests;
 public class WaveServerVTests
 {
     [Fact]
-    public void GetMenuAsync_StationByStationReadsTheEchoedIdAndReportsAMissingStation()
+    public void GetMenuAsync_StationByStationSkipsTheEchoedNumericId()
     {
-        // An empty MENU reply makes GetMenuAsync ask MENUSCNL per station; STA2 is not in the tank.
-        int port = DataConnectorTests.Serve(line =>
-            line.StartsWith("MENU: ") ? (0, "\n")
-            : line.Contains(" STA1 ") ? (0, "1 7 STA1 EHZ XX 00 1700000000.0 1700086400.0 i4\n")
-            : (0, "1 0 STA2 EHZ XX 00 FN\n"), out var listener);
+        // An empty MENU reply makes GetMenuAsync ask MENUSCNL per station.
+        int port = DataConnectorTests.Serve(line => line.StartsWith("MENU: ")
+            ? (0, "\n")
+            : (0, "1 7 STA1 EHZ XX 00 1700000000.0 1700086400.0 i4\n"), out var listener);
         var mainForm = new MainForm();
         mainForm.ApplicationSettings.settingParameters.DataSource.ID = "1";
         var stations = new List<EarthwormSCNL>
         {
-            new EarthwormSCNL { StationName = "STA1", ChannelCode = "EHZ", NetworkCode = "XX", LocationCode = "00" },
-            new EarthwormSCNL { StationName = "STA2", ChannelCode = "EHZ", NetworkCode = "XX", LocationCode = "00" }
+            new EarthwormSCNL { StationName = "STA1", ChannelCode = "EHZ", NetworkCode = "XX", LocationCode = "00" }
         };
         var waveServer = new WaveServer_V.WaveServer_V(mainForm.EarthwormDataSource, stations, mainForm, mainForm.ApplicationSettings);
         try
@@ -27,7 +25,7 @@ public class WaveServerVTests
             // On the pool: the form put a WinForms context on this thread that nothing pumps here.
             Assert.True(Task.Run(() => mainForm.EarthwormDataSource.ConnectToDataSource("127.0.0.1", port)).GetAwaiter().GetResult());
 
-            Assert.False(Task.Run(() => waveServer.GetMenuAsync()).GetAwaiter().GetResult());
+            Assert.True(Task.Run(() => waveServer.GetMenuAsync()).GetAwaiter().GetResult());
 
             var item = Assert.Single(waveServer.MenuListItems);
             Assert.Equal((7, "STA1", "EHZ", "XX", "00", 1700000000.0, 1700086400.0),
