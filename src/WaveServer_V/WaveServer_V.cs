@@ -110,10 +110,10 @@ public class WaveServer_V
         return parsedItems;
     }
 
-    public static MenuListItem? ParseMenuLine(string line)
+    public static MenuListItem? ParseMenuLine(string line, string? commId = null)
     {
-        // No ID is passed here, so a prefix is skipped only by the non-integer rule.
-        return ParseMenuText(line).FirstOrDefault();
+        // Without an ID, a prefix is skipped only by the non-integer rule.
+        return ParseMenuText(line, commId).FirstOrDefault();
     }
 
     /// <summary>
@@ -396,7 +396,7 @@ public class WaveServer_V
                         continue;
                     }
 
-                    var menuItem = ParseMenuLine(reply);
+                    var menuItem = ParseMenuLine(reply, commId);
                     if (menuItem != null)
                     {
                         successfulScnls.Add(scnlList[i]);
@@ -525,7 +525,7 @@ public class WaveServer_V
             if (string.IsNullOrEmpty(reply))
                 return null;
 
-            return ParseMenuLine(reply);
+            return ParseMenuLine(reply, commId);
         }
         catch (Exception ex)
         {
