@@ -1,9 +1,7 @@
 using System.Collections.Concurrent;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using BelriFen;
 using BelriFen.Model;
+using BelriFen.Tests;
 
 // MainForm reads and writes the settings files beside the test assembly, so tests that build
 // one share a collection and do not run at the same time.
@@ -34,24 +32,9 @@ public class StationManagerFormTests
     public void AutoScanMergesTheTankAndOkSavesTheCheckedStations()
     {
         // A wave server that answers MENU with the listed station and one more.
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        var server = Task.Run(() =>
-        {
-            using var client = listener.AcceptTcpClient();
-            var stream = client.GetStream();
-            var reader = new StreamReader(stream, Encoding.ASCII);
-            string? request = reader.ReadLine();
-            if (request != null && request.StartsWith("MENU: "))
-            {
-                byte[] reply = Encoding.ASCII.GetBytes(
-                    "REQ1 1 STA1 EHZ XX -- 1700000000.0 1700086400.0 i4 2 STA2 EHZ XX -- 1700000000.0 1700086400.0 i4\n");
-                stream.Write(reply, 0, reply.Length);
-            }
-            // Keep the connection open until the client closes it.
-            reader.ReadLine();
-        });
+        int port = DataConnectorTests.Serve(line => (0, line.StartsWith("MENU: ")
+            ? "REQ1 1 STA1 EHZ XX -- 1700000000.0 1700086400.0 i4 2 STA2 EHZ XX -- 1700000000.0 1700086400.0 i4\n"
+            : ""), out var listener);
 
         var mainForm = new MainForm();
         List<string> savedBefore = mainForm.ApplicationSettings.settingParameters.Stations.ActiveStations.ToList();
