@@ -206,7 +206,7 @@ public class WaveServer_V
                 long epochMs = epoch > 1e12 ? (long)Math.Round(epoch) : (long)Math.Round(epoch * 1000);
                 // The shown text is UTC clock time, because FromUnixTimeMilliseconds gives a
                 // zero-offset value.
-                row.Cells[2].Value = DateTimeOffset.FromUnixTimeMilliseconds((long)epochMs).DateTime.ToString("yyyy-MM-dd HH:mm:ss.fff");
+                row.Cells[2].Value = DateTimeOffset.FromUnixTimeMilliseconds(epochMs).DateTime.ToString("yyyy-MM-dd HH:mm:ss.fff");
             }));
             return;
         }
@@ -218,7 +218,7 @@ public class WaveServer_V
         
         double epochRow = menuItem.EndTime;
         long epochMsRow = epochRow > 1e12 ? (long)Math.Round(epochRow) : (long)Math.Round(epochRow * 1000);
-        rowItem.Cells[2].Value = DateTimeOffset.FromUnixTimeMilliseconds((long)epochMsRow).DateTime.ToString("yyyy-MM-dd HH:mm:ss.fff");
+        rowItem.Cells[2].Value = DateTimeOffset.FromUnixTimeMilliseconds(epochMsRow).DateTime.ToString("yyyy-MM-dd HH:mm:ss.fff");
     }
 
     /// <summary>
