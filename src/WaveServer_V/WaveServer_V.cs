@@ -195,9 +195,9 @@ public class WaveServer_V
             mainForm.StationList.Invoke(new Action(() => 
             {
                 if (mainForm.IsDisposed || mainForm.StationList.IsDisposed) return;
-                int idaddrow = mainForm.StationList.Rows.Add();
-                var row = mainForm.StationList.Rows[idaddrow];
-                row.Cells[0].Value = idaddrow.ToString();
+                int idxRow = mainForm.StationList.Rows.Add();
+                var row = mainForm.StationList.Rows[idxRow];
+                row.Cells[0].Value = idxRow.ToString();
                 row.Cells[1].Value = $"{menuItem.StationName}:{menuItem.ChannelCode}:{menuItem.NetworkCode}:{menuItem.LocationCode}";
                 
                 double epoch = menuItem.EndTime;
