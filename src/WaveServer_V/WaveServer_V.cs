@@ -333,7 +333,7 @@ public class WaveServer_V
                 return false;
             }
 
-            int SuccessCount = 0;
+            int successCount = 0;
             var successfulScnls = new List<EarthwormSCNL>();
             // Cleared before any network call, so a failed run leaves an empty grid rather than
             // stale rows.
@@ -373,8 +373,8 @@ public class WaveServer_V
                     {
                         successfulScnls.Add(scnl);
                         MenuListItems.Add(match);
-                        PopulateStationGridRow(SuccessCount, match);
-                        SuccessCount++;
+                        PopulateStationGridRow(successCount, match);
+                        successCount++;
                         mainForm.Logit($"Added {scnl.StationName}:{scnl.ChannelCode}:{scnl.NetworkCode}:{scnl.LocationCode} from discovered tank.");
                     }
                     else
@@ -401,15 +401,15 @@ public class WaveServer_V
                     {
                         successfulScnls.Add(scnlList[i]);
                         MenuListItems.Add(menuItem);
-                        PopulateStationGridRow(SuccessCount, menuItem);
-                        SuccessCount++;
+                        PopulateStationGridRow(successCount, menuItem);
+                        successCount++;
                     }
                 }
             }
 
             // When nothing was found, scnlList is left untouched so a later retry still has the
             // full configured list.
-            if (SuccessCount == 0)
+            if (successCount == 0)
             {
                 mainForm.Logit("Failed to get menu for any station!");
                 return false;
@@ -426,22 +426,22 @@ public class WaveServer_V
                 {
                     if (mainForm.InvokeRequired)
                     {
-                        // BeginInvoke does not wait. SuccessCount is final by this point, so the
+                        // BeginInvoke does not wait. successCount is final by this point, so the
                         // captured value is the finished count.
                         mainForm.BeginInvoke(new Action(() => 
                         {
                             if (mainForm.IsDisposed || !(mainForm.StatusBar?.Items?.Count > 2)) return;
-                            mainForm.StatusBar.Items[2].Text = $"Number of Stations: {SuccessCount}";
+                            mainForm.StatusBar.Items[2].Text = $"Number of Stations: {successCount}";
                         }));
                     }
                     else
                     {
-                        mainForm.StatusBar.Items[2].Text = $"Number of Stations: {SuccessCount}";
+                        mainForm.StatusBar.Items[2].Text = $"Number of Stations: {successCount}";
                     }
                 }
             }
-            mainForm.Logit($"Successfully get menu for {SuccessCount} stations.");
-            return SuccessCount == scnlList.Count;
+            mainForm.Logit($"Successfully get menu for {successCount} stations.");
+            return successCount == scnlList.Count;
         }
         catch (Exception ex)
         {
