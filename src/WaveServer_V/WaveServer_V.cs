@@ -1,10 +1,8 @@
-using System.Net.Sockets;
 using System.Globalization;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using System.Windows.Forms;
 using BelriFen.Model;
 
 namespace BelriFen.WaveServer_V;
