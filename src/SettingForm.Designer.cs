@@ -106,7 +106,7 @@ partial class SettingForm
     {
         System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(SettingForm));
 
-        // 1. Initialize Core Containers
+        // Initialize Core Containers
         pnlSidebar = new Panel();
         lblSidebarHeader = new Label();
         pnlSidebarDivider = new Panel();
@@ -200,7 +200,7 @@ partial class SettingForm
         grpGeneral.SuspendLayout();
         SuspendLayout();
 
-        // 2. Configure Left Sidebar
+        // Configure Left Sidebar
         pnlSidebar.BackColor = Theme.Panel;
         pnlSidebar.Dock = DockStyle.Left;
         pnlSidebar.Location = new Point(0, 0);
@@ -253,7 +253,7 @@ partial class SettingForm
         btnNavRsamSsam.UseVisualStyleBackColor = true;
         btnNavRsamSsam.Click += BtnNavRsamSsam_Click;
 
-        // 3. Configure Bottom Bar
+        // Configure Bottom Bar
         pnlBottomBar.BackColor = Theme.Panel;
         pnlBottomBar.Controls.Add(pnlBottomDivider);
         pnlBottomBar.Controls.Add(lblActiveStatus);
@@ -309,7 +309,7 @@ partial class SettingForm
         btnCancel.UseVisualStyleBackColor = true;
         btnCancel.Click += BtnCancel_Click;
 
-        // 4. Configure Content Container
+        // Configure Content Container
         pnlContentContainer.BackColor = Theme.Bg;
         pnlContentContainer.Controls.Add(pnlDataSources);
         pnlContentContainer.Controls.Add(pnlRsamSsam);
@@ -839,7 +839,7 @@ partial class SettingForm
         chkUseLocalTime.UseVisualStyleBackColor = true;
         chkUseLocalTime.CheckedChanged += ChkUseLocalTime_CheckedChanged;
 
-        // 5. Finalize SettingForm Layout
+        // Finalize SettingForm Layout
         AutoScaleDimensions = new SizeF(7f, 15f);
         AutoScaleMode = AutoScaleMode.Font;
         BackColor = Theme.Bg;
