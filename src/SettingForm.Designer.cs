@@ -884,7 +884,7 @@ partial class SettingForm
         grpGeneral.PerformLayout();
         ResumeLayout(false);
 
-        // Apply dark theme (buttons, inputs, grid) after all controls are created
+        // Apply the theme (buttons, inputs, grid) after all controls are created
         ApplyTheme();
     }
 
