@@ -93,7 +93,7 @@ namespace BelriFen
         {
             try
             {
-                // 1. Cache station SCNL strings (for proper fallback lookups)
+                // Cache station SCNL strings (for proper fallback lookups)
                 stationScnlStrings.Clear();
                 // LoadActiveStations is called only when StationSCNLList is null. An empty list
                 // skips it and falls through to the plot form's list.
@@ -117,7 +117,7 @@ namespace BelriFen
                     }
                 }
 
-                // 2. Load saved unit and station scale factors
+                // Load saved unit and station scale factors
                 SettingForm.SettingParameters.WaveformCalibrationSettings settings = mainForm.ApplicationSettings?.settingParameters?.WaveformCalibration;
                 // A missing setting or missing unit means raw counts.
                 string savedUnit = settings?.Unit ?? "Counts";
@@ -143,7 +143,7 @@ namespace BelriFen
                     rbUnitCounts.Checked = true;
                 }
 
-                // 2.5 Load calculator parameters
+                // Load calculator parameters
                 var paramSettings = mainForm.ApplicationSettings?.settingParameters?.WaveformCalibrationParams;
                 if (paramSettings != null)
                 {
@@ -201,10 +201,10 @@ namespace BelriFen
                     }
                 }
 
-                // 3. Setup column headers and info descriptions
+                // Setup column headers and info descriptions
                 UpdateGridHeaderAndInfo();
 
-                // 4. Populate table with stations and factors
+                // Populate table with stations and factors
                 gridCalibration.Rows.Clear();
 
                 // A new dictionary is created only when nothing is saved. It compares keys
@@ -397,20 +397,20 @@ namespace BelriFen
 
                 double baseCountsPerV = Math.Pow(2, bits) / range; // e.g. 2^24 / 40 = 419,430.4 Cts/V
 
-                // 1. Preamp Gain Multiplier
+                // Preamp Gain Multiplier
                 double preampDb = (double)numPreampGainDb.Value;
                 // Converts dB to an amplitude ratio: 20 dB gives 10x, 6 dB about 1.995x.
                 double preampGain = Math.Pow(10, preampDb / 20.0);
 
-                // 2. Sensor sensitivity
+                // Sensor sensitivity
                 double sensSens = (double)numSensorSensitivity.Value;
                 if (sensSens <= 0) sensSens = 100.0;
 
-                // 3. Discriminator gain
+                // Discriminator gain
                 double discGain = (double)numDiscriminatorGain.Value;
                 if (discGain <= 0) discGain = 1.0;
 
-                // 4. Drum attenuator multiplier
+                // Drum attenuator multiplier
                 double attDb = 0;
                 switch (cbDrumAttenuator.SelectedIndex)
                 {
@@ -427,7 +427,7 @@ namespace BelriFen
                 // the combo text.
                 double drumAttenGain = Math.Pow(10, -attDb / 20.0);
 
-                // 5. Galvanometer sensitivity
+                // Galvanometer sensitivity
                 double galvaSens = (double)numGalvaSensitivity.Value;
                 if (galvaSens <= 0) galvaSens = 100.0;
 
@@ -606,14 +606,14 @@ namespace BelriFen
                     mainForm.ApplicationSettings.SaveSettings();
                 }
 
-                // 2. Apply to plot form if opened
+                // Apply to plot form if opened
                 if (mainForm.WaveformPlotForm != null && !mainForm.WaveformPlotForm.IsDisposed)
                 {
                     // The settings object and both views receive the same dictionary instance.
                     mainForm.WaveformPlotForm.ApplyUnitCalibration(selectedUnit, newFactors, GetCurrentPhysicalUnitLabel());
                 }
 
-                // 3. Apply to picker form if opened
+                // Apply to picker form if opened
                 if (mainForm.WaveformPickerForm != null && !mainForm.WaveformPickerForm.IsDisposed)
                 {
                     mainForm.WaveformPickerForm.ApplyUnitCalibration(selectedUnit, newFactors, GetCurrentPhysicalUnitLabel());
