@@ -448,11 +448,11 @@ namespace BelriFen
                 }
                 else // Analog Drum Recorder (mm)
                 {
-                    double softwareMux = drumAttenGain * discGain * galvaSens;
+                    double mmPerVolt = drumAttenGain * discGain * galvaSens;
                     // At the defaults, 0.126 × 1 × 100 ≈ 12.59, giving about 33,317 counts/mm. The
                     // floor of 0.0001 keeps the divisor non-zero. The control minimums (36 dB,
                     // 0.01, 0.1) multiply to about 0.000016, so the floor can apply.
-                    countsPerOutputUnit = baseCountsPerV / Math.Max(0.0001, softwareMux);
+                    countsPerOutputUnit = baseCountsPerV / Math.Max(0.0001, mmPerVolt);
                     lblCalcResult.Text = $"Calculated: 1 mm = {countsPerOutputUnit:N1} Counts";
                 }
 
