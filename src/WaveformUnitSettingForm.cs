@@ -229,11 +229,11 @@ namespace BelriFen
                         // "STA:EHZ:NET:00" still matches "STA:EHZ:NET:--", and the reverse.
                         // Substring keeps the trailing colon and swaps only the two location
                         // characters.
-                        string fallback1 = scnl.EndsWith(":--") ? scnl.Substring(0, scnl.Length - 2) + "00" :
-                                           scnl.EndsWith(":00") ? scnl.Substring(0, scnl.Length - 2) + "--" : scnl;
-                        if (sitesFactors.TryGetValue(fallback1, out double f1) && f1 > 0)
+                        string fallbackKey = scnl.EndsWith(":--") ? scnl.Substring(0, scnl.Length - 2) + "00" :
+                                             scnl.EndsWith(":00") ? scnl.Substring(0, scnl.Length - 2) + "--" : scnl;
+                        if (sitesFactors.TryGetValue(fallbackKey, out double fallbackFactor) && fallbackFactor > 0)
                         {
-                            factor = f1;
+                            factor = fallbackFactor;
                         }
                         else
                         {
