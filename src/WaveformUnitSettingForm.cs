@@ -572,11 +572,11 @@ namespace BelriFen
                 foreach (DataGridViewRow row in gridCalibration.Rows)
                 {
                     string scnl = row.Cells[1].Value?.ToString();
-                    string cptVal = row.Cells[2].Value?.ToString();
+                    string factorText = row.Cells[2].Value?.ToString();
 
                     if (!string.IsNullOrEmpty(scnl))
                     {
-                        if (!double.TryParse(cptVal, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double f) || f <= 0)
+                        if (!double.TryParse(factorText, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double f) || f <= 0)
                         {
                             f = 1000.0; // Default fallback
                         }
