@@ -1123,15 +1123,15 @@ public partial class SettingForm : Form
 
     #region -- UILayout.json load / write --
     /// <summary>
-    /// NewParam becomes FormPosition itself and is modified in place. A width or height of 0 or
+    /// newPosition becomes FormPosition itself and is modified in place. A width or height of 0 or
     /// less is filled from the main form's current size, using RestoreBounds when it isn't in
     /// Normal state.
     /// </summary>
-    public void WriteUIPosition(UIFormPosition NewParam)
+    public void WriteUIPosition(UIFormPosition newPosition)
     {
         try
         {
-            FormPosition = NewParam;
+            FormPosition = newPosition;
 
             int mainW = FormPosition.MainForm.Width > 0 ? FormPosition.MainForm.Width : ((mainForm.WindowState == FormWindowState.Normal) ? mainForm.Width : mainForm.RestoreBounds.Width);
             int mainH = FormPosition.MainForm.Height > 0 ? FormPosition.MainForm.Height : ((mainForm.WindowState == FormWindowState.Normal) ? mainForm.Height : mainForm.RestoreBounds.Height);
