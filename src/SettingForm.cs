@@ -45,7 +45,7 @@ public partial class SettingForm : Form
 
     public UIFormPosition FormPosition { get; set; } = new UIFormPosition();
 
-    public class MainFormUI()
+    public class MainFormUI
     {
         public int Top { get; set; }
         public int Left { get; set; }
@@ -54,7 +54,7 @@ public partial class SettingForm : Form
         public string WindowState { get; set; } = "Normal";
     }
 
-    public class ChildUI()
+    public class ChildUI
     {
         public int Top { get; set; }
         public int Left { get; set; }
