@@ -204,7 +204,7 @@ namespace BelriFen
             // The time is converted to the configured zone before formatting so the date in the
             // name matches the display mode. A Kind of Unspecified is used unchanged in either
             // mode.
-            DateTime TimeToCheck = mainForm.ApplicationSettings.settingParameters.General.UseLocalTime ?
+            DateTime zonedTime = mainForm.ApplicationSettings.settingParameters.General.UseLocalTime ?
                 FileTime.Kind == DateTimeKind.Utc ? FileTime.ToLocalTime() : FileTime :
                 FileTime.Kind == DateTimeKind.Local ? FileTime.ToUniversalTime() : FileTime;
 
@@ -212,11 +212,11 @@ namespace BelriFen
             // yyyyMM monthly name.
             if (mainForm.ApplicationSettings.settingParameters.General.RecordDuration == "Daily")
             {
-                return $"{TimeToCheck:yyyyMMdd}_{scnl.NetworkCode}_{scnl.StationName}_{scnl.ChannelCode}RSAM1Min.DAT";
+                return $"{zonedTime:yyyyMMdd}_{scnl.NetworkCode}_{scnl.StationName}_{scnl.ChannelCode}RSAM1Min.DAT";
             }
             else
             {
-                return $"{TimeToCheck:yyyyMM}_{scnl.NetworkCode}_{scnl.StationName}_{scnl.ChannelCode}RSAM1Min.DAT";
+                return $"{zonedTime:yyyyMM}_{scnl.NetworkCode}_{scnl.StationName}_{scnl.ChannelCode}RSAM1Min.DAT";
             }
         }
 
@@ -231,17 +231,17 @@ namespace BelriFen
                 return string.Empty;
             }
 
-            DateTime TimeToCheck = mainForm.ApplicationSettings.settingParameters.General.UseLocalTime ?
+            DateTime zonedTime = mainForm.ApplicationSettings.settingParameters.General.UseLocalTime ?
                 FileTime.Kind == DateTimeKind.Utc ? FileTime.ToLocalTime() : FileTime :
                 FileTime.Kind == DateTimeKind.Local ? FileTime.ToUniversalTime() : FileTime;
 
             if (mainForm.ApplicationSettings.settingParameters.General.RecordDuration == "Daily")
             {
-                return $"{TimeToCheck:yyyyMMdd}_{scnl.NetworkCode}_{scnl.StationName}_{scnl.ChannelCode}RSAM10Min.DAT";
+                return $"{zonedTime:yyyyMMdd}_{scnl.NetworkCode}_{scnl.StationName}_{scnl.ChannelCode}RSAM10Min.DAT";
             }
             else
             {
-                return $"{TimeToCheck:yyyyMM}_{scnl.NetworkCode}_{scnl.StationName}_{scnl.ChannelCode}RSAM10Min.DAT";
+                return $"{zonedTime:yyyyMM}_{scnl.NetworkCode}_{scnl.StationName}_{scnl.ChannelCode}RSAM10Min.DAT";
             }
         }
 

@@ -171,7 +171,7 @@ namespace BelriFen
 
             // The time is converted to the configured zone before formatting. A Kind of
             // Unspecified is used unchanged in either mode.
-            DateTime TimeToCheck = useLocalTime ?
+            DateTime zonedTime = useLocalTime ?
                 FileTime.Kind == DateTimeKind.Utc ? FileTime.ToLocalTime() : FileTime :
                 FileTime.Kind == DateTimeKind.Local ? FileTime.ToUniversalTime() : FileTime;
 
@@ -179,11 +179,11 @@ namespace BelriFen
             // yyyyMM monthly name.
             if (recordDuration == "Daily")
             {
-                return $"{TimeToCheck:yyyyMMdd}_{scnl.NetworkCode}_{scnl.StationName}_{scnl.ChannelCode}SSAM.DAT";
+                return $"{zonedTime:yyyyMMdd}_{scnl.NetworkCode}_{scnl.StationName}_{scnl.ChannelCode}SSAM.DAT";
             }
             else
             {
-                return $"{TimeToCheck:yyyyMM}_{scnl.NetworkCode}_{scnl.StationName}_{scnl.ChannelCode}SSAM.DAT";
+                return $"{zonedTime:yyyyMM}_{scnl.NetworkCode}_{scnl.StationName}_{scnl.ChannelCode}SSAM.DAT";
             }
         }
 
