@@ -93,7 +93,7 @@ namespace BelriFen
         {
             try
             {
-                // 1. Cache station SCNL strings (for proper fallback lookups)
+                // Cache station SCNL strings (for proper fallback lookups)
                 stationScnlStrings.Clear();
                 // LoadActiveStations is called only when StationSCNLList is null. An empty list
                 // skips it and falls through to the plot form's list.
@@ -117,7 +117,7 @@ namespace BelriFen
                     }
                 }
 
-                // 2. Load saved unit and station scale factors
+                // Load saved unit and station scale factors
                 SettingForm.SettingParameters.WaveformCalibrationSettings settings = mainForm.ApplicationSettings?.settingParameters?.WaveformCalibration;
                 // A missing setting or missing unit means raw counts.
                 string savedUnit = settings?.Unit ?? "Counts";
@@ -143,7 +143,7 @@ namespace BelriFen
                     rbUnitCounts.Checked = true;
                 }
 
-                // 2.5 Load calculator parameters
+                // Load calculator parameters
                 var paramSettings = mainForm.ApplicationSettings?.settingParameters?.WaveformCalibrationParams;
                 if (paramSettings != null)
                 {
@@ -201,10 +201,10 @@ namespace BelriFen
                     }
                 }
 
-                // 3. Setup column headers and info descriptions
+                // Setup column headers and info descriptions
                 UpdateGridHeaderAndInfo();
 
-                // 4. Populate table with stations and factors
+                // Populate table with stations and factors
                 gridCalibration.Rows.Clear();
 
                 // A new dictionary is created only when nothing is saved. It compares keys
@@ -229,11 +229,11 @@ namespace BelriFen
                         // "STA:EHZ:NET:00" still matches "STA:EHZ:NET:--", and the reverse.
                         // Substring keeps the trailing colon and swaps only the two location
                         // characters.
-                        string fallback1 = scnl.EndsWith(":--") ? scnl.Substring(0, scnl.Length - 2) + "00" :
-                                           scnl.EndsWith(":00") ? scnl.Substring(0, scnl.Length - 2) + "--" : scnl;
-                        if (sitesFactors.TryGetValue(fallback1, out double f1) && f1 > 0)
+                        string fallbackKey = scnl.EndsWith(":--") ? scnl.Substring(0, scnl.Length - 2) + "00" :
+                                             scnl.EndsWith(":00") ? scnl.Substring(0, scnl.Length - 2) + "--" : scnl;
+                        if (sitesFactors.TryGetValue(fallbackKey, out double fallbackFactor) && fallbackFactor > 0)
                         {
-                            factor = f1;
+                            factor = fallbackFactor;
                         }
                         else
                         {
@@ -397,20 +397,20 @@ namespace BelriFen
 
                 double baseCountsPerV = Math.Pow(2, bits) / range; // e.g. 2^24 / 40 = 419,430.4 Cts/V
 
-                // 1. Preamp Gain Multiplier
+                // Preamp Gain Multiplier
                 double preampDb = (double)numPreampGainDb.Value;
                 // Converts dB to an amplitude ratio: 20 dB gives 10x, 6 dB about 1.995x.
                 double preampGain = Math.Pow(10, preampDb / 20.0);
 
-                // 2. Sensor sensitivity
+                // Sensor sensitivity
                 double sensSens = (double)numSensorSensitivity.Value;
                 if (sensSens <= 0) sensSens = 100.0;
 
-                // 3. Discriminator gain
+                // Discriminator gain
                 double discGain = (double)numDiscriminatorGain.Value;
                 if (discGain <= 0) discGain = 1.0;
 
-                // 4. Drum attenuator multiplier
+                // Drum attenuator multiplier
                 double attDb = 0;
                 switch (cbDrumAttenuator.SelectedIndex)
                 {
@@ -427,7 +427,7 @@ namespace BelriFen
                 // the combo text.
                 double drumAttenGain = Math.Pow(10, -attDb / 20.0);
 
-                // 5. Galvanometer sensitivity
+                // Galvanometer sensitivity
                 double galvaSens = (double)numGalvaSensitivity.Value;
                 if (galvaSens <= 0) galvaSens = 100.0;
 
@@ -448,11 +448,11 @@ namespace BelriFen
                 }
                 else // Analog Drum Recorder (mm)
                 {
-                    double softwareMux = drumAttenGain * discGain * galvaSens;
+                    double mmPerVolt = drumAttenGain * discGain * galvaSens;
                     // At the defaults, 0.126 × 1 × 100 ≈ 12.59, giving about 33,317 counts/mm. The
                     // floor of 0.0001 keeps the divisor non-zero. The control minimums (36 dB,
                     // 0.01, 0.1) multiply to about 0.000016, so the floor can apply.
-                    countsPerOutputUnit = baseCountsPerV / Math.Max(0.0001, softwareMux);
+                    countsPerOutputUnit = baseCountsPerV / Math.Max(0.0001, mmPerVolt);
                     lblCalcResult.Text = $"Calculated: 1 mm = {countsPerOutputUnit:N1} Counts";
                 }
 
@@ -572,11 +572,11 @@ namespace BelriFen
                 foreach (DataGridViewRow row in gridCalibration.Rows)
                 {
                     string scnl = row.Cells[1].Value?.ToString();
-                    string cptVal = row.Cells[2].Value?.ToString();
+                    string factorText = row.Cells[2].Value?.ToString();
 
                     if (!string.IsNullOrEmpty(scnl))
                     {
-                        if (!double.TryParse(cptVal, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double f) || f <= 0)
+                        if (!double.TryParse(factorText, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double f) || f <= 0)
                         {
                             f = 1000.0; // Default fallback
                         }
@@ -606,14 +606,14 @@ namespace BelriFen
                     mainForm.ApplicationSettings.SaveSettings();
                 }
 
-                // 2. Apply to plot form if opened
+                // Apply to plot form if opened
                 if (mainForm.WaveformPlotForm != null && !mainForm.WaveformPlotForm.IsDisposed)
                 {
                     // The settings object and both views receive the same dictionary instance.
                     mainForm.WaveformPlotForm.ApplyUnitCalibration(selectedUnit, newFactors, GetCurrentPhysicalUnitLabel());
                 }
 
-                // 3. Apply to picker form if opened
+                // Apply to picker form if opened
                 if (mainForm.WaveformPickerForm != null && !mainForm.WaveformPickerForm.IsDisposed)
                 {
                     mainForm.WaveformPickerForm.ApplyUnitCalibration(selectedUnit, newFactors, GetCurrentPhysicalUnitLabel());
