@@ -3,7 +3,7 @@ namespace BelriFen;
 // Application-wide colour palette and styling helpers. Forms call ApplyGrid /
 // ApplyInput / ApplyButton / ApplyStrip on their controls so the whole app shares
 // one flat, light look. Tool-strip, menu and status-strip rendering goes through
-// DarkRenderer, driven by the DarkColors table below.
+// PaletteRenderer, driven by the PaletteColors table below.
 // ---------------------------------------------------------------------------
 internal static class Theme {
     // ----- Palette (softened greyscale + ochre)
@@ -92,7 +92,7 @@ internal static class Theme {
     // instead of the system menu colours.
     public static void ApplyStrip(ToolStrip strip) {
         // Each call creates a new renderer, so strips do not share one instance.
-        strip.Renderer  = new DarkRenderer();
+        strip.Renderer  = new PaletteRenderer();
         strip.BackColor = Panel;
         strip.ForeColor = Text;
     }
@@ -101,12 +101,12 @@ internal static class Theme {
     /// Every begin, middle and end entry of each gradient returns the same colour, so strips,
     /// margins and buttons render as flat fills.
     /// </summary>
-    sealed class DarkColors : ProfessionalColorTable {
+    sealed class PaletteColors : ProfessionalColorTable {
         static readonly Color MenuHoverBorder = Color.FromArgb(184, 188, 196);
 
         // Use custom colours rather than the native Windows menu/selection
         // colours, so the app looks the same on every machine.
-        public DarkColors() { UseSystemColors = false; }
+        public PaletteColors() { UseSystemColors = false; }
 
         public override Color ToolStripDropDownBackground => Surface;
         public override Color MenuBorder           => Grid;
@@ -163,12 +163,12 @@ internal static class Theme {
         public override Color StatusStripGradientEnd      => Panel;
     }
 
-    sealed class DarkRenderer : ToolStripProfessionalRenderer {
+    sealed class PaletteRenderer : ToolStripProfessionalRenderer {
         /// <summary>
         /// Square corners are needed because the strip border is drawn by OnRenderToolStripBorder
         /// below rather than by the base renderer.
         /// </summary>
-        public DarkRenderer() : base(new DarkColors()) { RoundedEdges = false; }
+        public PaletteRenderer() : base(new PaletteColors()) { RoundedEdges = false; }
 
         // Draw the strip borders explicitly: a full 1px outline for drop-downs,
         // a top edge for the status bar and a bottom edge for other strips.
