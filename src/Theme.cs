@@ -175,7 +175,6 @@ internal static class Theme {
         protected override void OnRenderToolStripBorder(ToolStripRenderEventArgs e) {
             using Pen pen = new(Grid);
             Graphics g = e.Graphics;
-            _ = e.AffectedBounds;
             if (e.ToolStrip is ToolStripDropDown) {
                 // DrawRectangle with a 1px pen also covers the pixel at x + width, so the size is
                 // reduced by one. For a 200px wide drop-down, the outline spans x 0..199.
