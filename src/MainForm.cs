@@ -543,7 +543,7 @@ namespace BelriFen
                 // -1 matches no real second, so the first second that is divisible by 5 always
                 // triggers a status refresh.
                 var LastStatusCheckSecond = -1;
-                // 3 Check If Time is up
+                // Check If Time is up
                 bool isSeedLink = string.Equals(ApplicationSettings.ActiveProfile?.SourceType,
                     "SEEDLink Server", StringComparison.OrdinalIgnoreCase);
                 while (!cancellationToken.IsCancellationRequested)
