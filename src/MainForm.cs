@@ -789,17 +789,17 @@ namespace BelriFen
                                                 continue;
                                             }
                                             
-                                            double[]? ssamProcesssedData = SSAMProcessor.CalculateSSAM
+                                            double[]? ssamProcessedData = SSAMProcessor.CalculateSSAM
                                                 (waveData, SSAMPlotForm.SSAMBandFrequencyList[k].Frequency,
                                                  128.0, fetchedWindow, 1024);
 
-                                            if (ssamProcesssedData is not null)
+                                            if (ssamProcessedData is not null)
                                             {
                                                 // PlotBuffer belongs to the band, not to the
                                                 // station, so each station overwrites it.
                                                 // PutDataToSSAMPlot(i) is called right after this
                                                 // station's bands have been filled.
-                                                SSAMPlotForm.SSAMBandFrequencyList[k].PlotBuffer = ssamProcesssedData;
+                                                SSAMPlotForm.SSAMBandFrequencyList[k].PlotBuffer = ssamProcessedData;
 
                                                 // The record time is the start of the minute
                                                 // fetched, not the trace header, whose first packet
@@ -814,7 +814,7 @@ namespace BelriFen
                                                 // zeros to seven characters, e.g. 42 -> "0000042".
                                                 // Longer values are not cut. Lines end in "\n" only.
                                                 string fileLine = saveTime.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + "," +
-                                                    string.Join(",", ssamProcesssedData.Select(val => val.ToString().PadLeft(7, '0'))) + "\n";
+                                                    string.Join(",", ssamProcessedData.Select(val => val.ToString().PadLeft(7, '0'))) + "\n";
 
                                                 // The band directory is created on first write.
                                                 // File.AppendAllText creates a missing file but not
