@@ -27,14 +27,14 @@ namespace BelriFen
         private HelicorderModel _model;
         private bool _isLiveMode = true;
 
-        // Fase 2: Async data-fetching worker
+        // Async data-fetching worker
         private CancellationTokenSource _workerCts;
         private readonly System.Windows.Forms.Timer _realtimeTimer;
         private readonly System.Windows.Forms.Timer _scrollDebounceTimer;
         private DateTime _customAnchorUtc = DateTime.UtcNow;
         private bool _isLocalTime = false;
 
-        // Fase 3: Interactive highlight, hover coordinates, zoom gain, and real-time slow background backfill
+        // Interactive highlight, hover coordinates, zoom gain, and real-time slow background backfill
         private float _gainMultiplier = 1.0f;
         private Point? _hoverPoint = null;
         private DateTime? _hoverTimeUtc = null;
@@ -452,13 +452,13 @@ namespace BelriFen
             UpdateDataRangeLabel();
             helicorderCanvas.Invalidate();
 
-            // Fase 2: Start historical gap backfill worker
+            // Start historical gap backfill worker
             var localToken = _workerCts.Token;
             // The worker receives this model rather than reading _model, so a later rebuild cannot
             // redirect its ingests.
             _ = Task.Run(() => FetchHistoricalGapsWorkerAsync(_model, localToken), localToken);
 
-            // Fase 3: Start real-time background fetching timer
+            // Start real-time background fetching timer
             _realtimeTimer.Start();
         }
 
@@ -1036,7 +1036,7 @@ namespace BelriFen
             catch { }
         }
 
-        // Fase 3: Timer to continuously update real-time tail rows when in Live Mode
+        // Timer to continuously update real-time tail rows when in Live Mode
         // ------------------------------------------------------------------
         //  Fast real-time loop — offset-only fetch for the tail, last 3 min.
         //  History is owned by the startup backfill, NOT by this timer, so a
