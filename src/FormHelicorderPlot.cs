@@ -231,21 +231,21 @@ namespace BelriFen
             if (_loadingSettings) return;
             try
             {
-                var ff = _mainForm.ApplicationSettings.FormPosition;
-                if (ff.Helicorder != null)
+                var pos = _mainForm.ApplicationSettings.FormPosition;
+                if (pos.Helicorder != null)
                 {
                     // Each fallback is the default item text, written when nothing is selected.
-                    ff.Helicorder.Duration = cmbDuration.SelectedItem?.ToString() ?? "12 Hours";
-                    ff.Helicorder.Interval = cmbInterval.SelectedItem?.ToString() ?? "30 Minutes";
-                    ff.Helicorder.Gain = cmbGain.SelectedItem?.ToString() ?? "1.0x";
-                    ff.Helicorder.TimeMode = cmbTimeMode.SelectedItem?.ToString() ?? "UTC";
-                    ff.Helicorder.Window = cmbWindow.SelectedItem?.ToString() ?? "1 min";
-                    ff.Helicorder.ScrollStep = cmbScrollStep.SelectedItem?.ToString() ?? "1 Line";
+                    pos.Helicorder.Duration = cmbDuration.SelectedItem?.ToString() ?? "12 Hours";
+                    pos.Helicorder.Interval = cmbInterval.SelectedItem?.ToString() ?? "30 Minutes";
+                    pos.Helicorder.Gain = cmbGain.SelectedItem?.ToString() ?? "1.0x";
+                    pos.Helicorder.TimeMode = cmbTimeMode.SelectedItem?.ToString() ?? "UTC";
+                    pos.Helicorder.Window = cmbWindow.SelectedItem?.ToString() ?? "1 min";
+                    pos.Helicorder.ScrollStep = cmbScrollStep.SelectedItem?.ToString() ?? "1 Line";
                     if (_currentSCNL != null)
                     {
                         // Stored as station:channel:network:location, the form SetStations reads
                         // back; only the first three parts are matched there.
-                        ff.Helicorder.Station = $"{_currentSCNL.StationName}:{_currentSCNL.ChannelCode}:{_currentSCNL.NetworkCode}:{_currentSCNL.LocationCode}";
+                        pos.Helicorder.Station = $"{_currentSCNL.StationName}:{_currentSCNL.ChannelCode}:{_currentSCNL.NetworkCode}:{_currentSCNL.LocationCode}";
                     }
                 }
             }
@@ -1742,20 +1742,20 @@ namespace BelriFen
             {
                 try
                 {
-                    var ff = _mainForm.ApplicationSettings.FormPosition;
+                    var pos = _mainForm.ApplicationSettings.FormPosition;
                     // RestoreBounds keeps the normal-size rectangle when the form is maximized or
                     // minimized.
                     Rectangle r = WindowState == FormWindowState.Normal ? Bounds : RestoreBounds;
 
-                    ff.Helicorder.Left   = r.Left;
-                    ff.Helicorder.Top    = r.Top;
-                    ff.Helicorder.Width  = r.Width;
-                    ff.Helicorder.Height = r.Height;
-                    ff.Helicorder.WindowState = WindowState == FormWindowState.Maximized ? "Maximized" : "Normal";
-                    ff.Helicorder.Visible = false;
+                    pos.Helicorder.Left   = r.Left;
+                    pos.Helicorder.Top    = r.Top;
+                    pos.Helicorder.Width  = r.Width;
+                    pos.Helicorder.Height = r.Height;
+                    pos.Helicorder.WindowState = WindowState == FormWindowState.Maximized ? "Maximized" : "Normal";
+                    pos.Helicorder.Visible = false;
 
                     SaveHelicorderSettings();
-                    _mainForm.ApplicationSettings.WriteUIPosition(ff);
+                    _mainForm.ApplicationSettings.WriteUIPosition(pos);
                 }
                 catch { }
             }
