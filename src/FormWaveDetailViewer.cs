@@ -250,10 +250,10 @@ namespace BelriFen
 
         private void UpdateWindowTitle()
         {
-            var startStr = _useLocalTime ? _windowStartUtc.ToLocalTime() : _windowStartUtc;
-            var endStr = _useLocalTime ? _windowEndUtc.ToLocalTime() : _windowEndUtc;
+            var start = _useLocalTime ? _windowStartUtc.ToLocalTime() : _windowStartUtc;
+            var end = _useLocalTime ? _windowEndUtc.ToLocalTime() : _windowEndUtc;
             var tzLabel = _useLocalTime ? "WIB" : "UTC";
-            this.Text = $"Waveform Detail - {_scnl.StationName} {_scnl.ChannelCode} @ {startStr:yyyy-MM-dd HH:mm:ss} - {endStr:HH:mm:ss} {tzLabel}";
+            this.Text = $"Waveform Detail - {_scnl.StationName} {_scnl.ChannelCode} @ {start:yyyy-MM-dd HH:mm:ss} - {end:HH:mm:ss} {tzLabel}";
         }
 
         private string ActiveUnit => _unitSource?.AmplitudeUnit ?? "Counts";
