@@ -156,7 +156,7 @@ namespace BelriFen
                 }
             };
 
-            plotUnitLabelInit();
+            UpdatePlotUnitLabel();
             UpdateFilterControls();
             _ = LoadWaveformDataAsync();
         }
@@ -299,7 +299,7 @@ namespace BelriFen
             return v.ToString("N0", CultureInfo.InvariantCulture);
         }
 
-        private void plotUnitLabelInit()
+        private void UpdatePlotUnitLabel()
         {
             if (_currentViewMode == DetailViewMode.Waveform)
             {
@@ -323,7 +323,7 @@ namespace BelriFen
         private void ApplyUnitChange()
         {
             if (IsDisposed) return;
-            plotUnitLabelInit();
+            UpdatePlotUnitLabel();
             RefreshPlotData(render: false);
 
             if (_currentViewMode == DetailViewMode.Waveform)
