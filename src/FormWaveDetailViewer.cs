@@ -902,12 +902,12 @@ namespace BelriFen
 
             string? filterError = null;
             int filterMode = cmbFilter.SelectedIndex;
-            bool hpOk = TryGetCorner(txtFcHigh, out double fcHigh);
-            bool lpOk = TryGetCorner(txtFcLow, out double fcLow);
-            bool bpOk = hpOk && lpOk && fcLow < fcHigh;
+            bool fcHighOk = TryGetCorner(txtFcHigh, out double fcHigh);
+            bool fcLowOk = TryGetCorner(txtFcLow, out double fcLow);
+            bool bpOk = fcHighOk && fcLowOk && fcLow < fcHigh;
 
-            if (filterMode == 1 && !hpOk) filterError = InvalidCornerMsg();
-            else if (filterMode == 2 && !lpOk) filterError = InvalidCornerMsg();
+            if (filterMode == 1 && !fcHighOk) filterError = InvalidCornerMsg();
+            else if (filterMode == 2 && !fcLowOk) filterError = InvalidCornerMsg();
             else if (filterMode == 3 && !bpOk) filterError = InvalidCornerMsg();
 
             double scale = GetScaleFactor();
@@ -923,13 +923,13 @@ namespace BelriFen
                 switch (filterMode)
                 {
                     case 1: // LPF
-                        if (hpOk)
+                        if (fcHighOk)
                             filtered = seg.Counts.Length >= 4 ? SeismicFilter.Lowpass(seg.Counts, _sampleRate, fcHigh) : SeismicFilter.Demean(seg.Counts.AsSpan());
                         else
                             filtered = SeismicFilter.Demean(seg.Counts.AsSpan());
                         break;
                     case 2: // HPF
-                        if (lpOk)
+                        if (fcLowOk)
                             filtered = seg.Counts.Length >= 4 ? SeismicFilter.Highpass(seg.Counts, _sampleRate, fcLow) : SeismicFilter.Demean(seg.Counts.AsSpan());
                         else
                             filtered = SeismicFilter.Demean(seg.Counts.AsSpan());
