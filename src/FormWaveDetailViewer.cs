@@ -827,7 +827,7 @@ namespace BelriFen
                             if (double.IsNegativeInfinity(prevTimeAbs) || tAbs > prevTimeAbs + 0.00001)
                             {
                                 currentOadUtc.Add(25569.0 + tAbs / 86400.0);
-                                currentCounts.Add((double)pkt.data[j]);
+                                currentCounts.Add(pkt.data[j]);
                                 prevTimeAbs = tAbs;
                             }
                         }
