@@ -78,7 +78,7 @@ internal static class Theme {
             // Hover is a lighter shade of Accent: (217,119,6) becomes (234,138,16). The pressed
             // colour is the same value as Warn.
             b.FlatAppearance.MouseOverBackColor = Color.FromArgb(234, 138, 16);
-            b.FlatAppearance.MouseDownBackColor = Color.FromArgb(180, 83, 9);
+            b.FlatAppearance.MouseDownBackColor = Warn;
         } else {
             b.BackColor = Surface; b.ForeColor = Text;
             b.FlatAppearance.BorderSize         = 1;
