@@ -805,7 +805,7 @@ namespace BelriFen
             {
                 alive = acquisitionTask != null && !acquisitionTask.IsCompleted && acquisitionCts?.IsCancellationRequested == false;
             }
-            if (!alive) StartRealtimeAcquisitionAsync(mainForm.GlobalCancellationToken.Token);
+            if (!alive) StartRealtimeAcquisitionAsync(mainForm.GlobalCancellationTokenSource.Token);
         }
 
         public void StopAcquisition()

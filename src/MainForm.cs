@@ -99,7 +99,7 @@ namespace BelriFen
         /// Replaced, not reset, on a station change. Anything started earlier keeps the old,
         /// cancelled token.
         /// </summary>
-        public CancellationTokenSource GlobalCancellationToken = new CancellationTokenSource();
+        public CancellationTokenSource GlobalCancellationTokenSource = new CancellationTokenSource();
 
         /// <summary>
         /// Construction order matters. Designer controls come first, then the menus that rearrange
@@ -163,7 +163,7 @@ namespace BelriFen
         {
             // Startup awaits the connection while the form keeps loading. SystemStartAsync catches
             // its own exceptions, so none escape this async void handler.
-            await SystemStartAsync(GlobalCancellationToken.Token);
+            await SystemStartAsync(GlobalCancellationTokenSource.Token);
         }
 
         private void MainForm_Shown(object sender, EventArgs e)
@@ -1003,11 +1003,11 @@ namespace BelriFen
             {
                 Logit($"Applying {newStations.Count} active stations and updating acquisition...");
                 // Cancel existing tasks
-                GlobalCancellationToken.Cancel();
+                GlobalCancellationTokenSource.Cancel();
                 // A new source must exist before SystemStartAsync reads
-                // GlobalCancellationToken.Token. Tasks already running keep the old, cancelled
+                // GlobalCancellationTokenSource.Token. Tasks already running keep the old, cancelled
                 // token.
-                GlobalCancellationToken = new CancellationTokenSource();
+                GlobalCancellationTokenSource = new CancellationTokenSource();
 
                 // Update station lists
                 StationSCNLList = newStations;
@@ -1057,7 +1057,7 @@ namespace BelriFen
                 isStartingSystem = false;
 
                 // Restart acquisition with new stations
-                await SystemStartAsync(GlobalCancellationToken.Token);
+                await SystemStartAsync(GlobalCancellationTokenSource.Token);
             }
             catch (Exception ex)
             {
@@ -1802,7 +1802,7 @@ namespace BelriFen
                 }
             }
             // Begin cleanup
-            try { GlobalCancellationToken.Cancel(); } catch { }
+            try { GlobalCancellationTokenSource.Cancel(); } catch { }
             // Cancellation and disconnection come before the save and the Dispose calls below.
             try { WaveformPlotForm?.StopAcquisition(); } catch { }
             // The layout save that follows must stay ahead of the Dispose calls. It reads Bounds,
