@@ -156,7 +156,7 @@ namespace BelriFen
                 }
             };
 
-            plotUnitLabelInit();
+            UpdatePlotUnitLabel();
             UpdateFilterControls();
             _ = LoadWaveformDataAsync();
         }
@@ -250,10 +250,10 @@ namespace BelriFen
 
         private void UpdateWindowTitle()
         {
-            var startStr = _useLocalTime ? _windowStartUtc.ToLocalTime() : _windowStartUtc;
-            var endStr = _useLocalTime ? _windowEndUtc.ToLocalTime() : _windowEndUtc;
+            var start = _useLocalTime ? _windowStartUtc.ToLocalTime() : _windowStartUtc;
+            var end = _useLocalTime ? _windowEndUtc.ToLocalTime() : _windowEndUtc;
             var tzLabel = _useLocalTime ? "WIB" : "UTC";
-            this.Text = $"Waveform Detail - {_scnl.StationName} {_scnl.ChannelCode} @ {startStr:yyyy-MM-dd HH:mm:ss} - {endStr:HH:mm:ss} {tzLabel}";
+            this.Text = $"Waveform Detail - {_scnl.StationName} {_scnl.ChannelCode} @ {start:yyyy-MM-dd HH:mm:ss} - {end:HH:mm:ss} {tzLabel}";
         }
 
         private string ActiveUnit => _unitSource?.AmplitudeUnit ?? "Counts";
@@ -299,7 +299,7 @@ namespace BelriFen
             return v.ToString("N0", CultureInfo.InvariantCulture);
         }
 
-        private void plotUnitLabelInit()
+        private void UpdatePlotUnitLabel()
         {
             if (_currentViewMode == DetailViewMode.Waveform)
             {
@@ -323,7 +323,7 @@ namespace BelriFen
         private void ApplyUnitChange()
         {
             if (IsDisposed) return;
-            plotUnitLabelInit();
+            UpdatePlotUnitLabel();
             RefreshPlotData(render: false);
 
             if (_currentViewMode == DetailViewMode.Waveform)
@@ -827,7 +827,7 @@ namespace BelriFen
                             if (double.IsNegativeInfinity(prevTimeAbs) || tAbs > prevTimeAbs + 0.00001)
                             {
                                 currentOadUtc.Add(25569.0 + tAbs / 86400.0);
-                                currentCounts.Add((double)pkt.data[j]);
+                                currentCounts.Add(pkt.data[j]);
                                 prevTimeAbs = tAbs;
                             }
                         }
@@ -902,12 +902,12 @@ namespace BelriFen
 
             string? filterError = null;
             int filterMode = cmbFilter.SelectedIndex;
-            bool hpOk = TryGetCorner(txtFcHigh, out double fcHigh);
-            bool lpOk = TryGetCorner(txtFcLow, out double fcLow);
-            bool bpOk = hpOk && lpOk && fcLow < fcHigh;
+            bool fcHighOk = TryGetCorner(txtFcHigh, out double fcHigh);
+            bool fcLowOk = TryGetCorner(txtFcLow, out double fcLow);
+            bool bpOk = fcHighOk && fcLowOk && fcLow < fcHigh;
 
-            if (filterMode == 1 && !hpOk) filterError = InvalidCornerMsg();
-            else if (filterMode == 2 && !lpOk) filterError = InvalidCornerMsg();
+            if (filterMode == 1 && !fcHighOk) filterError = InvalidCornerMsg();
+            else if (filterMode == 2 && !fcLowOk) filterError = InvalidCornerMsg();
             else if (filterMode == 3 && !bpOk) filterError = InvalidCornerMsg();
 
             double scale = GetScaleFactor();
@@ -923,13 +923,13 @@ namespace BelriFen
                 switch (filterMode)
                 {
                     case 1: // LPF
-                        if (hpOk)
+                        if (fcHighOk)
                             filtered = seg.Counts.Length >= 4 ? SeismicFilter.Lowpass(seg.Counts, _sampleRate, fcHigh) : SeismicFilter.Demean(seg.Counts.AsSpan());
                         else
                             filtered = SeismicFilter.Demean(seg.Counts.AsSpan());
                         break;
                     case 2: // HPF
-                        if (lpOk)
+                        if (fcLowOk)
                             filtered = seg.Counts.Length >= 4 ? SeismicFilter.Highpass(seg.Counts, _sampleRate, fcLow) : SeismicFilter.Demean(seg.Counts.AsSpan());
                         else
                             filtered = SeismicFilter.Demean(seg.Counts.AsSpan());

@@ -99,7 +99,7 @@ namespace BelriFen
         /// Replaced, not reset, on a station change. Anything started earlier keeps the old,
         /// cancelled token.
         /// </summary>
-        public CancellationTokenSource GlobalCancellationToken = new CancellationTokenSource();
+        public CancellationTokenSource GlobalCancellationTokenSource = new CancellationTokenSource();
 
         /// <summary>
         /// Construction order matters. Designer controls come first, then the menus that rearrange
@@ -163,7 +163,7 @@ namespace BelriFen
         {
             // Startup awaits the connection while the form keeps loading. SystemStartAsync catches
             // its own exceptions, so none escape this async void handler.
-            await SystemStartAsync(GlobalCancellationToken.Token);
+            await SystemStartAsync(GlobalCancellationTokenSource.Token);
         }
 
         private void MainForm_Shown(object sender, EventArgs e)
@@ -543,7 +543,7 @@ namespace BelriFen
                 // -1 matches no real second, so the first second that is divisible by 5 always
                 // triggers a status refresh.
                 var LastStatusCheckSecond = -1;
-                // 3 Check If Time is up
+                // Check If Time is up
                 bool isSeedLink = string.Equals(ApplicationSettings.ActiveProfile?.SourceType,
                     "SEEDLink Server", StringComparison.OrdinalIgnoreCase);
                 while (!cancellationToken.IsCancellationRequested)
@@ -789,17 +789,17 @@ namespace BelriFen
                                                 continue;
                                             }
                                             
-                                            double[]? ssamProcesssedData = SSAMProcessor.CalculateSSAM
+                                            double[]? ssamProcessedData = SSAMProcessor.CalculateSSAM
                                                 (waveData, SSAMPlotForm.SSAMBandFrequencyList[k].Frequency,
                                                  128.0, fetchedWindow, 1024);
 
-                                            if (ssamProcesssedData is not null)
+                                            if (ssamProcessedData is not null)
                                             {
                                                 // PlotBuffer belongs to the band, not to the
                                                 // station, so each station overwrites it.
                                                 // PutDataToSSAMPlot(i) is called right after this
                                                 // station's bands have been filled.
-                                                SSAMPlotForm.SSAMBandFrequencyList[k].PlotBuffer = ssamProcesssedData;
+                                                SSAMPlotForm.SSAMBandFrequencyList[k].PlotBuffer = ssamProcessedData;
 
                                                 // The record time is the start of the minute
                                                 // fetched, not the trace header, whose first packet
@@ -814,7 +814,7 @@ namespace BelriFen
                                                 // zeros to seven characters, e.g. 42 -> "0000042".
                                                 // Longer values are not cut. Lines end in "\n" only.
                                                 string fileLine = saveTime.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + "," +
-                                                    string.Join(",", ssamProcesssedData.Select(val => val.ToString().PadLeft(7, '0'))) + "\n";
+                                                    string.Join(",", ssamProcessedData.Select(val => val.ToString().PadLeft(7, '0'))) + "\n";
 
                                                 // The band directory is created on first write.
                                                 // File.AppendAllText creates a missing file but not
@@ -1003,11 +1003,11 @@ namespace BelriFen
             {
                 Logit($"Applying {newStations.Count} active stations and updating acquisition...");
                 // Cancel existing tasks
-                GlobalCancellationToken.Cancel();
+                GlobalCancellationTokenSource.Cancel();
                 // A new source must exist before SystemStartAsync reads
-                // GlobalCancellationToken.Token. Tasks already running keep the old, cancelled
+                // GlobalCancellationTokenSource.Token. Tasks already running keep the old, cancelled
                 // token.
-                GlobalCancellationToken = new CancellationTokenSource();
+                GlobalCancellationTokenSource = new CancellationTokenSource();
 
                 // Update station lists
                 StationSCNLList = newStations;
@@ -1057,7 +1057,7 @@ namespace BelriFen
                 isStartingSystem = false;
 
                 // Restart acquisition with new stations
-                await SystemStartAsync(GlobalCancellationToken.Token);
+                await SystemStartAsync(GlobalCancellationTokenSource.Token);
             }
             catch (Exception ex)
             {
@@ -1802,7 +1802,7 @@ namespace BelriFen
                 }
             }
             // Begin cleanup
-            try { GlobalCancellationToken.Cancel(); } catch { }
+            try { GlobalCancellationTokenSource.Cancel(); } catch { }
             // Cancellation and disconnection come before the save and the Dispose calls below.
             try { WaveformPlotForm?.StopAcquisition(); } catch { }
             // The layout save that follows must stay ahead of the Dispose calls. It reads Bounds,
