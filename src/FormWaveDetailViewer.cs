@@ -709,7 +709,7 @@ namespace BelriFen
                 var main = Application.OpenForms.OfType<MainForm>().FirstOrDefault();
                 bool isSeedLink = string.Equals(main?.ApplicationSettings?.ActiveProfile?.SourceType, "SEEDLink Server", StringComparison.OrdinalIgnoreCase);
 
-                List<EarthwormTrace.TRace2Pack> validPacks = new();
+                List<EarthwormTrace.Trace2Pack> validPacks = new();
 
                 // First try the local rolling buffer
                 var stationBuffer = _unitSource?.GetStationBuffer(_scnl) ?? main?.WaveformPlotForm?.GetStationBuffer(_scnl);
@@ -735,7 +735,7 @@ namespace BelriFen
                             .Where(r => r != null && r.Samples != null && r.Samples.Length > 0 && r.SampleRate > 0)
                             .OrderBy(r => r.StartTimeEpoch)
                             .Select(r => r.ToTRace2Pack())
-                            .ToList() ?? new List<EarthwormTrace.TRace2Pack>();
+                            .ToList() ?? new List<EarthwormTrace.Trace2Pack>();
 
                         if (validPacks.Count == 0)
                         {

@@ -335,7 +335,7 @@ namespace BelriFen
         /// The same sources, in the same order, as FormWaveDetailViewer: the Waveform Monitor's
         /// buffer when it holds the whole window, else the server of the active profile.
         /// </summary>
-        private async Task<List<EarthwormTrace.TRace2Pack>> LoadPacksAsync(EarthwormSCNL scnl, DateTime startUtc, DateTime endUtc, CancellationToken token)
+        private async Task<List<EarthwormTrace.Trace2Pack>> LoadPacksAsync(EarthwormSCNL scnl, DateTime startUtc, DateTime endUtc, CancellationToken token)
         {
             double startEpoch = new DateTimeOffset(startUtc, TimeSpan.Zero).ToUnixTimeMilliseconds() / 1000.0;
             double endEpoch = new DateTimeOffset(endUtc, TimeSpan.Zero).ToUnixTimeMilliseconds() / 1000.0;
@@ -346,7 +346,7 @@ namespace BelriFen
                 var localData = stationBuffer.ExtractTRace2Pack(startEpoch, endEpoch);
                 if (localData?.data != null && localData.data.Length > 0)
                 {
-                    return new List<EarthwormTrace.TRace2Pack> { localData };
+                    return new List<EarthwormTrace.Trace2Pack> { localData };
                 }
             }
 
@@ -361,7 +361,7 @@ namespace BelriFen
                 return records?
                     .Where(r => r != null && r.Samples != null && r.Samples.Length > 0 && r.SampleRate > 0)
                     .Select(r => r.ToTRace2Pack())
-                    .ToList() ?? new List<EarthwormTrace.TRace2Pack>();
+                    .ToList() ?? new List<EarthwormTrace.Trace2Pack>();
             }
 
             using var client = new WaveServerRealtimeClient();
@@ -390,7 +390,7 @@ namespace BelriFen
             // no data for this window.
             if (status != "F" || !int.TryParse(parts[parts.Length - 1], NumberStyles.Integer, CultureInfo.InvariantCulture, out int packetLen) || packetLen <= 0)
             {
-                return new List<EarthwormTrace.TRace2Pack>();
+                return new List<EarthwormTrace.Trace2Pack>();
             }
             var payload = await client.ReadExactBytesAsync(packetLen, timeoutMs: 5000, token: token).ConfigureAwait(true);
             return Trace2Parser.ParsePackets(payload);
@@ -401,7 +401,7 @@ namespace BelriFen
         /// than 1.8 sample intervals starts a new segment, and samples at or before the last one
         /// taken (overlapping packets) are dropped. Times are UTC OADates.
         /// </summary>
-        private static List<WaveSegment> BuildSegments(List<EarthwormTrace.TRace2Pack> packs)
+        private static List<WaveSegment> BuildSegments(List<EarthwormTrace.Trace2Pack> packs)
         {
             var segments = new List<WaveSegment>();
             var times = new List<double>();

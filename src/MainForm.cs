@@ -591,7 +591,7 @@ namespace BelriFen
                                 {
                                     if (RSAMPlotForm.waveServer_V is not null)
                                     {
-                                        EarthwormTrace.TRace2Pack? waveData10 = null;
+                                        EarthwormTrace.Trace2Pack? waveData10 = null;
                                         if (isSeedLink)
                                         {
                                             // Read the window from the waveform monitor's local buffer for this station.
@@ -702,7 +702,7 @@ namespace BelriFen
                                 //1 Minute SSAM and RSAM Data
                                 if (nowUnixGlobal >= SSAMPlotForm.WaveServerRequestList_1Minute[i].EndTime)
                                 {
-                                    EarthwormTrace.TRace2Pack? waveData = null;
+                                    EarthwormTrace.Trace2Pack? waveData = null;
                                     if (isSeedLink)
                                     {
                                         var buf = WaveformPlotForm.StationBuffers != null

@@ -1050,14 +1050,14 @@ namespace BelriFen.Model
         }
 
         /// <summary>
-        /// Requests a specific station's wave data and parses the returned TRACE2 binary payload into a TRace2Pack.
+        /// Requests a specific station's wave data and parses the returned TRACE2 binary payload into a Trace2Pack.
         /// </summary>
         /// <param name="SCNL">Station's SCNL</param>
         /// <param name="requester">Data Requester</param>
         /// <param name="waveServer_V">WaveServer V adapter</param>
         /// <param name="ApplicationSettings">Application's settings</param>
-        /// <returns>TRace2Pack parsed from the received binary payload</returns>
-        public async Task<EarthwormTrace.TRace2Pack> GetWaveData(EarthwormSCNL SCNL, WaveServerRequest requester,
+        /// <returns>Trace2Pack parsed from the received binary payload</returns>
+        public async Task<EarthwormTrace.Trace2Pack> GetWaveData(EarthwormSCNL SCNL, WaveServerRequest requester,
             WaveServer_V.WaveServer_V waveServer_V, SettingForm ApplicationSettings)
         {
             try
@@ -1143,8 +1143,8 @@ namespace BelriFen.Model
                     return null;
                 }
 
-                // 3. Parse the response and returned a TRace2Pack object
-                EarthwormTrace.TRace2Pack Data = Trace2Parser.ParsePayload(rawResponse, msg => mainForm.Logit(msg));
+                // 3. Parse the response and returned a Trace2Pack object
+                EarthwormTrace.Trace2Pack Data = Trace2Parser.ParsePayload(rawResponse, msg => mainForm.Logit(msg));
                 if (Data == null)
                 {
                     mainForm.Logit("TRACE2 parse error: no messages found in payload.");

@@ -51,7 +51,7 @@ namespace BelriFen.Model
         /// message's endtime. For example, three 100-sample messages give data.Length 300 but
         /// header.nsamp 100.
         /// </summary>
-        public class TRace2Pack
+        public class Trace2Pack
         {
             public TRACE2_HEADER header;
             public int[] data;

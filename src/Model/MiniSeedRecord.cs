@@ -31,7 +31,7 @@ namespace BelriFen.Model
             };
         }
 
-        public EarthwormTrace.TRace2Pack ToTRace2Pack()
+        public EarthwormTrace.Trace2Pack ToTRace2Pack()
         {
             // Names are ASCII and padded with nulls to 7, 9, 4 and 3 bytes; PadRight never
             // shortens, so a longer name yields a longer array.
@@ -51,7 +51,7 @@ namespace BelriFen.Model
                 quality = new byte[2],
                 pad = new byte[2]
             };
-            return new EarthwormTrace.TRace2Pack { header = h, data = Samples };
+            return new EarthwormTrace.Trace2Pack { header = h, data = Samples };
         }
 
         /// <summary>
@@ -59,7 +59,7 @@ namespace BelriFen.Model
         /// Returns null for null input, when no record has samples, or when nothing falls in the
         /// window.
         /// </summary>
-        public static EarthwormTrace.TRace2Pack? CombineToTRace2Pack(
+        public static EarthwormTrace.Trace2Pack? CombineToTRace2Pack(
             IEnumerable<MiniSeedRecord> records, EarthwormSCNL scnl, double startEpoch, double endEpoch)
         {
             if (records == null) 
@@ -131,7 +131,7 @@ namespace BelriFen.Model
                 pad = new byte[2]
             };
             
-            return new EarthwormTrace.TRace2Pack { header = h, data = all.ToArray() };
+            return new EarthwormTrace.Trace2Pack { header = h, data = all.ToArray() };
         }
     }
 }

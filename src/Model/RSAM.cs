@@ -976,7 +976,7 @@ namespace BelriFen.Model
         /// empty, or when an exception is thrown. Slicing happens only when a request window is
         /// given and the sample rate is positive.
         /// </summary>
-        public RSAMData CalculateRSAM(EarthwormTrace.TRace2Pack trace2Pack, WaveServerRequest requestWindow = null)
+        public RSAMData CalculateRSAM(EarthwormTrace.Trace2Pack trace2Pack, WaveServerRequest requestWindow = null)
         {
             try
             {

@@ -734,7 +734,7 @@ namespace BelriFen.Model
         /// only the samples ending at its end time and spanning its length are used.</param>
         /// <param name="FFTLength">FFT Length, default is 1024</param>
         /// <returns>Calculated SSAM</returns>
-        public double[] CalculateSSAM(EarthwormTrace.TRace2Pack trace2Pack, double[] Frequency,
+        public double[] CalculateSSAM(EarthwormTrace.Trace2Pack trace2Pack, double[] Frequency,
                                       double OverlapSize, WaveServerRequest reqWindow,
                                       int FFTLength = 1024)
         {

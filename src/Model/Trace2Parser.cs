@@ -109,9 +109,9 @@ namespace BelriFen.Model
         /// first unknown datatype, non-positive nsamp or samprate, or truncated message. Packs
         /// parsed before that point are still returned.
         /// </summary>
-        public static List<EarthwormTrace.TRace2Pack> ParsePackets(byte[] payload)
+        public static List<EarthwormTrace.Trace2Pack> ParsePackets(byte[] payload)
         {
-            var packets = new List<EarthwormTrace.TRace2Pack>();
+            var packets = new List<EarthwormTrace.Trace2Pack>();
             int offset = 0;
 
             while (offset + EarthwormTrace.EW_TACE2HEAD_SIZE <= payload.Length)
@@ -166,7 +166,7 @@ namespace BelriFen.Model
                     }
                 }
 
-                packets.Add(new EarthwormTrace.TRace2Pack { header = h, data = data });
+                packets.Add(new EarthwormTrace.Trace2Pack { header = h, data = data });
                 offset = advance;
             }
 
@@ -178,7 +178,7 @@ namespace BelriFen.Model
         /// message parses, or when a sample rate differs from the first by more than 0.5 Hz. An
         /// unreadable or truncated tail only ends the loop.
         /// </summary>
-        public static EarthwormTrace.TRace2Pack ParsePayload(byte[] payload, Action<string> logger = null)
+        public static EarthwormTrace.Trace2Pack ParsePayload(byte[] payload, Action<string> logger = null)
         {
             int offset = 0;
             int parsedMessages = 0;
@@ -286,7 +286,7 @@ namespace BelriFen.Model
             // TRACE2_HEADER is a struct, so this changes only the copy. Starttime, nsamp and
             // samprate stay those of the first message.
             resultHeader.endtime = lastHeader.Value.endtime;
-            return new EarthwormTrace.TRace2Pack
+            return new EarthwormTrace.Trace2Pack
             {
                 header = resultHeader,
                 data = allSamples.ToArray()

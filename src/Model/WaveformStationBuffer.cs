@@ -421,9 +421,9 @@ namespace BelriFen.Model
         }
 
         /// <summary>
-        /// Extracts raw waveform data in [startEpoch, endEpoch] and packages it into a standard EarthwormTrace.TRace2Pack.
+        /// Extracts raw waveform data in [startEpoch, endEpoch] and packages it into a standard EarthwormTrace.Trace2Pack.
         /// </summary>
-        public EarthwormTrace.TRace2Pack ExtractTRace2Pack(double startEpoch, double endEpoch)
+        public EarthwormTrace.Trace2Pack ExtractTRace2Pack(double startEpoch, double endEpoch)
         {
             if (endEpoch <= startEpoch)
                 return null;
@@ -529,7 +529,7 @@ namespace BelriFen.Model
                     pad = new byte[2]
                 };
 
-                return new EarthwormTrace.TRace2Pack
+                return new EarthwormTrace.Trace2Pack
                 {
                     header = header,
                     data = data

@@ -7,8 +7,8 @@ public class RsamTests
     // CalculateRSAM reads no field other than the (null-checked) main form.
     static readonly RSAM Rsam = new RSAM(null!, null!);
 
-    static EarthwormTrace.TRace2Pack Trace(double start, double rate, int[] data) =>
-        new EarthwormTrace.TRace2Pack { header = new EarthwormTrace.TRACE2_HEADER { starttime = start, samprate = rate, nsamp = data.Length }, data = data };
+    static EarthwormTrace.Trace2Pack Trace(double start, double rate, int[] data) =>
+        new EarthwormTrace.Trace2Pack { header = new EarthwormTrace.TRACE2_HEADER { starttime = start, samprate = rate, nsamp = data.Length }, data = data };
 
     [Fact]
     public void CalculateRSAM_GivesMeanAbsoluteDeviationPeaksAndOffset()

@@ -17,7 +17,7 @@ public class SsamTests
         var data = Enumerable.Range(0, 7000).Select(i => (int)Math.Round(i < 900
             ? 5000 * Math.Sin(2 * Math.PI * 20 * i / fs)
             : 1000 * Math.Sin(2 * Math.PI * 5 * i / fs))).ToArray();
-        var trace = new EarthwormTrace.TRace2Pack { header = new EarthwormTrace.TRACE2_HEADER { starttime = t0, samprate = fs, nsamp = data.Length }, data = data };
+        var trace = new EarthwormTrace.Trace2Pack { header = new EarthwormTrace.TRACE2_HEADER { starttime = t0, samprate = fs, nsamp = data.Length }, data = data };
         var bands = new double[] { 1, 2, 4, 8, 16, 32 };
 
         // CalculateSSAM reads no field other than the main form (for logging errors).
