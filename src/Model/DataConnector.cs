@@ -1112,7 +1112,7 @@ namespace BelriFen.Model
                             slHost, slPort, SCNL, reqStart, reqEnd, slTimeout, CancellationToken.None);
                         if (records != null && records.Count > 0)
                         {
-                            return MiniSeedRecord.CombineToTRace2Pack(records, SCNL, requester.StartTime, requester.EndTime);
+                            return MiniSeedRecord.CombineToTrace2Pack(records, SCNL, requester.StartTime, requester.EndTime);
                         }
                     }
                     catch (Exception ex)

@@ -59,7 +59,7 @@ namespace BelriFen.Model
         /// Returns null for null input, when no record has samples, or when nothing falls in the
         /// window.
         /// </summary>
-        public static EarthwormTrace.Trace2Pack? CombineToTRace2Pack(
+        public static EarthwormTrace.Trace2Pack? CombineToTrace2Pack(
             IEnumerable<MiniSeedRecord> records, EarthwormSCNL scnl, double startEpoch, double endEpoch)
         {
             if (records == null) 

@@ -844,7 +844,7 @@ namespace BelriFen.Model
                                     EndTime = winEnd
                                 };
 
-                                var trace = MiniSeedRecord.CombineToTRace2Pack(records, scnl, winStart, winEnd);
+                                var trace = MiniSeedRecord.CombineToTrace2Pack(records, scnl, winStart, winEnd);
                                 if (trace == null || trace.data == null || trace.data.Length == 0) continue;
 
                                 var rsamData = CalculateRSAM(trace, fakeRequest);

@@ -168,7 +168,7 @@ public class MiniSeedTests
     }
 
     [Fact]
-    public void CombineToTRace2Pack_SortsDropsOverlapAndClipsToTheWindow()
+    public void CombineToTrace2Pack_SortsDropsOverlapAndClipsToTheWindow()
     {
         // 10 Hz: a covers 1000.0–1004.9 (values 0..49), b covers 1004.5–1009.9 (values 1000..1054),
         // overlapping a by five samples.
@@ -176,13 +176,13 @@ public class MiniSeedTests
         var b = new MiniSeedRecord { StartTimeEpoch = 1004.5, SampleRate = 10, Samples = Enumerable.Range(1000, 55).ToArray() };
         var scnl = new EarthwormSCNL { StationName = "MKL", ChannelCode = "SHZ", NetworkCode = "VG", LocationCode = "" };
 
-        var pack = MiniSeedRecord.CombineToTRace2Pack(new[] { b, a }, scnl, 1002, 1008);
+        var pack = MiniSeedRecord.CombineToTrace2Pack(new[] { b, a }, scnl, 1002, 1008);
 
         Assert.Equal(Enumerable.Range(20, 30).Concat(Enumerable.Range(1005, 31)), pack!.data);
         Assert.Equal((61, 10.0), (pack.header.nsamp, pack.header.samprate));
         Assert.Equal(1002, pack.header.starttime, 6);
         Assert.Equal(1008, pack.header.endtime, 6);
         Assert.Equal(("MKL", "--"), (Trace2Parser.StaString(pack.header), Trace2Parser.LocString(pack.header)));
-        Assert.Null(MiniSeedRecord.CombineToTRace2Pack(new[] { a, b }, scnl, 2000, 2060));
+        Assert.Null(MiniSeedRecord.CombineToTrace2Pack(new[] { a, b }, scnl, 2000, 2060));
     }
 }
