@@ -734,7 +734,7 @@ namespace BelriFen
                         validPacks = records?
                             .Where(r => r != null && r.Samples != null && r.Samples.Length > 0 && r.SampleRate > 0)
                             .OrderBy(r => r.StartTimeEpoch)
-                            .Select(r => r.ToTRace2Pack())
+                            .Select(r => r.ToTrace2Pack())
                             .ToList() ?? new List<EarthwormTrace.Trace2Pack>();
 
                         if (validPacks.Count == 0)

@@ -360,7 +360,7 @@ namespace BelriFen
                 var records = await SeedLinkClient.FetchTimeWindowAsync(host, port, scnl, startUtc, endUtc, timeoutMs: 8000, token: token).ConfigureAwait(true);
                 return records?
                     .Where(r => r != null && r.Samples != null && r.Samples.Length > 0 && r.SampleRate > 0)
-                    .Select(r => r.ToTRace2Pack())
+                    .Select(r => r.ToTrace2Pack())
                     .ToList() ?? new List<EarthwormTrace.Trace2Pack>();
             }
 

@@ -31,7 +31,7 @@ namespace BelriFen.Model
             };
         }
 
-        public EarthwormTrace.Trace2Pack ToTRace2Pack()
+        public EarthwormTrace.Trace2Pack ToTrace2Pack()
         {
             // Names are ASCII and padded with nulls to 7, 9, 4 and 3 bytes; PadRight never
             // shortens, so a longer name yields a longer array.
