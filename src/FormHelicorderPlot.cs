@@ -704,7 +704,7 @@ namespace BelriFen
 
                         if (buffer.HasDataInRange(startEpoch, endEpoch))
                         {
-                            var pack = buffer.ExtractTRace2Pack(startEpoch, endEpoch);
+                            var pack = buffer.ExtractTrace2Pack(startEpoch, endEpoch);
                             if (pack != null && pack.data != null && pack.data.Length > 0)
                             {
                                 // Packet start time is in epoch seconds and is rounded to whole
@@ -982,7 +982,7 @@ namespace BelriFen
                         // Takes the last 180 s plus 5 s past now. Gaps in the last three minutes
                         // are refilled on every cycle, and samples stamped slightly ahead of the
                         // local clock are kept.
-                        var pack = buffer.ExtractTRace2Pack(nowEpoch - RealtimeLookbackSeconds, nowEpoch + 5);
+                        var pack = buffer.ExtractTrace2Pack(nowEpoch - RealtimeLookbackSeconds, nowEpoch + 5);
                         if (pack != null && pack.data != null && pack.data.Length > 0)
                         {
                             long startMs = (long)(pack.header.starttime * 1000.0);

@@ -715,7 +715,7 @@ namespace BelriFen
                 var stationBuffer = _unitSource?.GetStationBuffer(_scnl) ?? main?.WaveformPlotForm?.GetStationBuffer(_scnl);
                 if (stationBuffer != null && stationBuffer.HasDataFullyInRange(startEpoch, endEpoch))
                 {
-                    var localData = stationBuffer.ExtractTRace2Pack(startEpoch, endEpoch);
+                    var localData = stationBuffer.ExtractTrace2Pack(startEpoch, endEpoch);
                     if (localData != null && localData.data != null && localData.data.Length > 0)
                     {
                         validPacks.Add(localData);

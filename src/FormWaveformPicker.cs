@@ -343,7 +343,7 @@ namespace BelriFen
             var stationBuffer = mainForm.WaveformPlotForm?.GetStationBuffer(scnl);
             if (stationBuffer != null && stationBuffer.HasDataFullyInRange(startEpoch, endEpoch))
             {
-                var localData = stationBuffer.ExtractTRace2Pack(startEpoch, endEpoch);
+                var localData = stationBuffer.ExtractTrace2Pack(startEpoch, endEpoch);
                 if (localData?.data != null && localData.data.Length > 0)
                 {
                     return new List<EarthwormTrace.Trace2Pack> { localData };

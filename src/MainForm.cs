@@ -606,7 +606,7 @@ namespace BelriFen
                                                 // Wait until the buffer covers the whole window.
                                                 if (buf.LastSampleEpoch < RSAMPlotForm.WaveServerRequestList_10Minute[i].EndTime)
                                                     continue;
-                                                waveData10 = buf.ExtractTRace2Pack(
+                                                waveData10 = buf.ExtractTrace2Pack(
                                                     RSAMPlotForm.WaveServerRequestList_10Minute[i].StartTime,
                                                     RSAMPlotForm.WaveServerRequestList_10Minute[i].EndTime);
                                             }
@@ -717,7 +717,7 @@ namespace BelriFen
                                             // Wait until the buffer covers the whole window.
                                             if (buf.LastSampleEpoch < SSAMPlotForm.WaveServerRequestList_1Minute[i].EndTime)
                                                 continue;
-                                            waveData = buf.ExtractTRace2Pack(
+                                            waveData = buf.ExtractTrace2Pack(
                                                 SSAMPlotForm.WaveServerRequestList_1Minute[i].StartTime,
                                                 SSAMPlotForm.WaveServerRequestList_1Minute[i].EndTime);
                                         }

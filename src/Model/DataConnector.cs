@@ -1095,7 +1095,7 @@ namespace BelriFen.Model
                     var stationBuffer = mainForm.WaveformPlotForm?.GetStationBuffer(SCNL);
                     if (stationBuffer != null && stationBuffer.HasDataInRange(requester.StartTime, requester.EndTime))
                     {
-                        return stationBuffer.ExtractTRace2Pack(requester.StartTime, requester.EndTime);
+                        return stationBuffer.ExtractTrace2Pack(requester.StartTime, requester.EndTime);
                     }
 
                     // Buffer miss -- fall back to on-demand historical query

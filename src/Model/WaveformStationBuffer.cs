@@ -423,7 +423,7 @@ namespace BelriFen.Model
         /// <summary>
         /// Extracts raw waveform data in [startEpoch, endEpoch] and packages it into a standard EarthwormTrace.Trace2Pack.
         /// </summary>
-        public EarthwormTrace.Trace2Pack ExtractTRace2Pack(double startEpoch, double endEpoch)
+        public EarthwormTrace.Trace2Pack ExtractTrace2Pack(double startEpoch, double endEpoch)
         {
             if (endEpoch <= startEpoch)
                 return null;

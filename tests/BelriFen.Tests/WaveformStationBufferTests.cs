@@ -9,13 +9,13 @@ public class WaveformStationBufferTests
     static double OA(double epoch) => 25569 + epoch / 86400;
 
     [Fact]
-    public void ExtractTRace2Pack_ReturnsTheSamplesInsideTheWindow()
+    public void ExtractTrace2Pack_ReturnsTheSamplesInsideTheWindow()
     {
         using var buffer = new WaveformStationBuffer(Scnl, 60, 100);
         buffer.AddSamples(T0, 100, Enumerable.Range(0, 100).ToArray());
         buffer.AddSamples(T0 + 1, 100, Enumerable.Range(100, 100).ToArray());
 
-        var pack = buffer.ExtractTRace2Pack(T0 + 0.505, T0 + 1.495)!;
+        var pack = buffer.ExtractTrace2Pack(T0 + 0.505, T0 + 1.495)!;
 
         Assert.Equal(Enumerable.Range(51, 99), pack.data);
         Assert.Equal((99, 100.0), (pack.header.nsamp, pack.header.samprate));
@@ -34,7 +34,7 @@ public class WaveformStationBufferTests
         buffer.AddSamples(T0 + 0.01, 100, new[] { 9, 9, 4 }); // first two already stored
         buffer.AddSamples(T0 + 0.10, 100, new[] { 5 });       // gap after T0 + 0.03
 
-        var pack = buffer.ExtractTRace2Pack(T0 - 1, T0 + 1)!;
+        var pack = buffer.ExtractTrace2Pack(T0 - 1, T0 + 1)!;
 
         // The six missing samples are zeros, so the spacing stays 0.01 s up to the end time.
         Assert.Equal(new[] { 1, 2, 3, 4, 0, 0, 0, 0, 0, 0, 5 }, pack.data);
@@ -49,7 +49,7 @@ public class WaveformStationBufferTests
 
         Assert.Equal(1000, buffer.SampleCount);
         Assert.Equal(T0 + 2, buffer.FirstSampleEpoch, 3);
-        Assert.Equal(Enumerable.Range(200, 1000), buffer.ExtractTRace2Pack(T0, T0 + 20)!.data);
+        Assert.Equal(Enumerable.Range(200, 1000), buffer.ExtractTrace2Pack(T0, T0 + 20)!.data);
     }
 
     [Fact]
