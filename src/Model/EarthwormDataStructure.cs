@@ -112,7 +112,7 @@ namespace BelriFen.Model
         /// and 2+3+2+2 trailing bytes, totalling 64. Changing a length constant shifts every later
         /// offset in TryParseHeader and breaks this total.
         /// </summary>
-        public const int    EW_TACE2HEAD_SIZE = 64;   /* Or, as computed by sizeof() on the C side */
+        public const int    EW_TRACE2HEAD_SIZE = 64;   /* Or, as computed by sizeof() on the C side */
         // TRACE2 Header Structure
         [Serializable]
         [StructLayout(LayoutKind.Sequential, Pack = 1)]

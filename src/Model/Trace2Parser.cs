@@ -24,7 +24,7 @@ namespace BelriFen.Model
             header = default;
             bytesConsumed = 0;
             // A span shorter than one full header returns false before anything is read.
-            if (src.Length < EarthwormTrace.EW_TACE2HEAD_SIZE) return false;
+            if (src.Length < EarthwormTrace.EW_TRACE2HEAD_SIZE) return false;
 
             // Each array is allocated at its exact field width so the CopyTo calls below fill it
             // completely.
@@ -79,7 +79,7 @@ namespace BelriFen.Model
             src.Slice(offset, 2).CopyTo(h.quality); offset += 2;
             src.Slice(offset, 2).CopyTo(h.pad); offset += 2;
 
-            // On success this is always 64, the same as EW_TACE2HEAD_SIZE.
+            // On success this is always 64, the same as EW_TRACE2HEAD_SIZE.
             bytesConsumed = offset;
             header = h;
             return true;
@@ -114,7 +114,7 @@ namespace BelriFen.Model
             var packets = new List<EarthwormTrace.Trace2Pack>();
             int offset = 0;
 
-            while (offset + EarthwormTrace.EW_TACE2HEAD_SIZE <= payload.Length)
+            while (offset + EarthwormTrace.EW_TRACE2HEAD_SIZE <= payload.Length)
             {
                 // Parse awal dengan little-endian sementara untuk memeriksa datatype
                 if (!TryParseHeader(payload.AsSpan(offset), out var h0, out var hb0, littleEndian: true))
@@ -192,7 +192,7 @@ namespace BelriFen.Model
             // Track Sample Rate message pertama
             double? expectedSampleRate = null;
 
-            while (offset + EarthwormTrace.EW_TACE2HEAD_SIZE <= payload.Length)
+            while (offset + EarthwormTrace.EW_TRACE2HEAD_SIZE <= payload.Length)
             {
                 // Parse awal dengan little-endian sementara untuk memeriksa datatype
                 // karena datatype yang akan menentukan endianness payload
