@@ -46,7 +46,7 @@ namespace BelriFen.Model
                 net = System.Text.Encoding.ASCII.GetBytes((Network ?? "").PadRight(EarthwormTrace.TRACE2_NET_LEN, '\0')),
                 chan = System.Text.Encoding.ASCII.GetBytes((Channel ?? "").PadRight(EarthwormTrace.TRACE2_CHAN_LEN, '\0')),
                 loc = System.Text.Encoding.ASCII.GetBytes((string.IsNullOrWhiteSpace(Location) ? "--" : Location).PadRight(EarthwormTrace.TRACE2_LOC_LEN, '\0')),
-                version = new byte[] {50, 48},
+                version = new byte[] { EarthwormTrace.TRACE2_VERSION0, EarthwormTrace.TRACE2_VERSION1 },
                 datatype = new byte[] { 105, 52, 0 },
                 quality = new byte[2],
                 pad = new byte[2]
@@ -125,7 +125,7 @@ namespace BelriFen.Model
                 net = System.Text.Encoding.ASCII.GetBytes((scnl.NetworkCode ?? "").PadRight(EarthwormTrace.TRACE2_NET_LEN, '\0')),
                 chan = System.Text.Encoding.ASCII.GetBytes((scnl.ChannelCode ?? "").PadRight(EarthwormTrace.TRACE2_CHAN_LEN, '\0')),
                 loc = System.Text.Encoding.ASCII.GetBytes((string.IsNullOrWhiteSpace(scnl.LocationCode) ? "--" : scnl.LocationCode).PadRight(EarthwormTrace.TRACE2_LOC_LEN, '\0')),
-                version = new byte[] {50, 48},
+                version = new byte[] { EarthwormTrace.TRACE2_VERSION0, EarthwormTrace.TRACE2_VERSION1 },
                 datatype = new byte[] { 105, 52, 0 },
                 quality = new byte[2],
                 pad = new byte[2]
