@@ -42,7 +42,7 @@ namespace BelriFen.Model
         {
             if (rawData == null || rawData.Length == 0 || sampleRate <= 0) return;
 
-            // BLINDAJE: Bloqueamos la matriz para que no reciba datos mientras se serializa (guarda en disco).
+            // Bloqueamos la matriz para que no reciba datos mientras se serializa (guarda en disco).
             lock (_lock)
             {
                 double dtMs = 1000.0 / sampleRate;

@@ -96,7 +96,7 @@ namespace BelriFen.Model
                     // the last kept one, or earlier, is dropped.
                     if (currentEpoch >= startEpoch - (0.5 * dt) && currentEpoch <= endEpoch + (0.5 * dt))
                     {
-                        // ESCUDO: Ignorar puntos que aterrizan en la misma posición temporal 
+                        // Ignorar puntos que aterrizan en la misma posición temporal 
                         // que el anterior por redondeo
                         if (currentEpoch <= lastAddedEpoch + (0.25 * dt)) 
                             continue;
