@@ -28,7 +28,7 @@ namespace BelriFen.Model
         {
             StartEpochMs = startEpochMs;
             // Example: 30 minutes gives End = Start + 1,800,000 ms.
-            EndEpochMs = startEpochMs + (long)(minutesPerLine * 60L * 1000L);
+            EndEpochMs = startEpochMs + minutesPerLine * 60L * 1000L;
             BinsPerSecond = Math.Max(1, binsPerSecond);
             // Example: 30 minutes at 2 bins per second gives 3600 bins.
             BinCount = minutesPerLine * 60 * BinsPerSecond;
