@@ -135,9 +135,9 @@ namespace BelriFen.Model
                 int minutes = (int)((end - start) / 60000);
                 var row = new HelicorderRow(start, minutes, binsPerSec);
 
-                int bytesToCopy = Math.Min(count, row.BinCount);
+                int binsToKeep = Math.Min(count, row.BinCount);
 
-                for (int i = 0; i < bytesToCopy; i++)
+                for (int i = 0; i < binsToKeep; i++)
                 {
                     bool hasData = reader.ReadBoolean();
                     row.HasData[i] = hasData;
@@ -149,7 +149,7 @@ namespace BelriFen.Model
                 }
 
                 // Si el archivo tiene basura extra (por error), leemos y tiramos
-                for (int i = bytesToCopy; i < count; i++)
+                for (int i = binsToKeep; i < count; i++)
                 {
                     // Extra records must still be consumed with the same variable-length layout so
                     // the next row starts at the right offset.
