@@ -28,7 +28,6 @@ namespace BelriFen.Model
             // Header colours below only take effect with visual styles off; otherwise the system
             // theme draws the headers and ignores them.
             DataGrid.EnableHeadersVisualStyles = false;
-            DataGrid.EnableHeadersVisualStyles = false;
             DataGrid.ColumnHeadersDefaultCellStyle.BackColor = Theme.Panel;
             DataGrid.ColumnHeadersDefaultCellStyle.ForeColor = Theme.Muted;
             DataGrid.ColumnHeadersDefaultCellStyle.SelectionBackColor = Theme.Panel;
