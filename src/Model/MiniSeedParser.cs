@@ -54,7 +54,7 @@ public static class MiniSeedParser
         byte hour = recordBytes[24];
         byte minute = recordBytes[25];
         byte second = recordBytes[26];
-        ushort triTenthMillisecs = ReadUInt16(recordBytes.Slice(28, 2), littleEndian);
+        ushort tenthMillisecs = ReadUInt16(recordBytes.Slice(28, 2), littleEndian);
 
         DateTime startTime;
         // DateTime throws for year 0, year 9999 overflow and similar cases. Each of these becomes
@@ -69,11 +69,11 @@ public static class MiniSeedParser
             baseTime = baseTime.AddMinutes(minute);
             baseTime = baseTime.AddSeconds(second);
             // BTIME fractions are in units of 0.0001 s. For example, 12345 becomes 1234.5 ms.
-            startTime = baseTime.AddTicks(triTenthMillisecs * 1000L);
+            startTime = baseTime.AddTicks(tenthMillisecs * 1000L);
         }
         catch (Exception ex)
         {
-            errorMessage = $"Failed to parse BTIME ({year}-{julianDay} {hour}:{minute}:{second}.{triTenthMillisecs}): {ex.Message}";
+            errorMessage = $"Failed to parse BTIME ({year}-{julianDay} {hour}:{minute}:{second}.{tenthMillisecs}): {ex.Message}";
             return false;
         }
 
