@@ -23,7 +23,7 @@ namespace BelriFen.Model
         private readonly MainForm mainForm;
         private readonly SettingForm ApplicationSetting;
         public TcpClient SocketClient;
-        public NetworkStream SocektStream;
+        public NetworkStream SocketStream;
         public bool IsConnected { get; set; } = false;
         
         // Track current connection parameters for reconnection
@@ -43,7 +43,7 @@ namespace BelriFen.Model
         private int ReadAheadOffset = 0;
         
         // Thread-safety primitives
-        // streamSemaphore: guards SocektStream from concurrent use across async callers.
+        // streamSemaphore: guards SocketStream from concurrent use across async callers.
         // NetworkStream is NOT thread-safe for concurrent reads or writes.
         // Only one logical operation (read+write) should hold the stream at a time.
         private readonly SemaphoreSlim streamSemaphore = new SemaphoreSlim(1, 1);
@@ -130,10 +130,10 @@ namespace BelriFen.Model
                     // Reset here so the next outage is logged once more.
                     hasLoggedSocketUnavailable = false;
                     IsConnected = true;
-                    SocektStream = SocketClient.GetStream();
+                    SocketStream = SocketClient.GetStream();
                     // Also set NetworkStream IO timeouts to ensure blocking calls time out
-                    SocektStream.ReadTimeout = ApplicationSetting.settingParameters.DataSource.TCPTimeout;
-                    SocektStream.WriteTimeout = ApplicationSetting.settingParameters.DataSource.TCPTimeout;
+                    SocketStream.ReadTimeout = ApplicationSetting.settingParameters.DataSource.TCPTimeout;
+                    SocketStream.WriteTimeout = ApplicationSetting.settingParameters.DataSource.TCPTimeout;
                     
                     mainForm.Logit($"Successfully connected to data source at {Host}:{Port}.");
 
@@ -238,7 +238,7 @@ namespace BelriFen.Model
                 }
 
                 // stream could be gone after socket dispose
-                if (SocektStream == null || (!SocektStream.CanRead && !SocektStream.CanWrite))
+                if (SocketStream == null || (!SocketStream.CanRead && !SocketStream.CanWrite))
                 {
                     IsConnected = false;
                     return false;
@@ -291,7 +291,7 @@ namespace BelriFen.Model
                 }
                 return;
             }
-            if (SocektStream == null || SocektStream.CanWrite == false)
+            if (SocketStream == null || SocketStream.CanWrite == false)
             {
                 mainForm.Logit("Socket stream is not writable.");
                 return;
@@ -308,8 +308,8 @@ namespace BelriFen.Model
                     // Only the first Length bytes of the UTF-8 encoding are sent. Length must not
                     // exceed the encoded byte count, otherwise WriteAsync throws and the catch
                     // below closes the socket.
-                    await SocektStream.WriteAsync(myWriteBuffer, 0, Length);
-                    await SocektStream.FlushAsync();
+                    await SocketStream.WriteAsync(myWriteBuffer, 0, Length);
+                    await SocketStream.FlushAsync();
                 }
                 finally
                 {
@@ -336,7 +336,7 @@ namespace BelriFen.Model
                 }
                 return null;
             }
-            if (SocektStream == null || SocektStream.CanWrite == false || SocektStream.CanRead == false)
+            if (SocketStream == null || SocketStream.CanWrite == false || SocketStream.CanRead == false)
             {
                 mainForm.Logit("Socket stream is not writable.");
                 return null;
@@ -359,8 +359,8 @@ namespace BelriFen.Model
                     using var timeoutCts = new CancellationTokenSource(ApplicationSetting.settingParameters.DataSource.TCPTimeout);
 
                     // Write the request
-                    await SocektStream.WriteAsync(message, timeoutCts.Token);
-                    await SocektStream.FlushAsync(timeoutCts.Token);
+                    await SocketStream.WriteAsync(message, timeoutCts.Token);
+                    await SocketStream.FlushAsync(timeoutCts.Token);
 
                     if (readUntilNewline)
                     {
@@ -371,7 +371,7 @@ namespace BelriFen.Model
                         while (!timeoutCts.IsCancellationRequested)
                         {
                             int rd = 0;
-                            try { rd = await SocektStream.ReadAsync(OneByte, timeoutCts.Token); }
+                            try { rd = await SocketStream.ReadAsync(OneByte, timeoutCts.Token); }
                             catch (OperationCanceledException) { break; }
                             // Zero bytes means the peer closed. The line read so far is returned
                             // without its LF.
@@ -397,7 +397,7 @@ namespace BelriFen.Model
                     var sw2 = Stopwatch.StartNew();
                     while (!timeoutCts.IsCancellationRequested)
                     {
-                        if (!SocektStream.DataAvailable && SocketClient.Available <= 0)
+                        if (!SocketStream.DataAvailable && SocketClient.Available <= 0)
                         {
                             if (ms.Length > 0 && sw2.ElapsedMilliseconds >= 150)
                                 break; // nothing more available right now
@@ -413,7 +413,7 @@ namespace BelriFen.Model
                         var chunk = new byte[65536];
 
                         int n;
-                        try { n = await SocektStream.ReadAsync(chunk, timeoutCts.Token); }
+                        try { n = await SocketStream.ReadAsync(chunk, timeoutCts.Token); }
                         catch (OperationCanceledException) { break; }
 
                         if (n == 0) { IsConnected = false; break; }
@@ -463,7 +463,7 @@ namespace BelriFen.Model
                     return null;
                 }
 
-                if (SocektStream == null || SocektStream.CanWrite == false || SocektStream.CanRead == false)
+                if (SocketStream == null || SocketStream.CanWrite == false || SocketStream.CanRead == false)
                 {
                     mainForm.Logit("Socket stream is not writable/readable.");
                     return null;
@@ -481,10 +481,10 @@ namespace BelriFen.Model
                     // Stale bytes left over from an earlier reply are drained before the request
                     // is sent, so the lines read next belong to this request. Each read takes at
                     // most 4096 bytes or what is available, whichever is less.
-                    while (SocektStream.DataAvailable && SocketClient != null && SocketClient.Available > 0)
+                    while (SocketStream.DataAvailable && SocketClient != null && SocketClient.Available > 0)
                     {
                         byte[] discard = new byte[Math.Min(4096, SocketClient.Available)];
-                        if (SocektStream.Read(discard, 0, discard.Length) <= 0) break;
+                        if (SocketStream.Read(discard, 0, discard.Length) <= 0) break;
                     }
 
                     // Defaults to 5 s when no positive timeout is given.
@@ -494,8 +494,8 @@ namespace BelriFen.Model
                     var locPart = string.IsNullOrWhiteSpace(scnl.LocationCode) ? "--" : scnl.LocationCode;
                     var cmd = $"MENUSCNL: {commId} {scnl.StationName} {scnl.ChannelCode} {scnl.NetworkCode} {locPart}\n";
                     var cmdBytes = Encoding.ASCII.GetBytes(cmd);
-                    await SocektStream.WriteAsync(cmdBytes, cts.Token).ConfigureAwait(false);
-                    await SocektStream.FlushAsync(cts.Token).ConfigureAwait(false);
+                    await SocketStream.WriteAsync(cmdBytes, cts.Token).ConfigureAwait(false);
+                    await SocketStream.FlushAsync(cts.Token).ConfigureAwait(false);
 
                     var lineBuf = new byte[2048];
                     int lineBufStart = 0;
@@ -540,7 +540,7 @@ namespace BelriFen.Model
 
                             lineBufStart = 0;
                             int read;
-                            try { read = await SocektStream.ReadAsync(lineBuf.AsMemory(0, lineBuf.Length), cts.Token).ConfigureAwait(false); }
+                            try { read = await SocketStream.ReadAsync(lineBuf.AsMemory(0, lineBuf.Length), cts.Token).ConfigureAwait(false); }
                             catch (OperationCanceledException) { return null; }
 
                             // Unlike the MENU reader below, a close before the LF discards the
@@ -572,7 +572,7 @@ namespace BelriFen.Model
                         foundLine = line;
                         // If more bytes are already waiting, one further line is read and dropped,
                         // so it is not left in the stream for the next request.
-                        if (!SocektStream.DataAvailable && (SocketClient == null || SocketClient.Available <= 0)) break;
+                        if (!SocketStream.DataAvailable && (SocketClient == null || SocketClient.Available <= 0)) break;
                         
                         try
                         {
@@ -616,7 +616,7 @@ namespace BelriFen.Model
                     return new List<string>();
                 }
 
-                if (SocektStream == null || SocektStream.CanWrite == false || SocektStream.CanRead == false)
+                if (SocketStream == null || SocketStream.CanWrite == false || SocketStream.CanRead == false)
                 {
                     mainForm.Logit("Socket stream is not writable/readable.");
                     return new List<string>();
@@ -631,10 +631,10 @@ namespace BelriFen.Model
                         ReadAhead = null;
                         ReadAheadOffset = 0;
                     }
-                    while (SocektStream.DataAvailable && SocketClient != null && SocketClient.Available > 0)
+                    while (SocketStream.DataAvailable && SocketClient != null && SocketClient.Available > 0)
                     {
                         byte[] discard = new byte[Math.Min(4096, SocketClient.Available)];
-                        if (SocektStream.Read(discard, 0, discard.Length) <= 0) break;
+                        if (SocketStream.Read(discard, 0, discard.Length) <= 0) break;
                     }
 
                     // Defaults to 10 s when no positive timeout is given, longer than the 5 s
@@ -642,8 +642,8 @@ namespace BelriFen.Model
                     using var cts = new CancellationTokenSource(timeoutMs > 0 ? timeoutMs : 10000);
 
                     var cmdBytes = Encoding.ASCII.GetBytes($"MENU: {commId} SCNL\n");
-                    await SocektStream.WriteAsync(cmdBytes, cts.Token).ConfigureAwait(false);
-                    await SocektStream.FlushAsync(cts.Token).ConfigureAwait(false);
+                    await SocketStream.WriteAsync(cmdBytes, cts.Token).ConfigureAwait(false);
+                    await SocketStream.FlushAsync(cts.Token).ConfigureAwait(false);
 
                     var lineBuf = new byte[8192]; // larger buffer for multi-line response
                     int lineBufStart = 0;
@@ -688,7 +688,7 @@ namespace BelriFen.Model
 
                             lineBufStart = 0;
                             int read;
-                            try { read = await SocektStream.ReadAsync(lineBuf.AsMemory(0, lineBuf.Length), cts.Token).ConfigureAwait(false); }
+                            try { read = await SocketStream.ReadAsync(lineBuf.AsMemory(0, lineBuf.Length), cts.Token).ConfigureAwait(false); }
                             catch (OperationCanceledException) { return null; }
 
                             if (read == 0)
@@ -723,7 +723,7 @@ namespace BelriFen.Model
                         // After each line except a bare commId line, reading stops unless more
                         // bytes are already buffered, in lineBuf or the socket. Lines that arrive
                         // later stay in the stream, and the next request drains them.
-                        if (lineBufLen == 0 && (!SocektStream.DataAvailable || SocketClient == null || SocketClient.Available == 0)) break;
+                        if (lineBufLen == 0 && (!SocketStream.DataAvailable || SocketClient == null || SocketClient.Available == 0)) break;
                     }
 
                     return lines;
@@ -759,7 +759,7 @@ namespace BelriFen.Model
                     return (null, null);
                 }
 
-                if (SocektStream == null || SocektStream.CanWrite == false || SocektStream.CanRead == false)
+                if (SocketStream == null || SocketStream.CanWrite == false || SocketStream.CanRead == false)
                 {
                     mainForm.Logit("Socket stream is not writable or readable.");
                     return (null, null);
@@ -774,8 +774,8 @@ namespace BelriFen.Model
 
                     // 1) Send GET RAW request with explicit LF
                     var reqBytes = Encoding.ASCII.GetBytes(getRawCommand);
-                    await SocektStream.WriteAsync(reqBytes, cts.Token);
-                    await SocektStream.FlushAsync(cts.Token);
+                    await SocketStream.WriteAsync(reqBytes, cts.Token);
+                    await SocketStream.FlushAsync(cts.Token);
 
                     // 2) Read header line up to LF in bulk; bytes after the LF start the payload
                     using var headerMs = new MemoryStream(128);
@@ -788,7 +788,7 @@ namespace BelriFen.Model
                     // the payload.
                     while (!cts.IsCancellationRequested)
                     {
-                        int rd = await SocektStream.ReadAsync(readBuf.AsMemory(0, readBuf.Length), cts.Token);
+                        int rd = await SocketStream.ReadAsync(readBuf.AsMemory(0, readBuf.Length), cts.Token);
                         if (rd == 0)
                         {
                             IsConnected = false;
@@ -877,7 +877,7 @@ namespace BelriFen.Model
                     while (payloadRead < payloadLength && !cts.IsCancellationRequested)
                     {
                         var toRead = Math.Min(payloadChunk.Length, payloadLength - payloadRead);
-                        int rd = await SocektStream.ReadAsync(payloadChunk, 0, toRead, cts.Token);
+                        int rd = await SocketStream.ReadAsync(payloadChunk, 0, toRead, cts.Token);
                         if (rd == 0)
                         {
                             IsConnected = false;
@@ -940,7 +940,7 @@ namespace BelriFen.Model
                     return null;
                 }
 
-                if (SocektStream == null || SocektStream.CanRead == false)
+                if (SocketStream == null || SocketStream.CanRead == false)
                 {
                     mainForm.Logit("Cannot read bytes: Socket stream is not readable.");
                     return null;
@@ -996,7 +996,7 @@ namespace BelriFen.Model
                         {
                             // This wait ends on either the per-call timeout or the caller's token.
                             // Both close the socket and return null.
-                            bytesReadNow = await SocektStream.ReadAsync(ReadBuffer, bytesRead, remaining, combinedCts.Token);
+                            bytesReadNow = await SocketStream.ReadAsync(ReadBuffer, bytesRead, remaining, combinedCts.Token);
                         }
                         catch (OperationCanceledException)
                         {
