@@ -394,12 +394,12 @@ namespace BelriFen.Model
                     // Collect the response in 64 KB reads until the socket has been idle
                     // for 150 ms after the reply began, the connection closes, or the timeout
                     // expires.
-                    var sw2 = Stopwatch.StartNew();
+                    var idleTimer = Stopwatch.StartNew();
                     while (!timeoutCts.IsCancellationRequested)
                     {
                         if (!SocketStream.DataAvailable && SocketClient.Available <= 0)
                         {
-                            if (ms.Length > 0 && sw2.ElapsedMilliseconds >= 150)
+                            if (ms.Length > 0 && idleTimer.ElapsedMilliseconds >= 150)
                                 break; // nothing more available right now
 
                             // On timeout this delay throws OperationCanceledException. That
@@ -409,7 +409,7 @@ namespace BelriFen.Model
                             continue;
                         }
 
-                        sw2.Restart();
+                        idleTimer.Restart();
                         var chunk = new byte[65536];
 
                         int n;
