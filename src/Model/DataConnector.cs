@@ -1129,11 +1129,7 @@ namespace BelriFen.Model
                 string GETRAW_Request_Package = waveServer_V.GenerateGETRAW(SCNL, requester.StartTime, requester.EndTime);
 
                 // 2. Atomically request header + payload from the server
-                var headerLine = string.Empty;
-                byte[] rawResponse = null;
-                var result = await RequestWaveRawAtomicAsync(GETRAW_Request_Package, ApplicationSettings.settingParameters.DataSource.TCPTimeout);
-                headerLine = result.headerLine;
-                rawResponse = result.payload;
+                var (headerLine, rawResponse) = await RequestWaveRawAtomicAsync(GETRAW_Request_Package, ApplicationSettings.settingParameters.DataSource.TCPTimeout);
 
                 // A header with no payload means FL, FR or FG, a parse failure, or an incomplete
                 // read. All of these are reported to callers as null.
