@@ -488,8 +488,7 @@ namespace BelriFen.Model
                     {
                         // Shift packet bytes and read remainder
                         Buffer.BlockCopy(packetBuffer, found, packetBuffer, 0, PacketSize - found);
-                        int camsBytes = found;
-                        await ReadExactBytesAsync(packetBuffer, PacketSize - camsBytes, camsBytes, 10000, token).ConfigureAwait(false);
+                        await ReadExactBytesAsync(packetBuffer, PacketSize - found, found, 10000, token).ConfigureAwait(false);
                     }
                     else
                     {
