@@ -275,7 +275,7 @@ namespace BelriFen.Model
                         await client.ReadExactBytesAsync(packet, 0, PacketSize, timeoutMs, token).ConfigureAwait(false);
 
                         // The 8-byte header; for INFO packets a '*' here marks that more follow.
-                        string sequence = Encoding.ASCII.GetString(packet, 0, 8);
+                        string sequence = Encoding.ASCII.GetString(packet, 0, HeaderSize);
 
                         // Parse SEEDLink 520 header offset (beginning of miniSEED data payload)
                         int dataOffset = (packet[52] << 8) | packet[53];
@@ -286,7 +286,7 @@ namespace BelriFen.Model
 
                         // With an offset of 56 the text starts at packet byte 64 and runs 456
                         // bytes, ending exactly at byte 520.
-                        int miniSeedDataStart = 8 + dataOffset;
+                        int miniSeedDataStart = HeaderSize + dataOffset;
                         int miniSeedUsableLength = MiniSeedRecordSize - dataOffset;
                         string payloadText = Encoding.ASCII.GetString(packet, miniSeedDataStart, miniSeedUsableLength);
                         xmlBuilder.Append(payloadText);
@@ -538,7 +538,7 @@ namespace BelriFen.Model
         {
             // The miniSEED record is the 512 bytes after the 8-byte header. A parse failure yields
             // null and the packet is dropped.
-            if (MiniSeedParser.TryParse(packetBuffer.AsSpan(8, MiniSeedRecordSize), out var record, out _) && record != null)
+            if (MiniSeedParser.TryParse(packetBuffer.AsSpan(HeaderSize, MiniSeedRecordSize), out var record, out _) && record != null)
             {
                 return record;
             }
