@@ -140,7 +140,7 @@ namespace BelriFen.Model
                 // message at 464.
                 long dataBytes = (long)h.nsamp * sampSize;
                 int dataOffset = offset + hb;
-                long next = (long)dataOffset + dataBytes;
+                long next = dataOffset + dataBytes;
                 if (next > payload.Length) break; // Incomplete packet
 
                 int advance = (int)next;
