@@ -334,27 +334,27 @@ namespace BelriFen.Model
 
                     // Each station gets its own folders, RSAMDirectory/60/station and
                     // RSAMDirectory/600/station.
-                    String rsamFile60 = Path.Combine(mainForm.ApplicationSettings.settingParameters.RSAM.RSAMDirectory, "60", waveServer_V.scnlList[i].StationName);
-                    String rsamFile600 = Path.Combine(mainForm.ApplicationSettings.settingParameters.RSAM.RSAMDirectory, "600", waveServer_V.scnlList[i].StationName);
+                    String rsamDir60 = Path.Combine(mainForm.ApplicationSettings.settingParameters.RSAM.RSAMDirectory, "60", waveServer_V.scnlList[i].StationName);
+                    String rsamDir600 = Path.Combine(mainForm.ApplicationSettings.settingParameters.RSAM.RSAMDirectory, "600", waveServer_V.scnlList[i].StationName);
 
-                    if (!Directory.Exists(rsamFile60))
+                    if (!Directory.Exists(rsamDir60))
                     {
-                        Directory.CreateDirectory(rsamFile60);
+                        Directory.CreateDirectory(rsamDir60);
                     }
 
-                    if (!Directory.Exists(rsamFile600))
+                    if (!Directory.Exists(rsamDir600))
                     {
-                        Directory.CreateDirectory(rsamFile600);
+                        Directory.CreateDirectory(rsamDir600);
                     }
 
-                    if (!Directory.Exists(rsamFile60) && !Directory.Exists(rsamFile600))
+                    if (!Directory.Exists(rsamDir60) && !Directory.Exists(rsamDir600))
                     {
-                        mainForm.Logit($"Failed to customize RSAM plot! {rsamFile60} or {rsamFile600} does not exist!");
+                        mainForm.Logit($"Failed to customize RSAM plot! {rsamDir60} or {rsamDir600} does not exist!");
                         return false;
                     }
 
-                    RSAMPlotForm.LatestRSAMData_1Minute[i].RSAMFileDirectory = rsamFile60;
-                    RSAMPlotForm.LatestRSAMData_10Minute[i].RSAMFileDirectory = rsamFile600;
+                    RSAMPlotForm.LatestRSAMData_1Minute[i].RSAMFileDirectory = rsamDir60;
+                    RSAMPlotForm.LatestRSAMData_10Minute[i].RSAMFileDirectory = rsamDir600;
 
                     // Replaces the earlier tick format with day-month over time.
                     RSAMPlotForm.RSAMPlotter[i].XAxis.TickLabelFormat("dd-MM\nHH:mm:ss", true);
