@@ -419,8 +419,8 @@ namespace BelriFen.Model
                 var plotBuffer = RSAMPlotForm.PlotBufferList_1Minute[stationIndex];
 
                 long windowMins = plotBuffer.PlotWindowSizeInMinute;
-                DateTime eof = now;
-                DateTime sof = eof.AddMinutes(-(windowMins - 1));
+                DateTime windowEnd = now;
+                DateTime windowStart = windowEnd.AddMinutes(-(windowMins - 1));
 
                 // Read all existing RSAM .DAT files for this station, filter entries within window
                 string[] files = System.IO.Directory.GetFiles(rsamDir60, "*RSAM1Min.DAT");
@@ -442,7 +442,7 @@ namespace BelriFen.Model
                                 var r = ParseRSAMLine(l);
                                 // Keeps one extra minute on each side of the window, so points at
                                 // the axis edges are not dropped.
-                                if (r != null && r.Timestamp >= sof.AddMinutes(-1) && r.Timestamp <= eof.AddMinutes(1))
+                                if (r != null && r.Timestamp >= windowStart.AddMinutes(-1) && r.Timestamp <= windowEnd.AddMinutes(1))
                                     records.Add(r);
                             }
                         }
@@ -481,10 +481,10 @@ namespace BelriFen.Model
                 }
 
                 // The window end is moved to now on each reload, so the x axis slides forward.
-                plotBuffer.PlotEndTime = eof;
-                plotBuffer.PlotStartTime = sof;
-                plotBuffer.StartDateTimeOA = sof.ToOADate();
-                plotBuffer.EndDateTimeOA = eof.ToOADate();
+                plotBuffer.PlotEndTime = windowEnd;
+                plotBuffer.PlotStartTime = windowStart;
+                plotBuffer.StartDateTimeOA = windowStart.ToOADate();
+                plotBuffer.EndDateTimeOA = windowEnd.ToOADate();
 
                 // Snapshots are taken so the UI thread draws from arrays that this method no
                 // longer changes.
