@@ -1003,7 +1003,7 @@ namespace BelriFen.Model
 
                 // Slice data to the requested time window
                 int startIdx = 0;
-                int endIdx = traceCount;
+                int sliceLength = traceCount;
 
                 if (requestWindow != null && sampleRate > 0)
                 {
@@ -1018,22 +1018,22 @@ namespace BelriFen.Model
                     {
                         // Buffer is shorter than a full window (partial data at startup) — use all of it
                         startIdx = 0;
-                        endIdx = traceCount;
+                        sliceLength = traceCount;
                     }
                     else
                     {
-                        // endIdx becomes a length, not an index: it is the number of samples taken
+                        // sliceLength is the number of samples taken
                         // from startIdx. Example: 100 Hz, 8000 samples, trace starting 70 s before
-                        // EndTime gives lastIdx 7000, startIdx 1000 and endIdx 6001.
+                        // EndTime gives lastIdx 7000, startIdx 1000 and sliceLength 6001.
                         int lastIdx = (int)Math.Floor((requestWindow.EndTime - tStart) * sampleRate);
                         lastIdx = Math.Min(traceCount - 1, Math.Max(0, lastIdx));
                         startIdx = Math.Max(0, lastIdx - requestSamples + 1);
-                        endIdx = Math.Max(0, lastIdx - startIdx + 1);
+                        sliceLength = Math.Max(0, lastIdx - startIdx + 1);
                         rsamData.DateTimeMillisecond = (long)(Math.Round(tStart + startIdx / sampleRate) * 1000);
                     }
                 }
 
-                if (endIdx <= 0)
+                if (sliceLength <= 0)
                 {
                     mainForm?.Logit("Trace slice is empty, failed to calculate RSAM!");
                     return null;
@@ -1041,11 +1041,11 @@ namespace BelriFen.Model
 
                 // Calculate mean from the sliced window
                 double sum = 0;
-                // These sentinels are always replaced, because endIdx is at least 1 here.
+                // These sentinels are always replaced, because sliceLength is at least 1 here.
                 int rMax = int.MinValue;
                 int rMin = int.MaxValue;
 
-                for (int i = 0; i < endIdx; i++)
+                for (int i = 0; i < sliceLength; i++)
                 {
                     int val = trace[startIdx + i];
                     sum += val;
@@ -1053,7 +1053,7 @@ namespace BelriFen.Model
                     if (val < rMin) rMin = val;
                 }
 
-                double mean = sum / endIdx;
+                double mean = sum / sliceLength;
                 // The peak is clamped at zero from below and the trough at zero from above. A
                 // trace whose samples are all between 100 and 200 stores RSAM_Min as 0.
                 double dMax = Math.Max(rMax, 0);
@@ -1061,13 +1061,13 @@ namespace BelriFen.Model
 
                 // Calculate Absolute Deviation
                 double sumAbsDev = 0;
-                for (int i = 0; i < endIdx; i++)
+                for (int i = 0; i < sliceLength; i++)
                 {
                     double val = trace[startIdx + i];
                     sumAbsDev += (val < mean) ? (2 * mean - val) : val;
                 }
 
-                double meanAbsDev = (sumAbsDev / endIdx) - mean;
+                double meanAbsDev = (sumAbsDev / sliceLength) - mean;
 
                 // Every stored value is truncated toward zero by the int casts, so a mean of -3.7
                 // is stored as DCOffset -3.
@@ -1077,7 +1077,7 @@ namespace BelriFen.Model
                 rsamData.DCOffset = (int)mean;
                 // SampleCount is the number of samples used, for example 6001 for a full 60 s
                 // window at 100 Hz.
-                rsamData.SampleCount = (uint)endIdx;
+                rsamData.SampleCount = (uint)sliceLength;
 
                 return rsamData;
             }
