@@ -414,27 +414,27 @@ namespace BelriFen.Model
                     // a) Remove the mean of the frame, then apply the window.
                     double mean = 0;
                     // The mean includes any zero padding in the frame.
-                    for (int _ = 0; _ < nfft; _++) mean += segment[_];
+                    for (int i = 0; i < nfft; i++) mean += segment[i];
                     mean /= nfft;
-                    for (int _ = 0; _ < nfft; _++) windowedSegment[_] = (segment[_] - mean) * window[_];
+                    for (int i = 0; i < nfft; i++) windowedSegment[i] = (segment[i] - mean) * window[i];
 
                     // b) Convert to a 32-bit complex float array for the FFT;
                     //    the FFT modifies the buffer IN PLACE.
-                    for (int _ = 0; _ < nfft; _++) complexBuffer[_] = new Complex32((float)windowedSegment[_], 0f);
+                    for (int i = 0; i < nfft; i++) complexBuffer[i] = new Complex32((float)windowedSegment[i], 0f);
 
                     // Forward FFT: Math.NET uses float (Complex32), NOT double.
                     // FourierOptions.NoScaling => unnormalized forward transform.
                     Fourier.Forward(complexBuffer, FourierOptions.NoScaling);
 
-                    for (int _ = 0; _ < nfft / 2; _++)
+                    for (int i = 0; i < nfft / 2; i++)
                     {
                         // Magnitude is computed in single precision. Dividing |X|^2 by sampRate
                         // times the sum of window squares gives power per Hz.
-                        double powerEstimate = complexBuffer[_].Magnitude * complexBuffer[_].Magnitude / (sampRate * winPower);
+                        double powerEstimate = complexBuffer[i].Magnitude * complexBuffer[i].Magnitude / (sampRate * winPower);
                         // The DC bin is kept as is; all other bins are doubled
                         // for the one-sided power spectrum.
-                        ref double cell = ref specgram[frame, _];
-                        cell = _ == 0 ? powerEstimate : 2.0 * powerEstimate;
+                        ref double cell = ref specgram[frame, i];
+                        cell = i == 0 ? powerEstimate : 2.0 * powerEstimate;
                     }
                     // Frame start time in seconds from data[0]. For example, a step of 128 samples
                     // at 100 Hz gives frames 1.28 s apart.
@@ -600,18 +600,18 @@ namespace BelriFen.Model
                     if (copyLen < nfft) Array.Clear(segment, copyLen, nfft - copyLen);
 
                     double mean = 0;
-                    for (int _ = 0; _ < nfft; _++) mean += segment[_];   // manual mean
+                    for (int i = 0; i < nfft; i++) mean += segment[i];   // manual mean
                     mean /= nfft;
-                    for (int _ = 0; _ < nfft; _++) windowedSegment[_] = (segment[_] - mean) * window[_];   // center + window
+                    for (int i = 0; i < nfft; i++) windowedSegment[i] = (segment[i] - mean) * window[i];   // center + window
 
-                    for (int _ = 0; _ < nfft; _++) complexBuffer[_] = new Complex32((float)windowedSegment[_], 0f);
+                    for (int i = 0; i < nfft; i++) complexBuffer[i] = new Complex32((float)windowedSegment[i], 0f);
 
                     Fourier.Forward(complexBuffer, FourierOptions.NoScaling);
 
-                    for (int _ = 0; _ < nfft / 2; _++)
+                    for (int i = 0; i < nfft / 2; i++)
                     {
-                        double magNorm = complexBuffer[_].Magnitude / (nfft * winScale);
-                        specgram[frame, _] = _ == 0 ? magNorm : 2 * magNorm;   // DC gets 1x, others 2x
+                        double magNorm = complexBuffer[i].Magnitude / (nfft * winScale);
+                        specgram[frame, i] = i == 0 ? magNorm : 2 * magNorm;   // DC gets 1x, others 2x
                     }
 
                     times[frame] = startIdx / sampRate;
