@@ -746,7 +746,7 @@ namespace BelriFen.Model
                 int[] data = trace2Pack.data;
 
                 int buffered = data.Length;
-                double tdrBlockStartTime = trace2Pack.header.starttime;
+                double traceStartTime = trace2Pack.header.starttime;
                 // Number of samples covered by the request window
 
                 int signalLength = (int)Math.Round(
@@ -765,7 +765,7 @@ namespace BelriFen.Model
                 {
                     // Index of the sample at the end of the request window,
                     // the window is taken backwards from there.
-                    int endIdx = (int)Math.Floor((reqWindow.EndTime - tdrBlockStartTime) * sampleRate);
+                    int endIdx = (int)Math.Floor((reqWindow.EndTime - traceStartTime) * sampleRate);
                     // The end index is clamped to the buffered samples. For example, a block
                     // starting at 1000.0 with end time 1060.0 at 100 Hz gives 6000, and the window
                     // then runs back signalLength - 1 samples from there.
