@@ -308,7 +308,7 @@ namespace BelriFen.Model
         }
 
         // ==========================================================================
-        //   1 DetrendLinear
+        //   DetrendLinear
         //   WHAT: removes best-fit linear trend (slope+offset) from a window.
         // ==========================================================================
 
@@ -355,7 +355,7 @@ namespace BelriFen.Model
         }
 
         // ==========================================================================
-        //   2 ComputeSpecgramPsd
+        //   ComputeSpecgramPsd
         //   WHAT : single specgram frame loop producing the power per frequency bin.
         //          Each frame is mean-removed, Hann windowed and passed through ONE
         //          forward FFT.
@@ -454,7 +454,7 @@ namespace BelriFen.Model
         }
 
         // ==========================================================================
-        //   2 ComputeSpecgram
+        //   ComputeSpecgram
         //   WHAT: power spectrogram (STFT) with linear detrend, Hann window and FFT.
         //
         //   Returns: (freqs, power[frames, freqPoints], times)
