@@ -709,13 +709,13 @@ namespace BelriFen
                 var main = Application.OpenForms.OfType<MainForm>().FirstOrDefault();
                 bool isSeedLink = string.Equals(main?.ApplicationSettings?.ActiveProfile?.SourceType, "SEEDLink Server", StringComparison.OrdinalIgnoreCase);
 
-                List<EarthwormTrace.TRace2Pack> validPacks = new();
+                List<EarthwormTrace.Trace2Pack> validPacks = new();
 
                 // First try the local rolling buffer
                 var stationBuffer = _unitSource?.GetStationBuffer(_scnl) ?? main?.WaveformPlotForm?.GetStationBuffer(_scnl);
                 if (stationBuffer != null && stationBuffer.HasDataFullyInRange(startEpoch, endEpoch))
                 {
-                    var localData = stationBuffer.ExtractTRace2Pack(startEpoch, endEpoch);
+                    var localData = stationBuffer.ExtractTrace2Pack(startEpoch, endEpoch);
                     if (localData != null && localData.data != null && localData.data.Length > 0)
                     {
                         validPacks.Add(localData);
@@ -734,8 +734,8 @@ namespace BelriFen
                         validPacks = records?
                             .Where(r => r != null && r.Samples != null && r.Samples.Length > 0 && r.SampleRate > 0)
                             .OrderBy(r => r.StartTimeEpoch)
-                            .Select(r => r.ToTRace2Pack())
-                            .ToList() ?? new List<EarthwormTrace.TRace2Pack>();
+                            .Select(r => r.ToTrace2Pack())
+                            .ToList() ?? new List<EarthwormTrace.Trace2Pack>();
 
                         if (validPacks.Count == 0)
                         {

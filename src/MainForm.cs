@@ -591,7 +591,7 @@ namespace BelriFen
                                 {
                                     if (RSAMPlotForm.waveServer_V is not null)
                                     {
-                                        EarthwormTrace.TRace2Pack? waveData10 = null;
+                                        EarthwormTrace.Trace2Pack? waveData10 = null;
                                         if (isSeedLink)
                                         {
                                             // Read the window from the waveform monitor's local buffer for this station.
@@ -606,7 +606,7 @@ namespace BelriFen
                                                 // Wait until the buffer covers the whole window.
                                                 if (buf.LastSampleEpoch < RSAMPlotForm.WaveServerRequestList_10Minute[i].EndTime)
                                                     continue;
-                                                waveData10 = buf.ExtractTRace2Pack(
+                                                waveData10 = buf.ExtractTrace2Pack(
                                                     RSAMPlotForm.WaveServerRequestList_10Minute[i].StartTime,
                                                     RSAMPlotForm.WaveServerRequestList_10Minute[i].EndTime);
                                             }
@@ -702,7 +702,7 @@ namespace BelriFen
                                 //1 Minute SSAM and RSAM Data
                                 if (nowUnixGlobal >= SSAMPlotForm.WaveServerRequestList_1Minute[i].EndTime)
                                 {
-                                    EarthwormTrace.TRace2Pack? waveData = null;
+                                    EarthwormTrace.Trace2Pack? waveData = null;
                                     if (isSeedLink)
                                     {
                                         var buf = WaveformPlotForm.StationBuffers != null
@@ -717,7 +717,7 @@ namespace BelriFen
                                             // Wait until the buffer covers the whole window.
                                             if (buf.LastSampleEpoch < SSAMPlotForm.WaveServerRequestList_1Minute[i].EndTime)
                                                 continue;
-                                            waveData = buf.ExtractTRace2Pack(
+                                            waveData = buf.ExtractTrace2Pack(
                                                 SSAMPlotForm.WaveServerRequestList_1Minute[i].StartTime,
                                                 SSAMPlotForm.WaveServerRequestList_1Minute[i].EndTime);
                                         }

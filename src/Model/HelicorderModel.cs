@@ -28,7 +28,7 @@ namespace BelriFen.Model
         {
             StartEpochMs = startEpochMs;
             // Example: 30 minutes gives End = Start + 1,800,000 ms.
-            EndEpochMs = startEpochMs + (long)(minutesPerLine * 60L * 1000L);
+            EndEpochMs = startEpochMs + minutesPerLine * 60L * 1000L;
             BinsPerSecond = Math.Max(1, binsPerSecond);
             // Example: 30 minutes at 2 bins per second gives 3600 bins.
             BinCount = minutesPerLine * 60 * BinsPerSecond;
@@ -42,7 +42,7 @@ namespace BelriFen.Model
         {
             if (rawData == null || rawData.Length == 0 || sampleRate <= 0) return;
 
-            // BLINDAJE: Bloqueamos la matriz para que no reciba datos mientras se serializa (guarda en disco).
+            // Bloqueamos la matriz para que no reciba datos mientras se serializa (guarda en disco).
             lock (_lock)
             {
                 double dtMs = 1000.0 / sampleRate;
@@ -135,9 +135,9 @@ namespace BelriFen.Model
                 int minutes = (int)((end - start) / 60000);
                 var row = new HelicorderRow(start, minutes, binsPerSec);
 
-                int bytesToCopy = Math.Min(count, row.BinCount);
+                int binsToKeep = Math.Min(count, row.BinCount);
 
-                for (int i = 0; i < bytesToCopy; i++)
+                for (int i = 0; i < binsToKeep; i++)
                 {
                     bool hasData = reader.ReadBoolean();
                     row.HasData[i] = hasData;
@@ -149,7 +149,7 @@ namespace BelriFen.Model
                 }
 
                 // Si el archivo tiene basura extra (por error), leemos y tiramos
-                for (int i = bytesToCopy; i < count; i++)
+                for (int i = binsToKeep; i < count; i++)
                 {
                     // Extra records must still be consumed with the same variable-length layout so
                     // the next row starts at the right offset.

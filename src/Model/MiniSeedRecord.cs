@@ -31,7 +31,7 @@ namespace BelriFen.Model
             };
         }
 
-        public EarthwormTrace.TRace2Pack ToTRace2Pack()
+        public EarthwormTrace.Trace2Pack ToTrace2Pack()
         {
             // Names are ASCII and padded with nulls to 7, 9, 4 and 3 bytes; PadRight never
             // shortens, so a longer name yields a longer array.
@@ -42,16 +42,16 @@ namespace BelriFen.Model
                 starttime = StartTimeEpoch,
                 endtime = EndTimeEpoch,
                 samprate = SampleRate,
-                sta = System.Text.Encoding.ASCII.GetBytes((Station ?? "").PadRight(7, '\0')),
-                net = System.Text.Encoding.ASCII.GetBytes((Network ?? "").PadRight(9, '\0')),
-                chan = System.Text.Encoding.ASCII.GetBytes((Channel ?? "").PadRight(4, '\0')),
-                loc = System.Text.Encoding.ASCII.GetBytes((string.IsNullOrWhiteSpace(Location) ? "--" : Location).PadRight(3, '\0')),
-                version = new byte[] {50, 48},
+                sta = System.Text.Encoding.ASCII.GetBytes((Station ?? "").PadRight(EarthwormTrace.TRACE2_STA_LEN, '\0')),
+                net = System.Text.Encoding.ASCII.GetBytes((Network ?? "").PadRight(EarthwormTrace.TRACE2_NET_LEN, '\0')),
+                chan = System.Text.Encoding.ASCII.GetBytes((Channel ?? "").PadRight(EarthwormTrace.TRACE2_CHAN_LEN, '\0')),
+                loc = System.Text.Encoding.ASCII.GetBytes((string.IsNullOrWhiteSpace(Location) ? "--" : Location).PadRight(EarthwormTrace.TRACE2_LOC_LEN, '\0')),
+                version = new byte[] { EarthwormTrace.TRACE2_VERSION0, EarthwormTrace.TRACE2_VERSION1 },
                 datatype = new byte[] { 105, 52, 0 },
                 quality = new byte[2],
                 pad = new byte[2]
             };
-            return new EarthwormTrace.TRace2Pack { header = h, data = Samples };
+            return new EarthwormTrace.Trace2Pack { header = h, data = Samples };
         }
 
         /// <summary>
@@ -59,7 +59,7 @@ namespace BelriFen.Model
         /// Returns null for null input, when no record has samples, or when nothing falls in the
         /// window.
         /// </summary>
-        public static EarthwormTrace.TRace2Pack? CombineToTRace2Pack(
+        public static EarthwormTrace.Trace2Pack? CombineToTrace2Pack(
             IEnumerable<MiniSeedRecord> records, EarthwormSCNL scnl, double startEpoch, double endEpoch)
         {
             if (records == null) 
@@ -96,7 +96,7 @@ namespace BelriFen.Model
                     // the last kept one, or earlier, is dropped.
                     if (currentEpoch >= startEpoch - (0.5 * dt) && currentEpoch <= endEpoch + (0.5 * dt))
                     {
-                        // ESCUDO: Ignorar puntos que aterrizan en la misma posición temporal 
+                        // Ignorar puntos que aterrizan en la misma posición temporal 
                         // que el anterior por redondeo
                         if (currentEpoch <= lastAddedEpoch + (0.25 * dt)) 
                             continue;
@@ -121,17 +121,17 @@ namespace BelriFen.Model
                 starttime = actualStart >= 0 ? actualStart : startEpoch,
                 endtime = actualEnd >= 0 ? actualEnd : endEpoch,
                 samprate = sr,
-                sta = System.Text.Encoding.ASCII.GetBytes((scnl.StationName ?? "").PadRight(7, '\0')),
-                net = System.Text.Encoding.ASCII.GetBytes((scnl.NetworkCode ?? "").PadRight(9, '\0')),
-                chan = System.Text.Encoding.ASCII.GetBytes((scnl.ChannelCode ?? "").PadRight(4, '\0')),
-                loc = System.Text.Encoding.ASCII.GetBytes((string.IsNullOrWhiteSpace(scnl.LocationCode) ? "--" : scnl.LocationCode).PadRight(3, '\0')),
-                version = new byte[] {50, 48},
+                sta = System.Text.Encoding.ASCII.GetBytes((scnl.StationName ?? "").PadRight(EarthwormTrace.TRACE2_STA_LEN, '\0')),
+                net = System.Text.Encoding.ASCII.GetBytes((scnl.NetworkCode ?? "").PadRight(EarthwormTrace.TRACE2_NET_LEN, '\0')),
+                chan = System.Text.Encoding.ASCII.GetBytes((scnl.ChannelCode ?? "").PadRight(EarthwormTrace.TRACE2_CHAN_LEN, '\0')),
+                loc = System.Text.Encoding.ASCII.GetBytes((string.IsNullOrWhiteSpace(scnl.LocationCode) ? "--" : scnl.LocationCode).PadRight(EarthwormTrace.TRACE2_LOC_LEN, '\0')),
+                version = new byte[] { EarthwormTrace.TRACE2_VERSION0, EarthwormTrace.TRACE2_VERSION1 },
                 datatype = new byte[] { 105, 52, 0 },
                 quality = new byte[2],
                 pad = new byte[2]
             };
             
-            return new EarthwormTrace.TRace2Pack { header = h, data = all.ToArray() };
+            return new EarthwormTrace.Trace2Pack { header = h, data = all.ToArray() };
         }
     }
 }

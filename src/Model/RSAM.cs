@@ -334,27 +334,27 @@ namespace BelriFen.Model
 
                     // Each station gets its own folders, RSAMDirectory/60/station and
                     // RSAMDirectory/600/station.
-                    String rsamFile60 = Path.Combine(mainForm.ApplicationSettings.settingParameters.RSAM.RSAMDirectory, "60", waveServer_V.scnlList[i].StationName);
-                    String rsamFile600 = Path.Combine(mainForm.ApplicationSettings.settingParameters.RSAM.RSAMDirectory, "600", waveServer_V.scnlList[i].StationName);
+                    String rsamDir60 = Path.Combine(mainForm.ApplicationSettings.settingParameters.RSAM.RSAMDirectory, "60", waveServer_V.scnlList[i].StationName);
+                    String rsamDir600 = Path.Combine(mainForm.ApplicationSettings.settingParameters.RSAM.RSAMDirectory, "600", waveServer_V.scnlList[i].StationName);
 
-                    if (!Directory.Exists(rsamFile60))
+                    if (!Directory.Exists(rsamDir60))
                     {
-                        Directory.CreateDirectory(rsamFile60);
+                        Directory.CreateDirectory(rsamDir60);
                     }
 
-                    if (!Directory.Exists(rsamFile600))
+                    if (!Directory.Exists(rsamDir600))
                     {
-                        Directory.CreateDirectory(rsamFile600);
+                        Directory.CreateDirectory(rsamDir600);
                     }
 
-                    if (!Directory.Exists(rsamFile60) && !Directory.Exists(rsamFile600))
+                    if (!Directory.Exists(rsamDir60) && !Directory.Exists(rsamDir600))
                     {
-                        mainForm.Logit($"Failed to customize RSAM plot! {rsamFile60} or {rsamFile600} does not exist!");
+                        mainForm.Logit($"Failed to customize RSAM plot! {rsamDir60} or {rsamDir600} does not exist!");
                         return false;
                     }
 
-                    RSAMPlotForm.LatestRSAMData_1Minute[i].RSAMFileDirectory = rsamFile60;
-                    RSAMPlotForm.LatestRSAMData_10Minute[i].RSAMFileDirectory = rsamFile600;
+                    RSAMPlotForm.LatestRSAMData_1Minute[i].RSAMFileDirectory = rsamDir60;
+                    RSAMPlotForm.LatestRSAMData_10Minute[i].RSAMFileDirectory = rsamDir600;
 
                     // Replaces the earlier tick format with day-month over time.
                     RSAMPlotForm.RSAMPlotter[i].XAxis.TickLabelFormat("dd-MM\nHH:mm:ss", true);
@@ -419,8 +419,8 @@ namespace BelriFen.Model
                 var plotBuffer = RSAMPlotForm.PlotBufferList_1Minute[stationIndex];
 
                 long windowMins = plotBuffer.PlotWindowSizeInMinute;
-                DateTime eof = now;
-                DateTime sof = eof.AddMinutes(-(windowMins - 1));
+                DateTime windowEnd = now;
+                DateTime windowStart = windowEnd.AddMinutes(-(windowMins - 1));
 
                 // Read all existing RSAM .DAT files for this station, filter entries within window
                 string[] files = System.IO.Directory.GetFiles(rsamDir60, "*RSAM1Min.DAT");
@@ -442,7 +442,7 @@ namespace BelriFen.Model
                                 var r = ParseRSAMLine(l);
                                 // Keeps one extra minute on each side of the window, so points at
                                 // the axis edges are not dropped.
-                                if (r != null && r.Timestamp >= sof.AddMinutes(-1) && r.Timestamp <= eof.AddMinutes(1))
+                                if (r != null && r.Timestamp >= windowStart.AddMinutes(-1) && r.Timestamp <= windowEnd.AddMinutes(1))
                                     records.Add(r);
                             }
                         }
@@ -481,10 +481,10 @@ namespace BelriFen.Model
                 }
 
                 // The window end is moved to now on each reload, so the x axis slides forward.
-                plotBuffer.PlotEndTime = eof;
-                plotBuffer.PlotStartTime = sof;
-                plotBuffer.StartDateTimeOA = sof.ToOADate();
-                plotBuffer.EndDateTimeOA = eof.ToOADate();
+                plotBuffer.PlotEndTime = windowEnd;
+                plotBuffer.PlotStartTime = windowStart;
+                plotBuffer.StartDateTimeOA = windowStart.ToOADate();
+                plotBuffer.EndDateTimeOA = windowEnd.ToOADate();
 
                 // Snapshots are taken so the UI thread draws from arrays that this method no
                 // longer changes.
@@ -844,7 +844,7 @@ namespace BelriFen.Model
                                     EndTime = winEnd
                                 };
 
-                                var trace = MiniSeedRecord.CombineToTRace2Pack(records, scnl, winStart, winEnd);
+                                var trace = MiniSeedRecord.CombineToTrace2Pack(records, scnl, winStart, winEnd);
                                 if (trace == null || trace.data == null || trace.data.Length == 0) continue;
 
                                 var rsamData = CalculateRSAM(trace, fakeRequest);
@@ -976,7 +976,7 @@ namespace BelriFen.Model
         /// empty, or when an exception is thrown. Slicing happens only when a request window is
         /// given and the sample rate is positive.
         /// </summary>
-        public RSAMData CalculateRSAM(EarthwormTrace.TRace2Pack trace2Pack, WaveServerRequest requestWindow = null)
+        public RSAMData CalculateRSAM(EarthwormTrace.Trace2Pack trace2Pack, WaveServerRequest requestWindow = null)
         {
             try
             {
@@ -1003,7 +1003,7 @@ namespace BelriFen.Model
 
                 // Slice data to the requested time window
                 int startIdx = 0;
-                int endIdx = traceCount;
+                int sliceLength = traceCount;
 
                 if (requestWindow != null && sampleRate > 0)
                 {
@@ -1018,22 +1018,22 @@ namespace BelriFen.Model
                     {
                         // Buffer is shorter than a full window (partial data at startup) — use all of it
                         startIdx = 0;
-                        endIdx = traceCount;
+                        sliceLength = traceCount;
                     }
                     else
                     {
-                        // endIdx becomes a length, not an index: it is the number of samples taken
+                        // sliceLength is the number of samples taken
                         // from startIdx. Example: 100 Hz, 8000 samples, trace starting 70 s before
-                        // EndTime gives lastIdx 7000, startIdx 1000 and endIdx 6001.
+                        // EndTime gives lastIdx 7000, startIdx 1000 and sliceLength 6001.
                         int lastIdx = (int)Math.Floor((requestWindow.EndTime - tStart) * sampleRate);
                         lastIdx = Math.Min(traceCount - 1, Math.Max(0, lastIdx));
                         startIdx = Math.Max(0, lastIdx - requestSamples + 1);
-                        endIdx = Math.Max(0, lastIdx - startIdx + 1);
+                        sliceLength = Math.Max(0, lastIdx - startIdx + 1);
                         rsamData.DateTimeMillisecond = (long)(Math.Round(tStart + startIdx / sampleRate) * 1000);
                     }
                 }
 
-                if (endIdx <= 0)
+                if (sliceLength <= 0)
                 {
                     mainForm?.Logit("Trace slice is empty, failed to calculate RSAM!");
                     return null;
@@ -1041,11 +1041,11 @@ namespace BelriFen.Model
 
                 // Calculate mean from the sliced window
                 double sum = 0;
-                // These sentinels are always replaced, because endIdx is at least 1 here.
+                // These sentinels are always replaced, because sliceLength is at least 1 here.
                 int rMax = int.MinValue;
                 int rMin = int.MaxValue;
 
-                for (int i = 0; i < endIdx; i++)
+                for (int i = 0; i < sliceLength; i++)
                 {
                     int val = trace[startIdx + i];
                     sum += val;
@@ -1053,7 +1053,7 @@ namespace BelriFen.Model
                     if (val < rMin) rMin = val;
                 }
 
-                double mean = sum / endIdx;
+                double mean = sum / sliceLength;
                 // The peak is clamped at zero from below and the trough at zero from above. A
                 // trace whose samples are all between 100 and 200 stores RSAM_Min as 0.
                 double dMax = Math.Max(rMax, 0);
@@ -1061,13 +1061,13 @@ namespace BelriFen.Model
 
                 // Calculate Absolute Deviation
                 double sumAbsDev = 0;
-                for (int i = 0; i < endIdx; i++)
+                for (int i = 0; i < sliceLength; i++)
                 {
                     double val = trace[startIdx + i];
                     sumAbsDev += (val < mean) ? (2 * mean - val) : val;
                 }
 
-                double meanAbsDev = (sumAbsDev / endIdx) - mean;
+                double meanAbsDev = (sumAbsDev / sliceLength) - mean;
 
                 // Every stored value is truncated toward zero by the int casts, so a mean of -3.7
                 // is stored as DCOffset -3.
@@ -1077,7 +1077,7 @@ namespace BelriFen.Model
                 rsamData.DCOffset = (int)mean;
                 // SampleCount is the number of samples used, for example 6001 for a full 60 s
                 // window at 100 Hz.
-                rsamData.SampleCount = (uint)endIdx;
+                rsamData.SampleCount = (uint)sliceLength;
 
                 return rsamData;
             }

@@ -308,7 +308,7 @@ namespace BelriFen.Model
         }
 
         // ==========================================================================
-        //   1 DetrendLinear
+        //   DetrendLinear
         //   WHAT: removes best-fit linear trend (slope+offset) from a window.
         // ==========================================================================
 
@@ -355,7 +355,7 @@ namespace BelriFen.Model
         }
 
         // ==========================================================================
-        //   2 ComputeSpecgramPsd
+        //   ComputeSpecgramPsd
         //   WHAT : single specgram frame loop producing the power per frequency bin.
         //          Each frame is mean-removed, Hann windowed and passed through ONE
         //          forward FFT.
@@ -414,27 +414,27 @@ namespace BelriFen.Model
                     // a) Remove the mean of the frame, then apply the window.
                     double mean = 0;
                     // The mean includes any zero padding in the frame.
-                    for (int _ = 0; _ < nfft; _++) mean += segment[_];
+                    for (int i = 0; i < nfft; i++) mean += segment[i];
                     mean /= nfft;
-                    for (int _ = 0; _ < nfft; _++) windowedSegment[_] = (segment[_] - mean) * window[_];
+                    for (int i = 0; i < nfft; i++) windowedSegment[i] = (segment[i] - mean) * window[i];
 
                     // b) Convert to a 32-bit complex float array for the FFT;
                     //    the FFT modifies the buffer IN PLACE.
-                    for (int _ = 0; _ < nfft; _++) complexBuffer[_] = new Complex32((float)windowedSegment[_], 0f);
+                    for (int i = 0; i < nfft; i++) complexBuffer[i] = new Complex32((float)windowedSegment[i], 0f);
 
                     // Forward FFT: Math.NET uses float (Complex32), NOT double.
                     // FourierOptions.NoScaling => unnormalized forward transform.
                     Fourier.Forward(complexBuffer, FourierOptions.NoScaling);
 
-                    for (int _ = 0; _ < nfft / 2; _++)
+                    for (int i = 0; i < nfft / 2; i++)
                     {
                         // Magnitude is computed in single precision. Dividing |X|^2 by sampRate
                         // times the sum of window squares gives power per Hz.
-                        double powerEstimate = complexBuffer[_].Magnitude * complexBuffer[_].Magnitude / (sampRate * winPower);
+                        double powerEstimate = complexBuffer[i].Magnitude * complexBuffer[i].Magnitude / (sampRate * winPower);
                         // The DC bin is kept as is; all other bins are doubled
                         // for the one-sided power spectrum.
-                        ref double cell = ref specgram[frame, _];
-                        cell = _ == 0 ? powerEstimate : 2.0 * powerEstimate;
+                        ref double cell = ref specgram[frame, i];
+                        cell = i == 0 ? powerEstimate : 2.0 * powerEstimate;
                     }
                     // Frame start time in seconds from data[0]. For example, a step of 128 samples
                     // at 100 Hz gives frames 1.28 s apart.
@@ -454,7 +454,7 @@ namespace BelriFen.Model
         }
 
         // ==========================================================================
-        //   2 ComputeSpecgram
+        //   ComputeSpecgram
         //   WHAT: power spectrogram (STFT) with linear detrend, Hann window and FFT.
         //
         //   Returns: (freqs, power[frames, freqPoints], times)
@@ -600,18 +600,18 @@ namespace BelriFen.Model
                     if (copyLen < nfft) Array.Clear(segment, copyLen, nfft - copyLen);
 
                     double mean = 0;
-                    for (int _ = 0; _ < nfft; _++) mean += segment[_];   // manual mean
+                    for (int i = 0; i < nfft; i++) mean += segment[i];   // manual mean
                     mean /= nfft;
-                    for (int _ = 0; _ < nfft; _++) windowedSegment[_] = (segment[_] - mean) * window[_];   // center + window
+                    for (int i = 0; i < nfft; i++) windowedSegment[i] = (segment[i] - mean) * window[i];   // center + window
 
-                    for (int _ = 0; _ < nfft; _++) complexBuffer[_] = new Complex32((float)windowedSegment[_], 0f);
+                    for (int i = 0; i < nfft; i++) complexBuffer[i] = new Complex32((float)windowedSegment[i], 0f);
 
                     Fourier.Forward(complexBuffer, FourierOptions.NoScaling);
 
-                    for (int _ = 0; _ < nfft / 2; _++)
+                    for (int i = 0; i < nfft / 2; i++)
                     {
-                        double magNorm = complexBuffer[_].Magnitude / (nfft * winScale);
-                        specgram[frame, _] = _ == 0 ? magNorm : 2 * magNorm;   // DC gets 1x, others 2x
+                        double magNorm = complexBuffer[i].Magnitude / (nfft * winScale);
+                        specgram[frame, i] = i == 0 ? magNorm : 2 * magNorm;   // DC gets 1x, others 2x
                     }
 
                     times[frame] = startIdx / sampRate;
@@ -734,7 +734,7 @@ namespace BelriFen.Model
         /// only the samples ending at its end time and spanning its length are used.</param>
         /// <param name="FFTLength">FFT Length, default is 1024</param>
         /// <returns>Calculated SSAM</returns>
-        public double[] CalculateSSAM(EarthwormTrace.TRace2Pack trace2Pack, double[] Frequency,
+        public double[] CalculateSSAM(EarthwormTrace.Trace2Pack trace2Pack, double[] Frequency,
                                       double OverlapSize, WaveServerRequest reqWindow,
                                       int FFTLength = 1024)
         {
@@ -746,7 +746,7 @@ namespace BelriFen.Model
                 int[] data = trace2Pack.data;
 
                 int buffered = data.Length;
-                double tdrBlockStartTime = trace2Pack.header.starttime;
+                double traceStartTime = trace2Pack.header.starttime;
                 // Number of samples covered by the request window
 
                 int signalLength = (int)Math.Round(
@@ -765,7 +765,7 @@ namespace BelriFen.Model
                 {
                     // Index of the sample at the end of the request window,
                     // the window is taken backwards from there.
-                    int endIdx = (int)Math.Floor((reqWindow.EndTime - tdrBlockStartTime) * sampleRate);
+                    int endIdx = (int)Math.Floor((reqWindow.EndTime - traceStartTime) * sampleRate);
                     // The end index is clamped to the buffered samples. For example, a block
                     // starting at 1000.0 with end time 1060.0 at 100 Hz gives 6000, and the window
                     // then runs back signalLength - 1 samples from there.

@@ -24,7 +24,7 @@ namespace BelriFen.Model
             header = default;
             bytesConsumed = 0;
             // A span shorter than one full header returns false before anything is read.
-            if (src.Length < EarthwormTrace.EW_TACE2HEAD_SIZE) return false;
+            if (src.Length < EarthwormTrace.EW_TRACE2HEAD_SIZE) return false;
 
             // Each array is allocated at its exact field width so the CopyTo calls below fill it
             // completely.
@@ -79,7 +79,7 @@ namespace BelriFen.Model
             src.Slice(offset, 2).CopyTo(h.quality); offset += 2;
             src.Slice(offset, 2).CopyTo(h.pad); offset += 2;
 
-            // On success this is always 64, the same as EW_TACE2HEAD_SIZE.
+            // On success this is always 64, the same as EW_TRACE2HEAD_SIZE.
             bytesConsumed = offset;
             header = h;
             return true;
@@ -109,12 +109,12 @@ namespace BelriFen.Model
         /// first unknown datatype, non-positive nsamp or samprate, or truncated message. Packs
         /// parsed before that point are still returned.
         /// </summary>
-        public static List<EarthwormTrace.TRace2Pack> ParsePackets(byte[] payload)
+        public static List<EarthwormTrace.Trace2Pack> ParsePackets(byte[] payload)
         {
-            var packets = new List<EarthwormTrace.TRace2Pack>();
+            var packets = new List<EarthwormTrace.Trace2Pack>();
             int offset = 0;
 
-            while (offset + EarthwormTrace.EW_TACE2HEAD_SIZE <= payload.Length)
+            while (offset + EarthwormTrace.EW_TRACE2HEAD_SIZE <= payload.Length)
             {
                 // Parse awal dengan little-endian sementara untuk memeriksa datatype
                 if (!TryParseHeader(payload.AsSpan(offset), out var h0, out var hb0, littleEndian: true))
@@ -140,7 +140,7 @@ namespace BelriFen.Model
                 // message at 464.
                 long dataBytes = (long)h.nsamp * sampSize;
                 int dataOffset = offset + hb;
-                long next = (long)dataOffset + dataBytes;
+                long next = dataOffset + dataBytes;
                 if (next > payload.Length) break; // Incomplete packet
 
                 int advance = (int)next;
@@ -166,7 +166,7 @@ namespace BelriFen.Model
                     }
                 }
 
-                packets.Add(new EarthwormTrace.TRace2Pack { header = h, data = data });
+                packets.Add(new EarthwormTrace.Trace2Pack { header = h, data = data });
                 offset = advance;
             }
 
@@ -178,7 +178,7 @@ namespace BelriFen.Model
         /// message parses, or when a sample rate differs from the first by more than 0.5 Hz. An
         /// unreadable or truncated tail only ends the loop.
         /// </summary>
-        public static EarthwormTrace.TRace2Pack ParsePayload(byte[] payload, Action<string> logger = null)
+        public static EarthwormTrace.Trace2Pack ParsePayload(byte[] payload, Action<string> logger = null)
         {
             int offset = 0;
             int parsedMessages = 0;
@@ -192,7 +192,7 @@ namespace BelriFen.Model
             // Track Sample Rate message pertama
             double? expectedSampleRate = null;
 
-            while (offset + EarthwormTrace.EW_TACE2HEAD_SIZE <= payload.Length)
+            while (offset + EarthwormTrace.EW_TRACE2HEAD_SIZE <= payload.Length)
             {
                 // Parse awal dengan little-endian sementara untuk memeriksa datatype
                 // karena datatype yang akan menentukan endianness payload
@@ -286,7 +286,7 @@ namespace BelriFen.Model
             // TRACE2_HEADER is a struct, so this changes only the copy. Starttime, nsamp and
             // samprate stay those of the first message.
             resultHeader.endtime = lastHeader.Value.endtime;
-            return new EarthwormTrace.TRace2Pack
+            return new EarthwormTrace.Trace2Pack
             {
                 header = resultHeader,
                 data = allSamples.ToArray()

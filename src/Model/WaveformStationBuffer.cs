@@ -421,9 +421,9 @@ namespace BelriFen.Model
         }
 
         /// <summary>
-        /// Extracts raw waveform data in [startEpoch, endEpoch] and packages it into a standard EarthwormTrace.TRace2Pack.
+        /// Extracts raw waveform data in [startEpoch, endEpoch] and packages it into a standard EarthwormTrace.Trace2Pack.
         /// </summary>
-        public EarthwormTrace.TRace2Pack ExtractTRace2Pack(double startEpoch, double endEpoch)
+        public EarthwormTrace.Trace2Pack ExtractTrace2Pack(double startEpoch, double endEpoch)
         {
             if (endEpoch <= startEpoch)
                 return null;
@@ -519,17 +519,17 @@ namespace BelriFen.Model
                     starttime = firstEpoch,
                     endtime = lastEpoch,
                     samprate = SampleRate > 0 ? SampleRate : 100.0,
-                    sta = System.Text.Encoding.ASCII.GetBytes((SCNL.StationName ?? "").PadRight(7, '\0')),
-                    net = System.Text.Encoding.ASCII.GetBytes((SCNL.NetworkCode ?? "").PadRight(9, '\0')),
-                    chan = System.Text.Encoding.ASCII.GetBytes((SCNL.ChannelCode ?? "").PadRight(4, '\0')),
-                    loc = System.Text.Encoding.ASCII.GetBytes((string.IsNullOrWhiteSpace(SCNL.LocationCode) ? "--" : SCNL.LocationCode).PadRight(3, '\0')),
+                    sta = System.Text.Encoding.ASCII.GetBytes((SCNL.StationName ?? "").PadRight(EarthwormTrace.TRACE2_STA_LEN, '\0')),
+                    net = System.Text.Encoding.ASCII.GetBytes((SCNL.NetworkCode ?? "").PadRight(EarthwormTrace.TRACE2_NET_LEN, '\0')),
+                    chan = System.Text.Encoding.ASCII.GetBytes((SCNL.ChannelCode ?? "").PadRight(EarthwormTrace.TRACE2_CHAN_LEN, '\0')),
+                    loc = System.Text.Encoding.ASCII.GetBytes((string.IsNullOrWhiteSpace(SCNL.LocationCode) ? "--" : SCNL.LocationCode).PadRight(EarthwormTrace.TRACE2_LOC_LEN, '\0')),
                     version = new byte[] { (byte)'2', (byte)'0' }, // "20"
                     datatype = new byte[] { (byte)'i', (byte)'4', (byte)'\0' },
                     quality = new byte[2],
                     pad = new byte[2]
                 };
 
-                return new EarthwormTrace.TRace2Pack
+                return new EarthwormTrace.Trace2Pack
                 {
                     header = header,
                     data = data
