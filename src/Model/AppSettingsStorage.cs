@@ -97,7 +97,7 @@ namespace BelriFen.Model
 
         /// <summary>
         /// A null settings object is a no-op. Missing parent folders are created. All I/O errors
-        /// are swallowed, so the caller gets no signal that the write failed.
+        /// are swallowed; the result tells whether the file was written.
         /// </summary>
         public static bool SaveSettings(SettingParameters settings, string jsonPath = null)
         {

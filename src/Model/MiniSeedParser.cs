@@ -256,7 +256,7 @@ public static class Steim1Decoder
         // When the frames hold fewer differences than numSamples, only the decoded part is returned.
         int[] samples = new int[numSamples];
         int sampleIndex = 0;
-        // A frame is 16 words of 64 bytes. Any trailing partial frame is ignored.
+        // A frame is 16 words, 64 bytes in all. Any trailing partial frame is ignored.
         int numFrames = frameData.Length / 64;
 
         // At most 15 words × 4 byte-differences = 60 fit in one frame.
